@@ -1,0 +1,10 @@
+using System;
+
+namespace CAWebApi.Model.Enum
+{
+    public enum AlgorithmType
+    {
+        Dstu,
+        Rsa
+    }
+}

@@ -1,0 +1,9 @@
+namespace CAWebApi.Model.Enum
+{
+    public enum CaCertificateType
+    {
+        Root,
+        Tsp,
+        Ocsp
+    }
+}

@@ -1,0 +1,9 @@
+using CAWebApi.Model.Enum;
+
+namespace CAWebApi.Model
+{
+    public class PendingRequestModel : RequestModel
+    {
+        public bool IsRegisteredRequest { get; set; }
+    }
+}

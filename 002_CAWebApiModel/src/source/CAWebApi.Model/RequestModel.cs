@@ -1,0 +1,10 @@
+using CAWebApi.Model.Enum;
+
+namespace CAWebApi.Model
+{
+    public class RequestModel
+    {
+        public byte[] EncodedRequest { get; set; }
+        public string TemplateName { get; set; }
+    }
+}
