@@ -14,6 +14,12 @@ namespace BridaVia {
         private const int derrNoMoreData = -7;
         private const int derrConstructed = -9;
 
+        public const int DDEC_OK = 0;
+        public const byte DER_OCTSTR = 0x04;
+        public const byte DER_OID = 0x06;
+
+        public enum InverserTag { TAG_OCTETSTRING = 0x04, TAG_NULL = 0x05, TAG_SEQUENCE = 0x30 }
+
         #region public
 
 

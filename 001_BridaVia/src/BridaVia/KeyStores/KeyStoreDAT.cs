@@ -1,13 +1,8 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
-using ArcCrypt.ArCert;
-using ArcCrypt.ArCrypt;
-using ArcCrypt.ArConfig;
-using BridaVia.Asn1;
 using BridaVia.Certificates;
 using BridaVia.PrivateKeys;
-using BridaVia.Helpers;
 using BridaVia.Algorithms;
 using BridaVia.Transport;
 

@@ -5,7 +5,6 @@ using BridaVia.Algorithms;
 using BridaVia.Certificates;
 using BridaVia.PrivateKeys;
 using BridaVia.Transport;
-using CMP;
 
 namespace BridaVia.KeyStores {
 	internal class PfxSlot {

@@ -1,12 +1,6 @@
 using System;
 using System.Text;
-using BridaVia.Der;
-using ArCrypto;
-using ArCrypto.Algorithms.Corrupto;
-using ArCrypto.Messages.Cms;
-using ArCrypto.Messages.Cms.Messages.Algorithms;
 using BridaVia.Algorithms;
-using BridaVia.Ntcs;
 
 namespace BridaVia.Algorithms
 {

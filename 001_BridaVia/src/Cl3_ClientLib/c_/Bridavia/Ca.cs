@@ -1,10 +1,5 @@
-using ArCrypto.Formats.Asn1.Content.CmsTypes;
 using BridaVia.KeyStores;
 using BridaVia.PrivateKeys;
-using BridaVia.Stores;
-using BridaVia.Utils;
-using BridaVia.Ntcs;
-using BridaVia.Der;
 
 namespace BridaVia.KeyStores
 {
