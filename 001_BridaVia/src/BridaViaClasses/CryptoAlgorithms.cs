@@ -1248,7 +1248,7 @@ namespace BridaVia.Algorithms
       Dstu7624 c = new Dstu7624(this.blkLen, (this.kekOctets.Length * 8), this.kekOctets);
       Byte[] keyNotEnough = (Byte[]) (wrappedKey.Clone()); /* because of in-place unwrap */
       Int32 kekLen = c.DecryptKW(keyNotEnough, 0, keyNotEnough.Length, 2);
-      if (kekLen == 0)
+      if (kekLen < 0)
       {
         return null;
       }
