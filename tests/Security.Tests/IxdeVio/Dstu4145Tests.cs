@@ -76,6 +76,29 @@ namespace Security.Tests.IxdeVio
             Assert.False(ecc.Check(Q, hash, sig));
         }
 
+        [Fact]
+        public void KeyAgreementGivesBothSidesTheSameKey()
+        {
+            Ecc4145 ecc = StdCurve(1, 0);
+            BigInt d = ecc.GeneratePrivateKey();
+            EcPoint Q = ecc.CalcPublicKey(d);
+            // the default S-box of KeyWrapDstu4145 (DKE No. 1)
+            EcDHKD dh = new EcDHKD(ecc, Convert.FromHexString("A9D6EB45F13C708280C4967B231F5EADF658EBA4C037291D"
+                + "38D96BF025CA4E17F8E9720DC615B43A28975F0BC1DEA36438B564EA2C179FD0123E6DB8FAC57904"), true);
+            object[] sent = dh.DeriveKeySend(Q);
+            // the ephemeral key goes out as its x, little-endian (wrapAvtorKt); the receiver expands it
+            EcPoint U = ecc.ExpandPoint(ecc.fromByteArrayLsbEl(dh.toByteArrayLsb(((EcPoint)sent[2]).x)));
+            Assert.Equal(32, ((byte[])sent[1]).Length);
+            Assert.Equal(Convert.ToHexString((byte[])sent[1]), Convert.ToHexString(dh.DeriveKeyEx(U, d, 3, null)));
+
+            // with a UKM in the SharedInfo (decryptSessionKey)
+            BigInt e = ecc.GeneratePrivateKey();
+            byte[] ukm = RandomNumberGenerator.GetBytes(64);
+            string k = Convert.ToHexString(dh.DeriveKeyEx(ecc.CalcPublicKey(e), d, 3, ukm));
+            Assert.Equal(k, Convert.ToHexString(dh.DeriveKeyEx(Q, e, 3, ukm)));
+            Assert.NotEqual(k, Convert.ToHexString(dh.DeriveKeyEx(Q, e, 3, null)));
+        }
+
         [Theory]
         [InlineData(1, 0)] [InlineData(1, 1)] [InlineData(1, 2)] [InlineData(1, 3)] [InlineData(1, 4)]
         [InlineData(1, 5)] [InlineData(1, 6)] [InlineData(1, 7)] [InlineData(1, 8)] [InlineData(1, 9)]
