@@ -8,7 +8,7 @@ namespace IxdeVio
 	// or optimal normal basis. An element is uint[WL], least significant word first.
 	public class BaseField
 	{
-		public const int WL = 18;
+		internal const int WL = 18;
 		// the standard's polynomials (m, k, j, l)
 		private static int[] polyTab = {
 			163, 7, 6, 3,  167, 6, 0, 0,  173, 10, 2, 1,  179, 4, 2, 1,  191, 9, 0, 0,  233, 9, 4, 1,
