@@ -211,13 +211,35 @@ namespace Security.Tests.BridaVia
             }
         }
 
-        [Fact]
-        public void RsaKeyWrapIsOpenedByTheRecipientKey()
+        // the content key wrapped for the recipient's certificate (RSA, ECDH, DSTU 4145 ECDH) and opened by its private key
+        [Theory]
+        [InlineData("RSA", "2.16.840.1.101.3.4.1.42")]
+        [InlineData("ECDSA", "2.16.840.1.101.3.4.1.42")]
+        [InlineData("DSTU", "1.2.804.2.1.1.1.1.1.1.3")]
+        public void KeyWrapsOpenWithTheRecipientKey(string kind, string contentOid)
         {
-            RSA rsa = RSA.Create(2048);
-            KeyWrapAlg w = Algs.getWrapAlg(0, new Certificate(TestPki.MakeUser(rsa.ExportSubjectPublicKeyInfo(), new byte[] { 8 }).RawData));
-            Assert.True(w.wrap(Key(32)));
-            Assert.Equal(Key(32), rsa.Decrypt(w.getWrappedKey(), RSAEncryptionPadding.Pkcs1));
+            byte[] spki, pkcs8;
+            if (kind == "DSTU")
+            {
+                spki = TestPki.DstuKey(out ECPrivateKeyParameters priv);
+                byte[] d = priv.D.ToByteArrayUnsigned();
+                Array.Reverse(d);
+                var w = new AsnWriter(AsnEncodingRules.DER);
+                using (w.PushSequence()) { w.WriteInteger(0); w.WriteEncodedValue(Ddec.TryGetElementBuf(spki, "Ss")); w.WriteOctetString(d); }
+                pkcs8 = w.Encode();
+            }
+            else
+            {
+                AsymmetricAlgorithm key = kind == "RSA" ? RSA.Create(2048) : ECDsa.Create(ECCurve.NamedCurves.nistP256);
+                spki = key.ExportSubjectPublicKeyInfo();
+                pkcs8 = key.ExportPkcs8PrivateKey();
+            }
+            CmsEnveloped env = new CmsEnveloped(true);
+            env.setContentEncryptionAlg(contentOid, null);
+            env.addRecipient(TestPki.MakeUser(spki, new byte[] { 8 }).RawData, KeyEncryptionAlg.ECDHE256GOST3411);
+            env.update(Msg);
+            byte[] der = env.getEncoded(Algs);
+            Assert.Equal(Msg, new CmsEnveloped(der).decrypt(0, Algs.getSignerAlg(pkcs8, null, 0, null), Algs));
         }
 
         [Theory]
