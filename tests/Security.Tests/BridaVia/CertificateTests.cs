@@ -115,13 +115,17 @@ namespace Security.Tests.BridaVia
         [InlineData(0)]     // truncated
         [InlineData(1)]     // an inner length overruns
         [InlineData(2)]     // not a certificate at all
-        public void ACorruptedCertificateThrows(int how)
+        public void ACorruptedOrMissingFileThrows(int how)
         {
             byte[] der = (byte[])TestPki.Ca.RawData.Clone();
             if (how == 0) Array.Resize(ref der, der.Length - 10);
             if (how == 1) der[5] = 0x7F;
             if (how == 2) der = System.Text.Encoding.ASCII.GetBytes("-----BEGIN CERTIFICATE-----\nMIIB\n-----END CERTIFICATE-----\n");
-            Assert.Throws<CertificateException>(() => new Certificate(der));
+            string file = Path.GetTempFileName();
+            File.WriteAllBytes(file, der);
+            Assert.Throws<CertificateException>(() => new Certificate(file));
+            File.Delete(file);
+            Assert.Throws<CertificateException>(() => new Certificate(file));
         }
     }
 }
