@@ -149,7 +149,7 @@ namespace CaServer
             if (found.Count > 0)
             {
                 var signer = new CmsSigner(SubjectIdentifierType.IssuerAndSerialNumber, ca.Root) { IncludeOption = X509IncludeOption.None };
-                foreach (var c in found) signer.Certificates.Add(new X509Certificate2(c.Model.EncodedCertificate));
+                foreach (var c in found) signer.Certificates.Add(X509CertificateLoader.LoadCertificate(c.Model.EncodedCertificate));
                 if (req[108] == 1) signer.Certificates.Add(ca.Root);
                 if (req[112] == 1) { signer.Certificates.Add(ca.Tsp); signer.Certificates.Add(ca.Ocsp); }
                 var cms = new SignedCms(new ContentInfo(req));
