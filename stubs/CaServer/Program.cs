@@ -39,6 +39,12 @@ namespace CaServer
             return app;
         }
 
+        // one CA serves both algorithm names (and all three certificate types); other names are not found
+        static bool Known<T>(string name, out T value) where T : struct, Enum
+        {
+            return Enum.TryParse(name, true, out value) && Enum.IsDefined(value);
+        }
+
         static IResult BadRequest(Func<IResult> f)
         {
             try { return f(); }
@@ -50,11 +56,11 @@ namespace CaServer
             var info = app.MapGroup("/api/info");
             info.MapGet("servertime", () => DateTime.UtcNow);
             info.MapGet("crl/{algorithm}", (string algorithm) =>
-                Enum.TryParse<AlgorithmType>(algorithm, true, out _) ? Results.Ok(ca.Crl()) : Results.NotFound());
+                Known<AlgorithmType>(algorithm, out _) ? Results.Ok(ca.Crl()) : Results.NotFound());
             info.MapGet("templates", () => ca.Data.Templates.Select(t => new CertificateTemplateModel { Name = t.Name, VisibleName = t.VisibleName,
                 Algorithm = t.Algorithm, KeyLength = t.KeyLength, VisibleForWeb = t.VisibleForWeb, MandatoryFields = t.MandatoryFields }).ToList());
             info.MapGet("cert/{certificateType}/{algorithm}", (string certificateType, string algorithm) =>
-                Enum.TryParse<CaCertificateType>(certificateType, true, out var type) && Enum.TryParse<AlgorithmType>(algorithm, true, out _)
+                Known<CaCertificateType>(certificateType, out var type) && Known<AlgorithmType>(algorithm, out _)
                     ? Results.Ok(ca.CaCertificate(type).RawData) : Results.NotFound());
 
             var users = app.MapGroup("/api/users");
