@@ -109,7 +109,7 @@ namespace CaServer
             lock (requests) return issued.Where(which).Select(c => c.Model).ToList();
         }
 
-        public List<Issued> Issued(Func<Issued, bool> which)
+        public List<Issued> IssuedWhere(Func<Issued, bool> which)
         {
             lock (requests) return issued.Where(which).ToList();
         }
@@ -231,7 +231,7 @@ namespace CaServer
             }
             catch (Exception e) { throw new FormatException("Not a revocation request", e); }
 
-            var c = Issued(i => i.Cert.SerialNumber.Equals(serial)).FirstOrDefault();
+            var c = IssuedWhere(i => i.Cert.SerialNumber.Equals(serial)).FirstOrDefault();
             var r = new Request { Status = RequestStatus.Refused };
             if (c != null)
             {
@@ -247,7 +247,7 @@ namespace CaServer
 
         public int ChangeStatus(ChangeCertificateStatusModel model)
         {
-            var c = Issued(i => i.Model.CertificateId == model.CertificateId).FirstOrDefault();
+            var c = IssuedWhere(i => i.Model.CertificateId == model.CertificateId).FirstOrDefault();
             if (c == null || !Change(c, model.ChangeType, model.Reason)) return 0;
             return Add(new Request { UserId = c.Model.UserId, TemplateName = c.Model.TemplateName, Status = RequestStatus.Certified }).Id;
         }
@@ -285,7 +285,7 @@ namespace CaServer
             gen.SetIssuerDN(BcRoot.SubjectDN);
             gen.SetThisUpdate(now);
             gen.SetNextUpdate(now.AddDays(1));
-            foreach (var c in Issued(i => i.OnCrl)) gen.AddCrlEntry(c.Cert.SerialNumber, c.RevokedAt, (int)c.Reason);
+            foreach (var c in IssuedWhere(i => i.OnCrl)) gen.AddCrlEntry(c.Cert.SerialNumber, c.RevokedAt, (int)c.Reason);
             gen.AddExtension(X509Extensions.AuthorityKeyIdentifier, false, new AuthorityKeyIdentifier(RootSki));
             lock (requests) gen.AddExtension(X509Extensions.CrlNumber, false, new CrlNumber(BigInteger.ValueOf(crlNumber)));
             return gen.Generate(new Asn1SignatureFactory(Signature, rootKey)).GetEncoded();

@@ -54,7 +54,7 @@ namespace CaServer
             foreach (var one in req.GetRequestList())
             {
                 var id = one.GetCertID();
-                var c = ca.Issued(i => i.Cert.SerialNumber.Equals(id.SerialNumber)).FirstOrDefault();
+                var c = ca.IssuedWhere(i => i.Cert.SerialNumber.Equals(id.SerialNumber)).FirstOrDefault();
                 BcStatus status = new UnknownStatus();
                 if (c != null && Ours(ca, id))
                     status = c.OnCrl ? new RevokedStatus(c.RevokedAt, (int)c.Reason) : BcStatus.Good;
@@ -81,27 +81,27 @@ namespace CaServer
             using (w.PushSequence())
             {
                 if (!Rfc3161TimestampRequest.TryDecode(body, out var req, out _))
-                {
                     using (w.PushSequence())
                     {
                         w.WriteInteger(2); // rejection
-                        w.WriteBitString(new byte[] { 0x20 }, 2); // badDataFormat (5)
+                        w.WriteBitString(new byte[] { 0x04 }, 2); // badDataFormat (5)
                     }
-                    return w.Encode();
-                }
-                using (w.PushSequence()) w.WriteInteger(0); // granted
-                var info = new Rfc3161TimestampTokenInfo(req.RequestedPolicyId ?? new Oid(policy), req.HashAlgorithmId, req.GetMessageHash(),
-                    RandomNumberGenerator.GetBytes(8).Select((b, i) => i == 0 ? (byte)(b & 0x7F) : b).ToArray(), DateTimeOffset.UtcNow,
-                    nonce: req.GetNonce());
-                var cms = new SignedCms(new ContentInfo(new Oid("1.2.840.113549.1.9.16.1.4"), info.Encode()));
-                var signer = new CmsSigner(SubjectIdentifierType.IssuerAndSerialNumber, ca.Tsp)
+                else
                 {
-                    DigestAlgorithm = new Oid("2.16.840.1.101.3.4.2.1"),
-                    IncludeOption = req.RequestSignerCertificate ? X509IncludeOption.EndCertOnly : X509IncludeOption.None
-                };
-                signer.SignedAttributes.Add(new AsnEncodedData("1.2.840.113549.1.9.16.2.47", SigningCertificateV2(ca.Tsp)));
-                cms.ComputeSignature(signer);
-                w.WriteEncodedValue(cms.Encode());
+                    using (w.PushSequence()) w.WriteInteger(0); // granted
+                    var info = new Rfc3161TimestampTokenInfo(req.RequestedPolicyId ?? new Oid(policy), req.HashAlgorithmId, req.GetMessageHash(),
+                        RandomNumberGenerator.GetBytes(8).Select((b, i) => i == 0 ? (byte)(b & 0x7F) : b).ToArray(), DateTimeOffset.UtcNow,
+                        nonce: req.GetNonce());
+                    var cms = new SignedCms(new ContentInfo(new Oid("1.2.840.113549.1.9.16.1.4"), info.Encode()));
+                    var signer = new CmsSigner(SubjectIdentifierType.IssuerAndSerialNumber, ca.Tsp)
+                    {
+                        DigestAlgorithm = new Oid("2.16.840.1.101.3.4.2.1"),
+                        IncludeOption = req.RequestSignerCertificate ? X509IncludeOption.EndCertOnly : X509IncludeOption.None
+                    };
+                    signer.SignedAttributes.Add(new AsnEncodedData("1.2.840.113549.1.9.16.2.47", SigningCertificateV2(ca.Tsp)));
+                    cms.ComputeSignature(signer);
+                    w.WriteEncodedValue(cms.Encode());
+                }
             }
             return w.Encode();
         }
@@ -140,7 +140,7 @@ namespace CaServer
             for (int k = 0; k < req[8]; k++)
             {
                 var kid = req.Skip(12 + 32 * k).Take(32).ToArray();
-                found.AddRange(ca.Issued(c => c.Ski.Length <= 32 && kid.Take(c.Ski.Length).SequenceEqual(c.Ski)
+                found.AddRange(ca.IssuedWhere(c => c.Ski.Length <= 32 && kid.Take(c.Ski.Length).SequenceEqual(c.Ski)
                     && kid.Skip(c.Ski.Length).All(b => b == 0) && !found.Contains(c)));
             }
             var answer = new byte[8];
