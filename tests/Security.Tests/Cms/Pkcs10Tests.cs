@@ -1,13 +1,23 @@
 using System;
 using BridaVia;
 using BridaVia.PrivateKeys;
+using CAWebApi.Client;
+using CAWebApi.Model;
+using Security.Tests.CaServer;
 using Xunit;
 
 namespace Security.Tests.Cms
 {
     // KeyManager.GenRequest, InsertCARequestIdAndUserType, GenerateCertReIssueRequest and SignRequest
-    public class Pkcs10Tests
+    public class Pkcs10Tests : IClassFixture<CaFixture>
     {
+        readonly CaFixture ca;
+
+        public Pkcs10Tests(CaFixture ca)
+        {
+            this.ca = ca;
+        }
+
         const string Edrpou = "1.2.804.2.1.1.1.11.1.4.2.1", Drfo = "1.2.804.2.1.1.1.11.1.4.1.1", Undr = "1.2.804.2.1.1.1.11.1.4.11.1",
             CaRequest = "1.3.6.1.4.1.27990.2.6.4", Stamp = "1.2.804.2.1.1.1.3.9";
 
@@ -81,6 +91,18 @@ namespace Security.Tests.Cms
             got.verifyBegin(null);
             Assert.True(got.verifyAll());
             Assert.Equal(req, got.getContent());
+
+            // the CA (stand-in) certifies the request; one with a changed byte is refused (the stand-in checks RSA and ECDSA signatures)
+            var rc = new RequestClient(ca.Url);
+            int id = rc.CreateRegisteredRequest(new RequestModel { EncodedRequest = req, TemplateName = "DstuSign" });
+            Certificate issued = new Certificate(rc.GetCertificateForRequest(id).EncodedCertificate);
+            Assert.Equal(cert.getSubjectDN(), issued.getSubjectDN());
+            Assert.Equal(pk2.getPublicKeyInfo(), issued.getPublicKeyInfo());
+            Assert.Equal(cert2.getSubjectKeyIdentifier(), issued.getSubjectKeyIdentifier());
+            if (kind == "DSTU") return;
+            req[req.Length - 90] ^= 1;
+            id = rc.CreateRegisteredRequest(new RequestModel { EncodedRequest = req, TemplateName = "DstuSign" });
+            Assert.Equal(CAWebApi.Model.Enum.RequestStatus.Refused, rc.GetRequestStatus(id));
         }
     }
 }
