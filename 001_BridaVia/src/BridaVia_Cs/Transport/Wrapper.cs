@@ -10,22 +10,37 @@ namespace BridaVia.Pkcs11.Wrapper
 			IntPtr hLibModule
 		);
 		[DllImport( "kernel32", CharSet = CharSet.Ansi, EntryPoint = "GetProcAddress" )]
-		internal static extern IntPtr GetProcAddress(
+		private static extern IntPtr Kernel32GetProcAddress(
 			IntPtr hModule,
 			string lpProcName
 		);
 		[DllImport( "kernel32", EntryPoint = "LoadLibrary" )]
-		internal static extern IntPtr LoadLibrary(
+		private static extern IntPtr Kernel32LoadLibrary(
 			string lpLibFileName
 		);
 		[DllImport("kernel32.dll", EntryPoint = "LocalAlloc", PreserveSig = true, CallingConvention = CallingConvention.Winapi)]
 		private static extern IntPtr AllocHGlobal(int uFlags, uint sizetdwBytes);
 		[DllImport("kernel32.dll", EntryPoint = "LocalFree", PreserveSig = true, CallingConvention = CallingConvention.Winapi)]
-		internal static extern IntPtr FreeHGlobal(IntPtr hMem);
+		private static extern IntPtr LocalFree(IntPtr hMem);
 
 		internal static IntPtr AllocHGlobal(int count)
 		{
-			return AllocHGlobal(0x0040, (uint)count);
+			return OperatingSystem.IsWindows() ? AllocHGlobal(0x0040, (uint)count) : Marshal.AllocHGlobal(count);
+		}
+		internal static IntPtr FreeHGlobal(IntPtr hMem)
+		{
+			if (!OperatingSystem.IsWindows()) { Marshal.FreeHGlobal(hMem); return IntPtr.Zero; }
+			return LocalFree(hMem);
+		}
+		internal static IntPtr LoadLibrary(string lpLibFileName)
+		{
+			IntPtr h;
+			return OperatingSystem.IsWindows() ? Kernel32LoadLibrary(lpLibFileName) : NativeLibrary.TryLoad(lpLibFileName, out h) ? h : IntPtr.Zero;
+		}
+		internal static IntPtr GetProcAddress(IntPtr hModule, string lpProcName)
+		{
+			IntPtr p;
+			return OperatingSystem.IsWindows() ? Kernel32GetProcAddress(hModule, lpProcName) : NativeLibrary.TryGetExport(hModule, lpProcName, out p) ? p : IntPtr.Zero;
 		}
 	}
 }

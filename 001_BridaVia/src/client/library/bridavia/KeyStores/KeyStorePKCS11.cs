@@ -6,6 +6,7 @@ namespace BridaVia.KeyStores {
     using Certificates;
     using PrivateKeys;
     using Pkcs11.Wrapper;
+    using Pkcs11Module = BridaVia.PrivateKeys.Pkcs11Module;
     using Transport;
 
 public class KeyStorePKCS11 : KeyStore {

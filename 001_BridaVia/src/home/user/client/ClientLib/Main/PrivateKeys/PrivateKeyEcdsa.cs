@@ -124,11 +124,11 @@ namespace BridaVia.PrivateKeys
 			}   
 			privKey = ph;
 
-			byte[] ec_pt = session.getAttributeValue(nh, CKA.EC_POINT);
+			byte[] ec_pt = session.getAttributeValue(nh, (uint)CKA.EC_POINT);
 			byte[] keyId = new byte[8];
 			Array.Copy(ec_pt, 4, keyId, 0, 8);
-			session.setAttributeValue(ph, CKA.ID, keyId);
-			session.setAttributeValue(nh, CKA.ID, keyId);
+			session.setAttributeValue(ph, (uint)CKA.ID, keyId);
+			session.setAttributeValue(nh, (uint)CKA.ID, keyId);
 		}
 
 		protected void refreshParams()
@@ -171,8 +171,8 @@ namespace BridaVia.PrivateKeys
 			byte[] params_;
 
 			CK_ATTRIBUTE[] attrArray = new CK_ATTRIBUTE[2];
-			attrArray[0].type = CKA.EC_POINT;
-			attrArray[1].type = CKA.EC_PARAMS;
+			attrArray[0].type = (uint)CKA.EC_POINT;
+			attrArray[1].type = (uint)CKA.EC_PARAMS;
 
 			try {
 				session.getAttributeValue(pubKey, ref attrArray);
@@ -310,7 +310,7 @@ namespace BridaVia.PrivateKeys
 				KernelUtil.FreeHGlobal(derParams.pSharedData);
 			}
 			
-			byte[] sharedSecret = session.getAttributeValue(shKey, CKA.VALUE);
+			byte[] sharedSecret = session.getAttributeValue(shKey, (uint)CKA.VALUE);
 			session.destroyObject(shKey);
 			
 			return sharedSecret;

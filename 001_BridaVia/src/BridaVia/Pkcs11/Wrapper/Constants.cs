@@ -1,0 +1,94 @@
+namespace BridaVia.Pkcs11.Wrapper
+{
+    /// <summary>Attribute types (CK_ATTRIBUTE_TYPE, PKCS#11 v2.40)</summary>
+    public enum CKA : uint
+    {
+        CLASS = 0x0, TOKEN = 0x1, PRIVATE = 0x2, LABEL = 0x3, APPLICATION = 0x10, VALUE = 0x11,
+        CERTIFICATE_TYPE = 0x80, KEY_TYPE = 0x100, SUBJECT = 0x101, ID = 0x102, SENSITIVE = 0x103,
+        DECRYPT = 0x105, WRAP = 0x106, UNWRAP = 0x107, SIGN = 0x108, DERIVE = 0x10C,
+        MODULUS = 0x120, MODULUS_BITS = 0x121, EXTRACTABLE = 0x162, EC_PARAMS = 0x180, EC_POINT = 0x181
+    }
+
+    /// <summary>Object classes (CK_OBJECT_CLASS)</summary>
+    public enum CKO : uint
+    {
+        DATA = 0, CERTIFICATE = 1, PUBLIC_KEY = 2, PRIVATE_KEY = 3, SECRET_KEY = 4
+    }
+
+    /// <summary>User types (CK_USER_TYPE)</summary>
+    public enum CKU : uint
+    {
+        USER = 1
+    }
+
+    /// <summary>Key derivation functions (CK_EC_KDF_TYPE)</summary>
+    public enum CKD : uint
+    {
+        CKD_NULL = 1
+    }
+
+    /// <summary>Key types (CK_KEY_TYPE)</summary>
+    public static class CKK
+    {
+        public const uint GENERIC_SECRET = 0x10;
+        public const uint CKK_GENERIC_SECRET = GENERIC_SECRET;
+    }
+
+    /// <summary>Mechanism types (CK_MECHANISM_TYPE)</summary>
+    public static class CKM
+    {
+        public const uint CKM_SHA_1 = 0x220, CKM_SHA256 = 0x250, CKM_SHA224 = 0x255, CKM_SHA384 = 0x260, CKM_SHA512 = 0x270;
+        public const uint CKM_SHA3_256 = 0x2B0, CKM_SHA3_224 = 0x2B5, CKM_SHA3_384 = 0x2C0, CKM_SHA3_512 = 0x2D0;
+        public const uint CKM_EC_KEY_PAIR_GEN = 0x1040;
+    }
+
+    /// <summary>Return values (CK_RV); a TokenException carries the name without "CKR_" as its message</summary>
+    public enum CKR : uint
+    {
+        OK = 0x0, CANCEL = 0x1, HOST_MEMORY = 0x2, SLOT_ID_INVALID = 0x3, CKR_GENERAL_ERROR = 0x5, FUNCTION_FAILED = 0x6,
+        ARGUMENTS_BAD = 0x7, NO_EVENT = 0x8, NEED_TO_CREATE_THREADS = 0x9, CANT_LOCK = 0xA,
+        ATTRIBUTE_READ_ONLY = 0x10, ATTRIBUTE_SENSITIVE = 0x11, ATTRIBUTE_TYPE_INVALID = 0x12, ATTRIBUTE_VALUE_INVALID = 0x13,
+        ACTION_PROHIBITED = 0x1B, DATA_INVALID = 0x20, DATA_LEN_RANGE = 0x21, DEVICE_ERROR = 0x30, DEVICE_MEMORY = 0x31,
+        DEVICE_REMOVED = 0x32, ENCRYPTED_DATA_INVALID = 0x40, ENCRYPTED_DATA_LEN_RANGE = 0x41,
+        FUNCTION_CANCELED = 0x50, FUNCTION_NOT_PARALLEL = 0x51, FUNCTION_NOT_SUPPORTED = 0x54,
+        KEY_HANDLE_INVALID = 0x60, KEY_SIZE_RANGE = 0x62, KEY_TYPE_INCONSISTENT = 0x63, KEY_NOT_NEEDED = 0x64,
+        KEY_CHANGED = 0x65, KEY_NEEDED = 0x66, KEY_INDIGESTIBLE = 0x67, KEY_FUNCTION_NOT_PERMITTED = 0x68,
+        KEY_NOT_WRAPPABLE = 0x69, KEY_UNEXTRACTABLE = 0x6A, MECHANISM_INVALID = 0x70, MECHANISM_PARAM_INVALID = 0x71,
+        OBJECT_HANDLE_INVALID = 0x82, OPERATION_ACTIVE = 0x90, OPERATION_NOT_INITIALIZED = 0x91,
+        PIN_INCORRECT = 0xA0, PIN_INVALID = 0xA1, PIN_LEN_RANGE = 0xA2, PIN_EXPIRED = 0xA3, PIN_LOCKED = 0xA4,
+        SESSION_CLOSED = 0xB0, SESSION_COUNT = 0xB1, SESSION_HANDLE_INVALID = 0xB3, SESSION_PARALLEL_NOT_SUPPORTED = 0xB4,
+        SESSION_READ_ONLY = 0xB5, SESSION_EXISTS = 0xB6, SESSION_READ_ONLY_EXISTS = 0xB7, SESSION_READ_WRITE_SO_EXISTS = 0xB8,
+        SIGNATURE_INVALID = 0xC0, SIGNATURE_LEN_RANGE = 0xC1, TEMPLATE_INCOMPLETE = 0xD0, TEMPLATE_INCONSISTENT = 0xD1,
+        TOKEN_NOT_PRESENT = 0xE0, TOKEN_NOT_RECOGNIZED = 0xE1, TOKEN_WRITE_PROTECTED = 0xE2,
+        UNWRAPPING_KEY_HANDLE_INVALID = 0xF0, UNWRAPPING_KEY_SIZE_RANGE = 0xF1, UNWRAPPING_KEY_TYPE_INCONSISTENT = 0xF2,
+        USER_ALREADY_LOGGED_IN = 0x100, USER_NOT_LOGGED_IN = 0x101, USER_PIN_NOT_INITIALIZED = 0x102,
+        USER_TYPE_INVALID = 0x103, USER_ANOTHER_ALREADY_LOGGED_IN = 0x104, USER_TOO_MANY_TYPES = 0x105,
+        WRAPPED_KEY_INVALID = 0x110, WRAPPED_KEY_LEN_RANGE = 0x112, WRAPPING_KEY_HANDLE_INVALID = 0x113,
+        WRAPPING_KEY_SIZE_RANGE = 0x114, WRAPPING_KEY_TYPE_INCONSISTENT = 0x115, RANDOM_SEED_NOT_SUPPORTED = 0x120,
+        RANDOM_NO_RNG = 0x121, DOMAIN_PARAMS_INVALID = 0x130, CURVE_NOT_SUPPORTED = 0x140, BUFFER_TOO_SMALL = 0x150,
+        SAVED_STATE_INVALID = 0x160, INFORMATION_SENSITIVE = 0x170, STATE_UNSAVEABLE = 0x180,
+        CRYPTOKI_NOT_INITIALIZED = 0x190, CRYPTOKI_ALREADY_INITIALIZED = 0x191, MUTEX_BAD = 0x1A0, MUTEX_NOT_LOCKED = 0x1A1,
+        FUNCTION_REJECTED = 0x200, VENDOR_DEFINED = 0x80000000
+    }
+
+    public static class Pkcs11Constants
+    {
+        /// <summary>Session flags of C_OpenSession</summary>
+        public enum CK_SESSION_ATTRIBUTE_FLAGS : uint
+        {
+            CKF_RW_SESSION = 0x2, CKF_SERIAL_SESSION = 0x4
+        }
+    }
+
+    /// <summary>Constants of the PKCS#11 key store as plain CK_ULONG values</summary>
+    public static class DCR
+    {
+        public const uint CKO_CERTIFICATE = 1, CKO_PUBLIC_KEY = 2, CKO_PRIVATE_KEY = 3;
+        public const uint CKA_LABEL = 0x3, CKA_VALUE = 0x11, CKA_KEY_TYPE = 0x100, CKA_ID = 0x102;
+        public const uint CKA_MODULUS = 0x120, CKA_EC_POINT = 0x181;
+        public const uint CKK_RSA = 0x0, CKK_ECDSA = 0x3, CKC_X_509 = 0x0;
+        public const uint CKF_HW_SLOT = 0x4, CKF_PROTECTED_AUTHENTICATION_PATH = 0x100, CKS_RO_USER_FUNCTIONS = 1;
+        public const uint CKR_DEVICE_MEMORY = 0x31, CKR_PIN_INCORRECT = 0xA0, CKR_PIN_INVALID = 0xA1, CKR_PIN_LOCKED = 0xA4;
+        public const uint CKR_USER_NOT_LOGGED_IN = 0x101;
+    }
+}
