@@ -33,6 +33,7 @@ namespace Security.Tests.Pkcs11
         {
             string dir = Path.Combine(Path.GetTempPath(), "softhsm-" + Guid.NewGuid().ToString("N")), conf = Path.Combine(dir, "softhsm2.conf");
             Directory.CreateDirectory(Path.Combine(dir, "tokens"));
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => Directory.Delete(dir, true);
             File.WriteAllText(conf, "directories.tokendir = " + Path.Combine(dir, "tokens") + "\n");
             setenv("SOFTHSM2_CONF", conf, 1);   // the module reads the native environment
             var psi = new ProcessStartInfo("softhsm2-util", "--init-token --free --label \"" + Label + "\" --pin " + Pin + " --so-pin 5678")
@@ -84,14 +85,22 @@ namespace Security.Tests.Pkcs11
         }
 
         [Fact]
+        public void AModuleThatDoesNotLoadIsNotFound()
+        {
+            Assert.Throws<KeyStoreNotFoundException>(() => new KeyStoreFactory(SoftHsm.Algs).openKeyFile("?KS=PKCS11&libs=/nonexistent/pkcs11.so"));
+        }
+
+        [Fact]
         public void AWrongPinIsRefused()
         {
             if (hsm.Store.isLoggedIn(hsm.Slot))
                 hsm.Store.logout(hsm.Slot);
             Assert.Throws<KeyStoreInvalidPasswordException>(() => hsm.Store.login(hsm.Slot, "0000"));
             Assert.False(hsm.Store.isLoggedIn(hsm.Slot));
+            Assert.NotEqual(0u, hsm.Store.getSlotInfo(hsm.Slot).flags & (0x10000u << 4));   // token flag CKF_USER_PIN_COUNT_LOW
             hsm.Store.login(hsm.Slot, SoftHsm.Pin);
             Assert.True(hsm.Store.isLoggedIn(hsm.Slot));
+            Assert.Equal(0u, hsm.Store.getSlotInfo(hsm.Slot).flags & (0x10000u << 4));
             // other token errors reach the program by their CKR name (TokenKeyManager compares it)
             KeyStorePkcs11Exception e = Assert.Throws<KeyStorePkcs11Exception>(() => hsm.Store.login(hsm.Slot, SoftHsm.Pin));
             Assert.Equal("USER_ALREADY_LOGGED_IN", e.InnerException.Message);
