@@ -4,6 +4,8 @@ using System.Security.Cryptography;
 using BridaVia;
 using BridaVia.Algorithms;
 using BridaVia.PrivateKeys;
+using CAWebApi.Client;
+using CAWebApi.Model;
 using Org.BouncyCastle.Crypto.Parameters;
 using Security.Tests.BridaVia;
 
@@ -36,6 +38,21 @@ namespace Security.Tests.Cms
             byte[] pkcs8 = Pkcs8(kind, out byte[] spki);
             cert = new Certificate(TestPki.MakeUser(spki, new[] { serial }).RawData);
             return Algs.getSignerAlg(pkcs8, null, 0, null);
+        }
+
+        // a private key of the kind and the certificate the CA stand-in issues for its request
+        internal static PrivateKey Issue(Uri ca, string kind, out Certificate cert, out int certificateId)
+        {
+            PrivateKey pk = Make(kind, out _);
+            var rc = new RequestClient(ca);
+            int id = rc.CreateRegisteredRequest(new RequestModel
+            {
+                EncodedRequest = Pkcs10Tests.NewRequest(pk, "Петренко Іван Олегович", "2468620942", false).getEncoded(), TemplateName = "DstuSign"
+            });
+            CertificateModel m = rc.GetCertificateForRequest(id);
+            cert = new Certificate(m.EncodedCertificate);
+            certificateId = m.CertificateId;
+            return pk;
         }
     }
 }

@@ -1,0 +1,74 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Text;
+using BridaVia;
+using BridaVia.Certificates;
+using BridaVia.PrivateKeys;
+using BridaVia.Transport;
+using CAWebApi.Client;
+using CAWebApi.Model.Enum;
+using Security.Tests.CaServer;
+using Xunit;
+
+namespace Security.Tests.Cms
+{
+    // KeyManager.GetSignedData with a time stamp (setSignatureTimeStampServer, ensureTimeStamped) and CheckPage's validateTimeStamp
+    public class TimeStampTests : IClassFixture<CaFixture>, IDisposable
+    {
+        const string Tst = "1.2.840.113549.1.9.16.2.14";
+        readonly CaFixture ca;
+        readonly string dir = Path.Combine(Path.GetTempPath(), "tsp-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
+
+        public TimeStampTests(CaFixture ca)
+        {
+            this.ca = ca;
+            Directory.CreateDirectory(dir);
+            File.WriteAllBytes(dir + "ca.cer", new InfoClient(ca.Url).GetCaCertificate(CaCertificateType.Root, AlgorithmType.Dstu));
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
+        }
+
+        static CmsAdvanced Signed(string kind, string tspUrl)
+        {
+            PrivateKey pk = CmsKeys.Make(kind, out Certificate cert);
+            CmsAdvanced cms = new CmsAdvanced(false, CmsKeys.Algs);
+            cms.addSigner(cert.getEncoded(), pk);
+            cms.update(Encoding.UTF8.GetBytes("Документ з позначкою часу"));
+            cms.setSignatureTimeStampServer(new HttpTransport("", Convert.ToInt32(0), "", ""), tspUrl);
+            cms.ensureTimeStamped();
+            return cms;
+        }
+
+        [Theory]
+        [InlineData("DSTU")]
+        [InlineData("ECDSA")]
+        public void SignatureIsStampedByTheTspAndTheStampChecked(string kind)
+        {
+            DateTime before = DateTime.UtcNow.AddSeconds(-2);
+            CmsAdvanced cms = new CmsAdvanced(Signed(kind, ca.Url + "services/tsp/").getEncoded(), CmsKeys.Algs);
+            Assert.True(cms.getSigner(0).isUnsignedAttributePresent(Tst));
+
+            // CheckPage: the stamp's token, its TSP certificate's path (trusted folder) and the time
+            var cache = new CertificateDirHttpCache(dir, dir, null, 0, null, null);
+            Assert.True(cms.validateTimeStamp(0, cache, new UkraineStdPolicy(), out DateTime time, out int res));
+            Assert.Equal(0, res);
+            Assert.InRange(time, before, DateTime.UtcNow);
+
+            // a stamp that does not cover the signature (one byte of the signature changed) is refused with status 5
+            byte[] der = cms.getEncoded(), sig = cms.getSigner(0).getSignature();
+            der[System.MemoryExtensions.IndexOf(der, sig) + 7] ^= 1;
+            Assert.False(new CmsAdvanced(der, CmsKeys.Algs).validateTimeStamp(0, cache, new UkraineStdPolicy(), out _, out res));
+            Assert.Equal(5, res);
+        }
+
+        [Fact]
+        public void UnreachableTspIsAWebError()
+        {
+            Assert.Throws<WebException>(() => Signed("RSA", "http://127.0.0.1:1/tsp"));
+        }
+    }
+}

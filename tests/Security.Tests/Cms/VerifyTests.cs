@@ -1,0 +1,88 @@
+using System;
+using System.IO;
+using System.Text;
+using BridaVia;
+using BridaVia.Certificates;
+using BridaVia.PrivateKeys;
+using CAWebApi.Client;
+using CAWebApi.Model;
+using CAWebApi.Model.Enum;
+using Security.Tests.BridaVia;
+using Security.Tests.CaServer;
+using Xunit;
+
+namespace Security.Tests.Cms
+{
+    // CheckPage: verifyBegin, verifyAll, then each signer's path through CertificatePathValidator
+    // over CertificateDirHttpCache (trusted and intermediate folders), UkraineStdPolicy, OCSP or CRL of the CA stand-in
+    public class VerifyTests : IClassFixture<CaFixture>, IDisposable
+    {
+        static readonly byte[] Doc = Encoding.UTF8.GetBytes("Документ для перевірки");
+        readonly CaFixture ca;
+        readonly string dir = Path.Combine(Path.GetTempPath(), "cms-" + Guid.NewGuid().ToString("N"));
+        readonly string trusted, intermediate;
+
+        public VerifyTests(CaFixture ca)
+        {
+            this.ca = ca;
+            trusted = Path.Combine(dir, "trusted") + Path.DirectorySeparatorChar;
+            intermediate = Path.Combine(dir, "intermediate") + Path.DirectorySeparatorChar;
+            Directory.CreateDirectory(trusted);
+            Directory.CreateDirectory(intermediate);
+            File.WriteAllBytes(trusted + "ca.cer", new InfoClient(ca.Url).GetCaCertificate(CaCertificateType.Root, AlgorithmType.Dstu));
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
+        }
+
+        static byte[] Sign(PrivateKey pk, Certificate cert)
+        {
+            CmsAdvanced cms = new CmsAdvanced(false, CmsKeys.Algs);
+            cms.addSigner(cert.getEncoded(), pk);
+            cms.update(Doc);
+            return cms.getEncoded();
+        }
+
+        // CheckPage's steps for a detached signature; the validation result of the first signer, or the signer's status when the signature fails
+        int Check(byte[] p7s, byte[] doc, bool preferOcsp)
+        {
+            CmsAdvanced cms = new CmsAdvanced(p7s, CmsKeys.Algs);
+            cms.verifyBegin(null);
+            cms.verifyUpdate(doc);
+            if (!cms.verifyAll()) return 100 + cms.getSigner(0).getVerificationStatus();
+            var cache = new CertificateDirHttpCache(trusted, intermediate, null, 0, null, null);
+            var validator = new CertificatePathValidator(CmsKeys.Algs, cache, preferOcsp);
+            validator.validate(cms.getSigner(0).getCertificate(), DateTime.MinValue, new UkraineStdPolicy(), out int res);
+            return res;
+        }
+
+        [Theory]
+        [InlineData("DSTU", true)]   // status by OCSP
+        [InlineData("RSA", false)]   // status by CRL
+        [InlineData("ECDSA", true)]
+        public void SignerIsValidUntilRevoked(string kind, bool preferOcsp)
+        {
+            PrivateKey pk = CmsKeys.Issue(ca.Url, kind, out Certificate cert, out int certId);
+            byte[] p7s = Sign(pk, cert);
+            Assert.Equal(0, Check(p7s, Doc, preferOcsp));
+            new CertificatesClient(ca.Url).ChangeCertificateStatus(new ChangeCertificateStatusModel
+            {
+                CertificateId = certId, ChangeType = ChangeCertStatus.Revoke, Reason = CrlReason.KeyCompromise
+            });
+            Assert.Equal(-1, Check(p7s, Doc, preferOcsp));
+        }
+
+        [Fact]
+        public void ChangedByteAndUnknownIssuerAreReported()
+        {
+            PrivateKey pk = CmsKeys.Issue(ca.Url, "DSTU", out Certificate cert, out _);
+            byte[] bad = (byte[])Doc.Clone();
+            bad[0] ^= 1;
+            Assert.Equal(105, Check(Sign(pk, cert), bad, true));   // the signature does not match: status 5
+            pk = CmsKeys.Make("ECDSA", out cert);                   // issued by a CA the folders do not hold
+            Assert.Equal(-8, Check(Sign(pk, cert), Doc, true));
+        }
+    }
+}
