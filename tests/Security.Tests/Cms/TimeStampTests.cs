@@ -32,10 +32,11 @@ namespace Security.Tests.Cms
             Directory.Delete(dir, true);
         }
 
-        static CmsAdvanced Signed(string kind, string tspUrl)
+        // GetSignedData, or GetSecondSignedData when an existing signature is given
+        static CmsAdvanced Signed(string kind, string tspUrl, CmsAdvanced cms = null)
         {
             PrivateKey pk = CmsKeys.Make(kind, out Certificate cert);
-            CmsAdvanced cms = new CmsAdvanced(false, CmsKeys.Algs);
+            cms = cms ?? new CmsAdvanced(false, CmsKeys.Algs);
             cms.addSigner(cert.getEncoded(), pk);
             cms.update(Encoding.UTF8.GetBytes("Документ з позначкою часу"));
             cms.setSignatureTimeStampServer(new HttpTransport("", Convert.ToInt32(0), "", ""), tspUrl);
@@ -49,14 +50,21 @@ namespace Security.Tests.Cms
         public void SignatureIsStampedByTheTspAndTheStampChecked(string kind)
         {
             DateTime before = DateTime.UtcNow.AddSeconds(-2);
-            CmsAdvanced cms = new CmsAdvanced(Signed(kind, ca.Url + "services/tsp/").getEncoded(), CmsKeys.Algs);
-            Assert.True(cms.getSigner(0).isUnsignedAttributePresent(Tst));
+            byte[] first = Signed(kind, ca.Url + "services/tsp/").getEncoded();
+            // a second signer stamped in turn; the first one's stamp stays as it was
+            CmsAdvanced cms = new CmsAdvanced(Signed("RSA", ca.Url + "services/tsp/", new CmsAdvanced(first, CmsKeys.Algs)).getEncoded(), CmsKeys.Algs);
+            Assert.Equal(new CmsAdvanced(first, CmsKeys.Algs).getSigner(0).getUnsignedAttribute(Tst), cms.getSigner(0).getUnsignedAttribute(Tst));
 
-            // CheckPage: the stamp's token, its TSP certificate's path (trusted folder) and the time
+            // CheckPage: each stamp's token, its TSP certificate's path (trusted folder) and the time
             var cache = new CertificateDirHttpCache(dir, dir, null, 0, null, null);
-            Assert.True(cms.validateTimeStamp(0, cache, new UkraineStdPolicy(), out DateTime time, out int res));
-            Assert.Equal(0, res);
-            Assert.InRange(time, before, DateTime.UtcNow);
+            int res;
+            for (int i = 0; i < 2; i++)
+            {
+                Assert.True(cms.getSigner(i).isUnsignedAttributePresent(Tst));
+                Assert.True(cms.validateTimeStamp(i, cache, new UkraineStdPolicy(), out DateTime time, out res));
+                Assert.Equal(0, res);
+                Assert.InRange(time, before, DateTime.UtcNow);
+            }
 
             // a stamp that does not cover the signature (one byte of the signature changed) is refused with status 5
             byte[] der = cms.getEncoded(), sig = cms.getSigner(0).getSignature();
