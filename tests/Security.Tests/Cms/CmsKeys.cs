@@ -1,58 +1,62 @@
 using System;
-using System.Formats.Asn1;
-using System.Security.Cryptography;
 using BridaVia;
 using BridaVia.Algorithms;
+using BridaVia.KeyStores;
 using BridaVia.PrivateKeys;
 using CAWebApi.Client;
 using CAWebApi.Model;
-using Org.BouncyCastle.Crypto.Parameters;
 using Security.Tests.BridaVia;
 
 namespace Security.Tests.Cms
 {
-    // keys as PKCS#8 (made here) opened by the library's factory, and certificates on them from TestPki's CA
+    // keys generated in a PKCS#12 store as KeyManager.GenKey does, and taken back from the saved store by their
+    // certificate as the pages take them (findSlot, login, getPrivateKey); certificates from TestPki's CA or the CA stand-in
     internal static class CmsKeys
     {
+        internal const string Pass = "пароль-1";
         internal static readonly CryptoAlgorithmFactory Algs = new InternationalAlgFactory();
 
-        internal static byte[] Pkcs8(string kind, out byte[] spki)
+        // KeyManager.GenKey on a new store (one slot)
+        internal static PrivateKey Generate(string kind, bool toEnc, out KeyStorePKCS12 store)
         {
-            if (kind == "DSTU")
-            {
-                spki = TestPki.DstuKey(out ECPrivateKeyParameters priv);
-                byte[] d = priv.D.ToByteArrayUnsigned();
-                Array.Reverse(d);
-                var w = new AsnWriter(AsnEncodingRules.DER);
-                using (w.PushSequence()) { w.WriteInteger(0); w.WriteEncodedValue(Ddec.TryGetElementBuf(spki, "Ss")); w.WriteOctetString(d); }
-                return w.Encode();
-            }
-            AsymmetricAlgorithm key = kind == "RSA" ? RSA.Create(2048) : ECDsa.Create(ECCurve.NamedCurves.nistP256);
-            spki = key.ExportSubjectPublicKeyInfo();
-            return key.ExportPkcs8PrivateKey();
+            store = new KeyStorePKCS12(Algs);
+            store.changePassword(0, null, Pass);
+            store.login(0, Pass);
+            return kind == "DSTU" ? store.generatePrivateKey(0, toEnc ? "dstuEnc_1" : "dstuSign_1", toEnc, "1.2.804.2.1.1.1.1.3.1.1", 257, null)
+                : kind == "RSA" ? store.generatePrivateKey(0, "rsa", toEnc, "1.2.840.113549.1.1.1", 2048, null)
+                : store.generatePrivateKey(0, "ecdsa", toEnc, "1.2.840.10045.2.1", 256, null);
         }
 
-        // a private key of the kind and its certificate
-        internal static PrivateKey Make(string kind, out Certificate cert, byte serial = 1)
+        // the certificate set beside the key, the store saved and reopened, the key found by the certificate
+        internal static PrivateKey Stored(KeyStorePKCS12 store, PrivateKey key, Certificate cert)
         {
-            byte[] pkcs8 = Pkcs8(kind, out byte[] spki);
-            cert = new Certificate(TestPki.MakeUser(spki, new[] { serial }).RawData);
-            return Algs.getSignerAlg(pkcs8, null, 0, null);
+            store.setCertificate(0, key, cert);
+            var saved = new KeyStorePKCS12(store.getEncoded(0), Algs);
+            int slot = saved.findSlot(cert);
+            saved.login(slot, Pass);
+            return saved.getPrivateKey(slot, cert);
         }
 
-        // a private key of the kind and the certificate the CA stand-in issues for its request
+        internal static PrivateKey Make(string kind, out Certificate cert, byte serial = 1, bool toEnc = false)
+        {
+            PrivateKey key = Generate(kind, toEnc, out KeyStorePKCS12 store);
+            cert = new Certificate(TestPki.MakeUser(key.getPublicKeyInfo(), new[] { serial }).RawData);
+            return Stored(store, key, cert);
+        }
+
+        // the certificate the CA stand-in issues for the key's request
         internal static PrivateKey Issue(Uri ca, string kind, out Certificate cert, out int certificateId)
         {
-            PrivateKey pk = Make(kind, out _);
+            PrivateKey key = Generate(kind, false, out KeyStorePKCS12 store);
             var rc = new RequestClient(ca);
             int id = rc.CreateRegisteredRequest(new RequestModel
             {
-                EncodedRequest = Pkcs10Tests.NewRequest(pk, "Петренко Іван Олегович", "2468620942", false).getEncoded(), TemplateName = "DstuSign"
+                EncodedRequest = Pkcs10Tests.NewRequest(key, "Петренко Іван Олегович", "2468620942", false).getEncoded(), TemplateName = "DstuSign"
             });
             CertificateModel m = rc.GetCertificateForRequest(id);
             cert = new Certificate(m.EncodedCertificate);
             certificateId = m.CertificateId;
-            return pk;
+            return Stored(store, key, cert);
         }
     }
 }

@@ -50,7 +50,7 @@ namespace Security.Tests.Cms
             CmsEnveloped env = new CmsEnveloped(attached);
             foreach (string kind in kinds.Split(' '))
             {
-                keys.Add(CmsKeys.Make(kind, out Certificate c, (byte)(keys.Count + 1)));
+                keys.Add(CmsKeys.Make(kind, out Certificate c, (byte)(keys.Count + 1), true));
                 certs.Add(c);
                 env.addRecipient(c.getEncoded(), KeyEncryptionAlg.ECDHE256GOST3411);
             }
@@ -71,7 +71,7 @@ namespace Security.Tests.Cms
             }
 
             // someone else's key of the same kind: not among the recipients, and refused when tried anyway
-            PrivateKey other = CmsKeys.Make(kinds.Split(' ')[0], out Certificate oc, 9);
+            PrivateKey other = CmsKeys.Make(kinds.Split(' ')[0], out Certificate oc, 9, true);
             Assert.DoesNotContain(ids, x => oc.isMyIdentifier(x));
             Assert.ThrowsAny<Exception>(() => got.newContentDecryptor(0, other, CmsKeys.Algs));
         }

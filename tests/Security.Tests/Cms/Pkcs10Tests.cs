@@ -1,5 +1,6 @@
 using System;
 using BridaVia;
+using BridaVia.KeyStores;
 using BridaVia.PrivateKeys;
 using CAWebApi.Client;
 using CAWebApi.Model;
@@ -47,7 +48,7 @@ namespace Security.Tests.Cms
         [InlineData("ECDSA")]
         public void RequestCarriesTheFieldsAndIsReissuedFromItsCertificate(string kind)
         {
-            PrivateKey pk = CmsKeys.Make(kind, out _);
+            PrivateKey pk = CmsKeys.Generate(kind, false, out KeyStorePKCS12 store);
             Pkcs10Request csr = NewRequest(pk, "Петренко Іван Олегович", "2468620942", false);
             csr.addDirectoryAttribute(CaRequest, "17;1;");
             Certificate cert = new Certificate(csr.getEncodedAsCert());
@@ -62,9 +63,12 @@ namespace Security.Tests.Cms
             Assert.Equal(pk.getPublicKeyInfo(), cert.getPublicKeyInfo());
             Assert.NotEmpty(cert.getSubjectKeyIdentifier());
 
-            // re-issue: the new key's request copies what the old certificate has; an absent attribute is skipped
-            PrivateKey pk2 = CmsKeys.Make(kind, out _);
+            // re-issue (GenerateKeyByCert): a key made by the certificate as template, its request copying what the
+            // certificate has; an absent attribute is skipped
+            store.setCertificate(0, pk, cert);
+            PrivateKey pk2 = store.generatePrivateKeyByTemplate(0, "reissue", cert);
             Pkcs10Request re = new Pkcs10Request(pk2);
+            Assert.Equal(cert.getPublicKeyAlgOid(), re.getPublicKeyAlgOid());
             re.setSubjectDN(cert.getSubjectDN());
             foreach (string oid in new[] { Edrpou, Drfo, Undr })
             {
@@ -82,9 +86,11 @@ namespace Security.Tests.Cms
             Assert.NotEqual(cert.getSubjectKeyIdentifier(), cert2.getSubjectKeyIdentifier());
             Assert.Throws<CertificateDataNotFoundException>(() => new Certificate(new Pkcs10Request(pk2).getEncodedAsCert()).getEMail());
 
-            // SignRequest: the request signed in attached CMS by the current key
+            // SignRequest: the request signed in attached CMS by the slot's current certificate and its key
+            Certificate current = store.getCertificates(0, true, 0, null)[0];
+            Assert.True(current.isEqualTo(cert));
             CmsAdvanced cms = new CmsAdvanced(true, CmsKeys.Algs);
-            cms.addSigner(cert.getEncoded(), pk);
+            cms.addSigner(current.getEncoded(), store.getPrivateKey(0, current));
             byte[] req = re.getEncoded();
             cms.update(req);
             CmsAdvanced got = new CmsAdvanced(cms.getEncoded(), CmsKeys.Algs);
