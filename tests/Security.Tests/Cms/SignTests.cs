@@ -50,7 +50,7 @@ namespace Security.Tests.Cms
             if (attached) der[System.MemoryExtensions.IndexOf(der, Doc) + 3] ^= 1;
             check = Open(der, attached, bad);
             Assert.False(check.verifyAll());
-            Assert.NotEqual(0, check.getSigner(0).getVerificationStatus());
+            Assert.Equal(5, check.getSigner(0).getVerificationStatus());   // CheckPage: "Підпис недійсний"
         }
     }
 }

@@ -7,7 +7,6 @@ using BridaVia.PrivateKeys;
 using CAWebApi.Client;
 using CAWebApi.Model;
 using CAWebApi.Model.Enum;
-using Security.Tests.BridaVia;
 using Security.Tests.CaServer;
 using Xunit;
 
