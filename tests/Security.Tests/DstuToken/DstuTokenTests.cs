@@ -41,8 +41,9 @@ namespace Security.Tests.DstuToken
             string so = Path.Combine(root, "stubs", "DstuToken", "bin", "native", "libdstutoken.so");
             if (!File.Exists(so)) {
                 string rid = RuntimeInformation.OSArchitecture == Architecture.Arm64 ? "linux-arm64" : "linux-x64";
-                using (Process p = Process.Start("dotnet", "publish stubs/DstuToken -c Release -r " + rid + " -p:PublishAot=true -o stubs/DstuToken/bin/native"
-                    + " --nologo -v:q")) { p.WaitForExit(); }
+                var psi = new ProcessStartInfo("dotnet", "publish stubs/DstuToken -c Release -r " + rid + " -p:PublishAot=true -o stubs/DstuToken/bin/native -v:q")
+                    { WorkingDirectory = root };
+                using (Process p = Process.Start(psi)) { p.WaitForExit(); }
             }
             return so;
         }
