@@ -189,7 +189,7 @@ namespace DstuToken
         static ulong C_SetAttributeValue(ulong h, ulong hObject, Attr* t, ulong n) => Run(() => {
             Obj o = Get(h, hObject);
             foreach (var a in Template(t, n)) {
-                Check(a.Key != CLASS && a.Key != KEY_TYPE && a.Key != VALUE, ATTRIBUTE_VALUE_INVALID);
+                Check(a.Key != CLASS && a.Key != KEY_TYPE && a.Key != VALUE, ATTRIBUTE_READ_ONLY);
                 o.A[a.Key] = Norm(a.Key, a.Value);
             }
         });
