@@ -118,8 +118,7 @@ namespace DstuToken
             Pad(p + 64, 16, "DSTU token");
             Pad(p + 80, 16, "0000000000000001");
             *U(p, 96) = 1 | 4 | 8 | 0x400;                  // RNG, LOGIN_REQUIRED, USER_PIN_INITIALIZED, TOKEN_INITIALIZED
-            *U(p, 104) = *U(p, 120) = Unavailable - 1;      // CK_EFFECTIVELY_INFINITE
-            *U(p, 112) = *U(p, 128) = (ulong)Sessions.Count;
+            *U(p, 112) = *U(p, 128) = (ulong)Sessions.Count;   // the maximum counts stay 0: CK_EFFECTIVELY_INFINITE
             *U(p, 136) = 32;
             *U(p, 144) = 4;
             for (int i = 152; i < 184; i += 8)
