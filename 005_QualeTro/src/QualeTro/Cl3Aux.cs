@@ -9,7 +9,17 @@ namespace EltaRio
         Legal = 3,         //Юридическое лицо
         Phis = 4,          //Физическое лицо
         All = 5,           //актуально для корня каталога - в него включены все узлы
-        Capital = 8        //!!актуально для параметров печати
+        Capital = 8,       //!!актуально для параметров печати
+
+        ENTITY_NOT_DEFINED = Undef,
+        ENTITY_LEGAL_UO = PhisAsLegal,
+        ENTITY_LEGAL_FOP = FOP,
+        ENTITY_BANK = Legal,
+        ENTITY_PHYSIC = Phis,
+        ENTITY_AUTO = All,
+        ENTITY_BITS = 7,     //тип пользователя
+        REGION_MASK = Capital,
+        REGION_KYIV = Capital //город со специальным статусом (Київ, Севастополь)
     }
 
     /// <summary>  Причины аннулирования сертификата  </summary>

@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.Win32;
-using Cl3ClientLib;
 using CAWebApi.Client;
 using BridaVia;
 using Application = System.Windows.Application;

@@ -7,11 +7,9 @@ using System.IO;
 using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
-using EltaRio.Classes;
 using AdmModels = CAWebApi.Model;
 using AdmClient = CAWebApi.Client;
 using System.Windows.Controls;
-using Cl3ClientLib;
 
 using BridaVia.Algorithms;
 

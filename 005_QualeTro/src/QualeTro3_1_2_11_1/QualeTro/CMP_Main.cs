@@ -11,6 +11,9 @@ using BridaVia;
 using BridaVia.KeyStores;
 
 using CAWebApi.Model.Enum;
+using PrivateKeys = BridaVia.PrivateKeys;
+using Algorithms = BridaVia.Algorithms;
+using Transport = BridaVia.Transport;
 
 namespace EltaRio
 {
@@ -19,8 +22,9 @@ namespace EltaRio
         public static string REASONCODE_OID = "2.5.29.21";
         public static string SUBJECT_KEY_ID_OID = "2.5.29.14";
 
-        static Uri baseUri = new Uri("http://" + ((MainWindow)Application.Current.MainWindow).stGlobal.Config.WebApiHost + ":"
-                + ((MainWindow)Application.Current.MainWindow).stGlobal.Config.WebApiPort);
+        static Uri baseUri { get { return MainWindow.baseUri; } }
+
+        public enum ModuleError { CheckPrivateKeyLinkFail = (int)ErrorCodes.ERR_KEY_BY_CERT_NOT_FOUND }
 
         public static readonly List<int> KeyLengthEnum = new List<int> { 191, 257, 431 };
 
@@ -55,11 +59,11 @@ namespace EltaRio
             switch (code)
             {
                 case CertificateStatus.Undefined: return "Не визначений";
-                case CertificateStatus.Created: return "Виданий";
-                case CertificateStatus.Locked: return "Заблокований";
-                case CertificateStatus.Updated: return "Поновлений";
+                case CertificateStatus.Issued: return "Виданий";
+                case CertificateStatus.Blocked: return "Заблокований";
+                case CertificateStatus.Renewed: return "Поновлений";
                 case CertificateStatus.Revoked: return "Відкликаний";
-                case CertificateStatus.Invalid: return "Не дійсний";
+                case CertificateStatus.Expired: return "Не дійсний";
                 case CertificateStatus.Replaced: return "Замінений";
                 default: return "Невідомий код " + code;
             }
@@ -103,16 +107,16 @@ namespace EltaRio
         {
             switch (code)
             {
-                case RequestStatus.Undefined: return "Не визначено";
+                case RequestStatus.Unknown: return "Не визначено";
                 case RequestStatus.NotFound: return "Не знайдено";
                 case RequestStatus.NotCompleted: return "Не завершено";
-                case RequestStatus.Recieved: return "Отримано";
-                case RequestStatus.OnPorcessing: return "На обробці";
-                case RequestStatus.Rejected: return "Відхилено";
-                case RequestStatus.ToApproval: return "Очікується підтвердження";
-                case RequestStatus.Ready2Publication: return "Завершено. Очікується опублікування";
-                case RequestStatus.Accomplished: return "Засвідчено";
-                case RequestStatus.AccomplishedUnpublished: return "Завершено. Не опубліковано";
+                case RequestStatus.Received: return "Отримано";
+                case RequestStatus.Processing: return "На обробці";
+                case RequestStatus.Refused: return "Відхилено";
+                case RequestStatus.WaitConfirmation: return "Очікується підтвердження";
+                case RequestStatus.CompletedWaitPublication: return "Завершено. Очікується опублікування";
+                case RequestStatus.Certified: return "Засвідчено";
+                case RequestStatus.CompletedNotPublicated: return "Завершено. Не опубліковано";
                 default: return "Невідомий код " + code;
             }
         }
@@ -143,7 +147,7 @@ namespace EltaRio
             }
             catch (Exception)
             {
-                tempStatus = RequestStatus.Undefined;
+                tempStatus = RequestStatus.Unknown;
             }
 
             return GetRequestStatusText(tempStatus);

@@ -95,7 +95,7 @@ namespace EltaRio
             }
             catch(CryptoModuleException e)
             {               
-                if (e.ErrorId == ErrorCodes.ERR_CANCELED_BY_USER)
+                if (e.ErrorId == (int)ErrorCodes.ERR_CANCELED_BY_USER)
                     throw new CryptoModuleException(ErrorCodes.ERR_CANCELED_BY_USER, e);
                 throw new CryptoModuleException(ErrorCodes.ERR_GEN_KEY, e);
             }
@@ -172,7 +172,7 @@ namespace EltaRio
             }
             catch(CryptoModuleException e)
             {                
-                    if (e.ErrorId == ErrorCodes.ERR_CANCELED_BY_USER)
+                    if (e.ErrorId == (int)ErrorCodes.ERR_CANCELED_BY_USER)
                         return true;
                    throw e;
             }

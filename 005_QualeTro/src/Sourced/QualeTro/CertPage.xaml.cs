@@ -32,7 +32,7 @@ namespace EltaRio
         }
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            this.ChangeUIAccordingToCertStatus(CertificateStatus.NotAvailable);
+            this.ChangeUIAccordingToCertStatus(CertificateStatus.Undefined);
 
             this.Cursor = Cursors.Wait;
             if (!((MainWindow)App.Current.MainWindow).stGlobal.Config.bCanReissue && !((MainWindow)App.Current.MainWindow).stGlobal.Config.bCanBlock &&
@@ -143,7 +143,7 @@ namespace EltaRio
             this.tStatus.Text = KeyManager.GetCertificateStatusText(certStatus);
             switch (certStatus)
             {
-                case CertificateStatus.NotAvailable:
+                case CertificateStatus.Undefined:
                     this.rbRevoke.IsEnabled = false;
                     this.lCause.IsEnabled = false;
                     this.cbCause.IsEnabled = false;
@@ -157,7 +157,7 @@ namespace EltaRio
                     this.btnSendRequest.IsEnabled = false;
                     break;
 
-                case CertificateStatus.Active:
+                case CertificateStatus.Issued:
                     this.rbRevoke.IsEnabled = ((MainWindow)App.Current.MainWindow).stGlobal.Config.bCanRevoke;
                     this.rbBlock.IsEnabled = ((MainWindow)App.Current.MainWindow).stGlobal.Config.bCanBlock;
                     this.rbReIssue.IsEnabled = ((MainWindow)App.Current.MainWindow).stGlobal.Config.bCanReissue;
@@ -386,7 +386,7 @@ namespace EltaRio
         private void btnCheckSt_Click(object sender, RoutedEventArgs e)
         {
             this.tStatus.Text = "";
-            this.ChangeUIAccordingToCertStatus(CertificateStatus.NotAvailable);
+            this.ChangeUIAccordingToCertStatus(CertificateStatus.Undefined);
 
             int index = allCerts.FindIndex(x => x.Dn == cbKey.Text);
             if (index < 0)
