@@ -1,0 +1,107 @@
+using System.Collections.Generic;
+using System.IO;
+using BridaVia;
+using BridaVia.Algorithms;
+using BridaVia.KeyStores;
+using BridaVia.PrivateKeys;
+using EltaRio;
+using Xunit;
+
+namespace Security.Tests.QualeTro
+{
+    /// <summary> Requests as GenerationPage makes them, and the PFX files of the working folder. </summary>
+    public class KeyManagerTests
+    {
+        const string RequestAttr = "1.3.6.1.4.1.27990.2.6.4";
+        const string Dstu4145 = "1.2.804.2.1.1.1.1.3.1.1";
+
+        static Dictionary<string, string> Data()
+        {
+            return new Dictionary<string, string>
+            {
+                { "CN", "ФОП Петренко" }, { "SN", "Петренко" }, { "G", "Іван Олегович" }, { "C", "UA" }, { "L", "Біла Церква" },
+                { "ST", "Київська" }, { "O", "ФОП Петренко" }, { "EDRPOU", "12345678" }, { "DRFO", "1234567890" }, { "email", "" }
+            };
+        }
+
+        /// <summary> A logged-in in-memory PFX store and a request of GenRequest (the program's request). </summary>
+        static Pkcs10Request NewRequest(KeyStorePKCS12 store, bool toEnc, out PrivateKey key)
+        {
+            key = store.generatePrivateKey(0, toEnc ? "enc" : "sign", toEnc, Dstu4145, 257, null);
+            return new PfxKeyManager("unused.pfx", true).GenRequest(key, Data(), toEnc, false);
+        }
+
+        static KeyStorePKCS12 NewStore()
+        {
+            var store = new KeyStorePKCS12(new InternationalAlgFactory());
+            store.changePassword(0, null, "password");
+            store.login(0, "password");
+            return store;
+        }
+
+        [Theory]
+        [InlineData(17, UserEnum.FOP, "17;2;")]
+        [InlineData(0, UserEnum.Phis, "0;4;")]
+        [InlineData(-1, UserEnum.FOP, null)]
+        public void RequestIdAndUserTypeReadBack(int requestId, UserEnum userType, string expected)
+        {
+            PrivateKey key;
+            Pkcs10Request request = KeyManager.InsertCARequestIdAndUserType(NewRequest(NewStore(), false, out key), requestId, (int)userType);
+            var cert = new Certificate(request.getEncodedAsCert());
+            Assert.Equal(expected, cert.getDirectoryAttribute(RequestAttr));
+            Assert.Equal("ФОП Петренко", cert.getSubjectName("CN"));
+            Assert.Equal("12345678", cert.getDirectoryAttribute("1.2.804.2.1.1.1.11.1.4.2.1"));
+            Assert.Equal("Київська", cert.getSubjectName("ST"));
+            Assert.Equal(192, cert.getKu());
+        }
+
+        [Fact]
+        public void ReissueRequestCarriesTheOldSerial()
+        {
+            PrivateKey key;
+            Pkcs10Request request = KeyManager.InsertCARequestIdAndSerial(NewRequest(NewStore(), true, out key), 5, "0A1B");
+            var cert = new Certificate(request.getEncodedAsCert());
+            Assert.Equal("5;0;0A1B;", cert.getDirectoryAttribute(RequestAttr));
+            Assert.Equal(8, cert.getKu());
+        }
+
+        [Fact]
+        public void CertificatesOfPfxFolderByUsage()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "qt-pfx-" + System.Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                // keys.pfx: a signing and an encryption key with their certificates, and a certificate without a key
+                KeyStorePKCS12 store = NewStore();
+                PrivateKey signKey, encKey, otherKey;
+                var signCert = new Certificate(NewRequest(store, false, out signKey).getEncodedAsCert());
+                var encCert = new Certificate(NewRequest(store, true, out encKey).getEncodedAsCert());
+                var other = new Certificate(NewRequest(NewStore(), false, out otherKey).getEncodedAsCert());
+                store.setCertificateChain(0, signKey, new[] { signCert, other });
+                store.setCertificate(0, encKey, encCert);
+                File.WriteAllBytes(Path.Combine(dir, "keys.pfx"), store.getEncoded(0));
+                File.WriteAllBytes(Path.Combine(dir, "broken.pfx"), new byte[] { 0x30, 0x03, 0x02, 0x01 });
+                File.WriteAllBytes(Path.Combine(dir, "keys.cer"), signCert.getEncoded());
+
+                List<DnCertificateContainer> sign = PfxKeyManager.GetCertificateList(dir, Purpose.Sign, "1.2.804");
+                Assert.Single(sign);
+                Assert.True(sign[0].Cer.isEqualTo(signCert));
+                Assert.Equal(Path.Combine(dir, "keys.pfx"), sign[0].Container);
+                Assert.False(sign[0].IsOnToken);
+                Assert.StartsWith("ФОП Петренко, ", sign[0].Dn);
+
+                List<DnCertificateContainer> enc = PfxKeyManager.GetCertificateList(dir, Purpose.Encrypt, "1.2.804");
+                Assert.Single(enc);
+                Assert.True(enc[0].Cer.isEqualTo(encCert));
+
+                Assert.Equal(2, PfxKeyManager.GetCertificateList(dir, 0, null).Count);
+                Assert.Empty(PfxKeyManager.GetCertificateList(dir, 0, "1.2.840"));
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+    }
+}
