@@ -39,7 +39,7 @@ namespace EltaRio
             InitializeComponent();
             if (!stGlobal.LoadConfig())
             {
-                MessagePage.Show("Помилка при завантаженні налаштувань. Программа буде завершена.", this);
+                MessagePage.Show("Помилка при завантаженні налаштувань. Программа буде завершена.", null);
                 Application.Current.Shutdown();
                 return;
             }
