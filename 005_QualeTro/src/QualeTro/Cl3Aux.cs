@@ -19,7 +19,7 @@ namespace EltaRio
         ENTITY_AUTO = All,
         ENTITY_BITS = 7,     //тип пользователя
         REGION_MASK = Capital,
-        REGION_KYIV = Capital //город со специальным статусом (Київ, Севастополь)
+        REGION_KYIV = Capital //в данных есть область (ST): ее ждет KeyManager.GenRequest вне Києва и Севастополя
     }
 
     /// <summary>  Причины аннулирования сертификата  </summary>
