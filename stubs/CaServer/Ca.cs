@@ -129,10 +129,13 @@ namespace CaServer
             return r;
         }
 
-        // a PKCS#10 request; throws FormatException when it is not one
+        // a PKCS#10 request, bare or inside the CMS signed data that KeyManager.SignRequest makes;
+        // throws FormatException when it is neither
         static Pkcs10CertificationRequest Parse(byte[] der)
         {
             try { return new Pkcs10CertificationRequest(der); }
+            catch (Exception) { }
+            try { var content = new System.IO.MemoryStream(); new CmsSignedData(der).SignedContent.Write(content); return new Pkcs10CertificationRequest(content.ToArray()); }
             catch (Exception e) { throw new FormatException("Not a PKCS#10 request", e); }
         }
 
