@@ -86,28 +86,29 @@ namespace Security.Tests.Cms
             Assert.NotEqual(cert.getSubjectKeyIdentifier(), cert2.getSubjectKeyIdentifier());
             Assert.Throws<CertificateDataNotFoundException>(() => new Certificate(new Pkcs10Request(pk2).getEncodedAsCert()).getEMail());
 
-            // SignRequest: the request signed in attached CMS by the slot's current certificate and its key
+            // SignRequest / SignReissueReq: the request signed in attached CMS by the slot's current certificate and its key
             Certificate current = store.getCertificates(0, true, 0, null)[0];
             Assert.True(current.isEqualTo(cert));
             CmsAdvanced cms = new CmsAdvanced(true, CmsKeys.Algs);
             cms.addSigner(current.getEncoded(), store.getPrivateKey(0, current));
             byte[] req = re.getEncoded();
             cms.update(req);
-            CmsAdvanced got = new CmsAdvanced(cms.getEncoded(), CmsKeys.Algs);
+            byte[] signed = cms.getEncoded();
+            CmsAdvanced got = new CmsAdvanced(signed, CmsKeys.Algs);
             got.verifyBegin(null);
             Assert.True(got.verifyAll());
             Assert.Equal(req, got.getContent());
 
-            // the CA (stand-in) certifies the request; one with a changed byte is refused (the stand-in checks RSA and ECDSA signatures)
+            // the CA (stand-in) certifies the signed request; one with a changed byte is refused (the stand-in checks RSA and ECDSA signatures)
             var rc = new RequestClient(ca.Url);
-            int id = rc.CreateRegisteredRequest(new RequestModel { EncodedRequest = req, TemplateName = "DstuSign" });
+            int id = rc.CreateRegisteredRequest(new RequestModel { EncodedRequest = signed, TemplateName = "DstuSign" });
             Certificate issued = new Certificate(rc.GetCertificateForRequest(id).EncodedCertificate);
             Assert.Equal(cert.getSubjectDN(), issued.getSubjectDN());
             Assert.Equal(pk2.getPublicKeyInfo(), issued.getPublicKeyInfo());
             Assert.Equal(cert2.getSubjectKeyIdentifier(), issued.getSubjectKeyIdentifier());
             if (kind == "DSTU") return;
-            req[req.Length - 90] ^= 1;
-            id = rc.CreateRegisteredRequest(new RequestModel { EncodedRequest = req, TemplateName = "DstuSign" });
+            signed[System.MemoryExtensions.IndexOf(signed, req) + req.Length - 90] ^= 1;
+            id = rc.CreateRegisteredRequest(new RequestModel { EncodedRequest = signed, TemplateName = "DstuSign" });
             Assert.Equal(CAWebApi.Model.Enum.RequestStatus.Refused, rc.GetRequestStatus(id));
         }
     }
