@@ -14,7 +14,7 @@ namespace Security.Tests.KeyStores
     public class Pkcs12Tests
     {
         const string Password = "Пароль-12";
-        static readonly CryptoAlgorithmFactory Algs = new InternationalAlgFactory();
+        static readonly CryptoAlgorithmFactory Algs = KeyFiles.Algs;
         static readonly byte[] Data = RandomNumberGenerator.GetBytes(300);
 
         static X509Certificate2 SelfSigned(AsymmetricAlgorithm key)
