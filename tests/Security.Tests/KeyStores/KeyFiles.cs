@@ -74,6 +74,11 @@ namespace Security.Tests.KeyStores
             return Der(w => w.WriteOctetString(b));
         }
 
+        internal static byte[] IssuerAndSerial(Certificate cert)
+        {
+            return Der(w => { using (w.PushSequence()) { w.WriteEncodedValue(cert.getIssuerDN()); w.WriteEncodedValue(cert.getSerial()); } });
+        }
+
         static byte[] Length(byte[] b)
         {
             return BitConverter.GetBytes(b.Length).Concat(b).ToArray();

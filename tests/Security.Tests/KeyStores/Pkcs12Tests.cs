@@ -46,7 +46,7 @@ namespace Security.Tests.KeyStores
             Assert.True(found.isEqualTo(cert.RawData));
             Assert.Equal(0, ks.findSlot(found));
 
-            PrivateKey pk = ks.getPrivateKey(0, found);
+            PrivateKey pk = ks.getPrivateKey(0, KeyFiles.IssuerAndSerial(found));
             pk.signatureUpdate(Data);
             byte[] sig = pk.signatureGet();
             bool ok = key is RSA rsa ? rsa.VerifyData(Data, sig, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1)
@@ -93,26 +93,33 @@ namespace Security.Tests.KeyStores
         }
 
         [Fact]
-        public void PasswordChangeAndDeletedKeyAreSavedToTheFile()
+        public void PasswordChangeDeletedKeyAndFoundCertificateAreSavedToTheFile()
         {
             KeyStorePKCS12 ks = new KeyStorePKCS12(Algs);
             ks.changePassword(0, "", Password);
             ks.login(0, Password);
-            PrivateKey a = ks.generatePrivateKey(0, "a", false, "1.2.804.2.1.1.1.1.3.1.1", 257, null);
-            PrivateKey b = ks.generatePrivateKey(0, "b", true, "1.2.804.2.1.1.1.1.3.1.1", 257, null);
+            ks.generatePrivateKey(0, "a", false, KeyFiles.Dstu, 257, null);
+            PrivateKey b = ks.generatePrivateKey(0, "b", true, KeyFiles.Dstu, 257, null);
             string file = KeyFiles.Write(ks.getEncoded(0), "two.pfx");
+            Certificate cert = KeyFiles.Issue(b, 0x08);
+            KeyFiles.Write(cert.getEncoded(), "b.cer", Path.GetDirectoryName(file));
 
             KeyStore f = new KeyStoreFactory(Algs).openKeyFile(file);
             f.changePassword(0, Password, "Новий-пароль");
             f.login(0, "Новий-пароль");
             f.deleteKeyEntry(0, f.getPrivateKey(0, "a"));
+            Assert.Equal(1, f.findAssociatedCertificates(0, "*"));
             f.updateSlot(0);
 
             KeyStore back = new KeyStoreFactory(Algs).openKeyFile(file);
             Assert.Throws<KeyStoreInvalidPasswordException>(() => back.login(0, Password));
             back.login(0, "Новий-пароль");
             Assert.Equal(new[] { "b" }, back.enumLabels(0));
-            Assert.Equal(b.getEncoded(), back.getPrivateKey(0, "b").getEncoded());
+            Assert.True(Assert.Single(back.getCertificates(0, true, KeyStore.USAGE_ENCRYPT, null)).isEqualTo(cert));
+            Assert.Equal(b.getEncoded(), back.getPrivateKey(0, cert).getEncoded());
+            string store = KeyFiles.Folder();
+            back.storeAssociatedCertificates(0, store);
+            Assert.True(new Certificate(Assert.Single(Directory.GetFiles(store))).isEqualTo(cert));
         }
     }
 }

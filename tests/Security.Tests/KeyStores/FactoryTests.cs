@@ -1,0 +1,25 @@
+using System;
+using System.Linq;
+using BridaVia.KeyStores;
+using Xunit;
+
+namespace Security.Tests.KeyStores
+{
+    // KeyStoreFactory refuses what is no key file it knows
+    public class FactoryTests
+    {
+        [Theory]
+        [InlineData("text")]
+        [InlineData("certificate")]
+        [InlineData("zs2 header")]
+        public void DataOfNoKnownFormatIsRefused(string kind)
+        {
+            byte[] data = kind == "text" ? Enumerable.Repeat((byte)'A', 200).ToArray()
+                : kind == "certificate" ? KeyFiles.Ca.getEncoded()
+                : new byte[] { 0x51, 0x4C, 0xFF, 0xFF, 0, 0, 1, 2, 3, 4, 5, 6 };
+            KeyStoreFactory f = new KeyStoreFactory(KeyFiles.Algs);
+            Assert.Equal("unrecognized", Assert.Throws<KeyStoreNotFoundException>(() => f.openKeyFile(KeyFiles.Write(data, "key.bin"))).Message);
+            Assert.Equal("unrecognized", Assert.Throws<KeyStoreNotFoundException>(() => f.openKeyData(data)).Message);
+        }
+    }
+}
