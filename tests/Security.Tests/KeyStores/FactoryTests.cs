@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using BridaVia;
 using BridaVia.KeyStores;
 using Xunit;
 
@@ -20,6 +21,16 @@ namespace Security.Tests.KeyStores
             KeyStoreFactory f = new KeyStoreFactory(KeyFiles.Algs);
             Assert.Equal("unrecognized", Assert.Throws<KeyStoreNotFoundException>(() => f.openKeyFile(KeyFiles.Write(data, "key.bin"))).Message);
             Assert.Equal("unrecognized", Assert.Throws<KeyStoreNotFoundException>(() => f.openKeyData(data)).Message);
+        }
+    
+        // the program may name a key file as "?KS=FILE&name=..."; other stores than FILE and PKCS11 are refused
+        [Fact]
+        public void QueryFormNamesTheFile()
+        {
+            KeyStoreFactory f = new KeyStoreFactory(KeyFiles.Algs);
+            string file = KeyFiles.Write(KeyFiles.Zs2(KeyFiles.DstuKey(), "secret-1", false), "key.zs2");
+            Assert.IsType<KeyStoreZS2>(f.openKeyFile("?name=" + file + "&ks=FILE"));
+            Assert.IsType<DsInvalidParamException>(Assert.Throws<KeyStoreNotFoundException>(() => f.openKeyFile("?KS=CARD&name=" + file)).InnerException);
         }
     }
 }

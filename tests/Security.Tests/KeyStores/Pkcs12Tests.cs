@@ -121,5 +121,24 @@ namespace Security.Tests.KeyStores
             back.storeAssociatedCertificates(0, store);
             Assert.True(new Certificate(Assert.Single(Directory.GetFiles(store))).isEqualTo(cert));
         }
+    
+        // the self-signed stand-in certificate of a new key gives way to the CA's one found later; a CA's one stays
+        [Fact]
+        public void FoundCertificateReplacesOnlyASelfSignedOne()
+        {
+            KeyStorePKCS12 ks = new KeyStorePKCS12(Algs);
+            ks.changePassword(0, "", Password);
+            ks.login(0, Password);
+            PrivateKey key = ks.generatePrivateKey(0, "k", false, KeyFiles.Dstu, 257, null);
+            ks.setCertificate(0, key, new Certificate(KeyFiles.Request(key, "Власник ключа").getEncodedAsCert()));
+            Certificate first = KeyFiles.Issue(key, 0xC0), second = KeyFiles.Issue(key, 0xC0);
+            string folder = KeyFiles.Folder();
+            KeyFiles.Write(first.getEncoded(), "first.cer", folder);
+            Assert.Equal(1, ks.findAssociatedCertificates(0, folder));
+            File.Delete(Path.Combine(folder, "first.cer"));
+            KeyFiles.Write(second.getEncoded(), "second.cer", folder);
+            Assert.Equal(1, ks.findAssociatedCertificates(0, folder));
+            Assert.True(Assert.Single(ks.getCertificates(0, true, KeyStore.USAGE_ALL, null)).isEqualTo(first));
+        }
     }
 }
