@@ -11,9 +11,9 @@ namespace Security.Tests.KeyStores
     {
         static readonly PrivateKey Sign = KeyFiles.DstuKey(), Enc = KeyFiles.DstuKey();
 
-        static string MakeFiles()
+        static string MakeFiles(bool twoKeys = true)
         {
-            byte[] key6 = KeyFiles.Dat(Sign, Enc, "secret-6", out byte[] key11);
+            byte[] key6 = KeyFiles.Dat(Sign, twoKeys ? Enc : null, "secret-6", out byte[] key11);
             string file = KeyFiles.Write(key6, "Key-6.dat");
             KeyFiles.Write(key11, "Key-11.dat", Path.GetDirectoryName(file));
             return file;
@@ -46,10 +46,12 @@ namespace Security.Tests.KeyStores
             Assert.Equal(2, Directory.GetFiles(store).Length);
         }
 
-        [Fact]
-        public void ChangedPasswordIsWrittenToTheFile()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void ChangedPasswordIsWrittenToTheFile(bool twoKeys)
         {
-            string file = MakeFiles();
+            string file = MakeFiles(twoKeys);
             KeyStore ks = new KeyStoreFactory(KeyFiles.Algs).openKeyFile(file);
             ks.changePassword(0, "secret-6", "secret-8");
             ks.updateSlot(0);
@@ -57,8 +59,10 @@ namespace Security.Tests.KeyStores
             Assert.IsType<KeyStoreDAT>(back);
             Assert.Throws<KeyStoreInvalidPasswordException>(() => back.login(0, "secret-6"));
             back.login(0, "secret-8");
+            Assert.Equal(twoKeys ? 2 : 1, back.enumLabels(0).Length);
             Assert.Equal(Sign.getEncoded(), back.getPrivateKey(0, "##0").getEncoded());
-            Assert.Equal(Enc.getEncoded(), back.getPrivateKey(0, "##1").getEncoded());
+            if (twoKeys)
+                Assert.Equal(Enc.getEncoded(), back.getPrivateKey(0, "##1").getEncoded());
         }
     }
 }

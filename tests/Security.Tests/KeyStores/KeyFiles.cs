@@ -146,11 +146,10 @@ namespace Security.Tests.KeyStores
         // PKCS#8-like { 0, algorithm, OCTET STRING d, [0] attributes: key identifier (2.1), second key's parameters (2.2),
         // its d bit-reversed (2.3) and identifier (2.5) }, padded to whole blocks, GOST 28147 ECB under the 10000-fold
         // GOST 34.311 hash of the password, its 4-byte MAC over the unpadded container; the tail is the padding's cipher text.
-        // Key-11.dat: 1, the key count flags at 4 and 8, the key identifiers at 16 and 48.
+        // Key-11.dat: 1, flags of the first and second key at 4 and 8, the key identifiers at 16 and 48.
         internal static byte[] Dat(PrivateKey sign, PrivateKey enc, string password, out byte[] key11)
         {
-            byte[] p8 = sign.getEncoded(), q8 = enc.getEncoded();
-            byte[] d2 = Ddec.TryGetElementBuf(q8, "SisQ").Select(b => (byte)((b * 0x0202020202UL & 0x010884422010UL) % 1023)).ToArray();
+            byte[] p8 = sign.getEncoded();
             byte[] body = Der(w =>
             {
                 using (w.PushSequence())
@@ -161,9 +160,14 @@ namespace Security.Tests.KeyStores
                     using (w.PushSetOf(new Asn1Tag(TagClass.ContextSpecific, 0)))
                     {
                         Attribute(w, "1", Der(v => v.WriteOctetString(KeyId(sign))));
-                        Attribute(w, "2", Ddec.TryGetElementBuf(q8, "SiSdx"));
-                        Attribute(w, "3", Der(v => v.WriteBitString(d2)));
-                        Attribute(w, "5", Der(v => v.WriteOctetString(KeyId(enc))));
+                        if (enc != null)
+                        {
+                            byte[] q8 = enc.getEncoded();
+                            Attribute(w, "2", Ddec.TryGetElementBuf(q8, "SiSdx"));
+                            Attribute(w, "3", Der(v => v.WriteBitString(Ddec.TryGetElementBuf(q8, "SisQ")
+                                .Select(b => (byte)((b * 0x0202020202UL & 0x010884422010UL) % 1023)).ToArray())));
+                            Attribute(w, "5", Der(v => v.WriteOctetString(KeyId(enc))));
+                        }
                     }
                 }
             });
@@ -180,9 +184,13 @@ namespace Security.Tests.KeyStores
             g.GetMAC4(mac, 0);
             g.M1Enc(plain, 0, plain.Length);
             key11 = new byte[80];
-            key11[0] = key11[4] = key11[8] = 1;
+            key11[0] = key11[4] = 1;
             KeyId(sign).CopyTo(key11, 16);
-            KeyId(enc).CopyTo(key11, 48);
+            if (enc != null)
+            {
+                key11[8] = 1;
+                KeyId(enc).CopyTo(key11, 48);
+            }
             return Der(w =>
             {
                 using (w.PushSequence())

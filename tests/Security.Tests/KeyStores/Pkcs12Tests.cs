@@ -79,6 +79,8 @@ namespace Security.Tests.KeyStores
             Certificate ca = new Certificate(global::Security.Tests.BridaVia.TestPki.Ca.RawData);
             ks.setCertificateChain(0, pk, new[] { cert, ca });
             string file = KeyFiles.Write(ks.getEncoded(0), "new.pfx");
+            if (!algOid.StartsWith("1.2.804"))     // .NET reads what the store writes for international keys
+                Assert.True(X509CertificateLoader.LoadPkcs12FromFile(file, Password).HasPrivateKey);
 
             KeyStore back = new KeyStoreFactory(Algs).openKeyFile(file);
             Assert.IsType<KeyStorePKCS12>(back);
