@@ -39,9 +39,7 @@ namespace Security.Tests.KeyStores
             KeyStore ks;
             if (format == "pfx")
             {
-                ks = new KeyStorePKCS12(KeyFiles.Algs);
-                ks.changePassword(0, "", "secret-1");
-                ks.login(0, "secret-1");
+                ks = Pkcs12Tests.NewStore("secret-1");
                 key = ks.generatePrivateKey(0, "sign", false, KeyFiles.Dstu, 257, null);
             }
             else

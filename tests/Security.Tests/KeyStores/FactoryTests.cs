@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using BridaVia;
 using BridaVia.KeyStores;
@@ -22,7 +21,7 @@ namespace Security.Tests.KeyStores
             Assert.Equal("unrecognized", Assert.Throws<KeyStoreNotFoundException>(() => f.openKeyFile(KeyFiles.Write(data, "key.bin"))).Message);
             Assert.Equal("unrecognized", Assert.Throws<KeyStoreNotFoundException>(() => f.openKeyData(data)).Message);
         }
-    
+
         // the program may name a key file as "?KS=FILE&name=..."; other stores than FILE and PKCS11 are refused
         [Fact]
         public void QueryFormNamesTheFile()

@@ -53,7 +53,16 @@ namespace Security.Tests.KeyStores
                 : ((ECDsa)key).VerifyData(Data, sig, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
             Assert.True(ok);
         }
-    
+
+        // a new store in memory (one empty slot), its password set and logged into
+        internal static KeyStorePKCS12 NewStore(string password)
+        {
+            KeyStorePKCS12 ks = new KeyStorePKCS12(Algs);
+            ks.changePassword(0, "", password);
+            ks.login(0, password);
+            return ks;
+        }
+
         // a signature by the store's key checks out against its certificate (BridaVia's verifiers, checked against .NET elsewhere)
         internal static void AssertSigns(PrivateKey pk, Certificate cert)
         {
@@ -71,9 +80,7 @@ namespace Security.Tests.KeyStores
         [InlineData("1.2.840.10045.2.1", 256)]
         public void GeneratedKeyWithItsChainIsSavedAndOpensWithThePassword(string algOid, int keyLength)
         {
-            KeyStorePKCS12 ks = new KeyStorePKCS12(Algs);
-            ks.changePassword(0, "", Password);
-            ks.login(0, Password);
+            KeyStorePKCS12 ks = NewStore(Password);
             PrivateKey pk = ks.generatePrivateKey(0, "sign", false, algOid, keyLength, null);
             Certificate cert = new Certificate(global::Security.Tests.BridaVia.TestPki.MakeUser(pk.getPublicKeyInfo(), new byte[] { 0x12 }).RawData);
             Certificate ca = new Certificate(global::Security.Tests.BridaVia.TestPki.Ca.RawData);
@@ -97,9 +104,7 @@ namespace Security.Tests.KeyStores
         [Fact]
         public void PasswordChangeDeletedKeyAndFoundCertificateAreSavedToTheFile()
         {
-            KeyStorePKCS12 ks = new KeyStorePKCS12(Algs);
-            ks.changePassword(0, "", Password);
-            ks.login(0, Password);
+            KeyStorePKCS12 ks = NewStore(Password);
             ks.generatePrivateKey(0, "a", false, KeyFiles.Dstu, 257, null);
             PrivateKey b = ks.generatePrivateKey(0, "b", true, KeyFiles.Dstu, 257, null);
             string file = KeyFiles.Write(ks.getEncoded(0), "two.pfx");
@@ -123,14 +128,12 @@ namespace Security.Tests.KeyStores
             back.storeAssociatedCertificates(0, store);
             Assert.True(new Certificate(Assert.Single(Directory.GetFiles(store))).isEqualTo(cert));
         }
-    
+
         // the self-signed stand-in certificate of a new key gives way to the CA's one found later; a CA's one stays
         [Fact]
         public void FoundCertificateReplacesOnlyASelfSignedOne()
         {
-            KeyStorePKCS12 ks = new KeyStorePKCS12(Algs);
-            ks.changePassword(0, "", Password);
-            ks.login(0, Password);
+            KeyStorePKCS12 ks = NewStore(Password);
             PrivateKey key = ks.generatePrivateKey(0, "k", false, KeyFiles.Dstu, 257, null);
             ks.setCertificate(0, key, new Certificate(KeyFiles.Request(key, "Власник ключа").getEncodedAsCert()));
             Certificate first = KeyFiles.Issue(key, 0xC0), second = KeyFiles.Issue(key, 0xC0);
