@@ -21,6 +21,11 @@ namespace Security.Tests.KeyStores
         static readonly PrivateKey CaKey = DstuKey();
         internal static readonly Certificate Ca = new Certificate(Request(CaKey, "Тестовий ЦСК").getEncodedAsCert());
 
+        static KeyFiles()
+        {
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => Directory.Delete(Root, true);
+        }
+
         internal static string Folder()
         {
             return Directory.CreateDirectory(Path.Combine(Root, Guid.NewGuid().ToString("N"))).FullName;
