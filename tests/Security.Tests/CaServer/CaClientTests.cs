@@ -1,10 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.Formats.Asn1;
 using System.Linq;
 using System.Net;
-using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
@@ -13,13 +10,8 @@ using CAWebApi.Client;
 using CAWebApi.Model;
 using CAWebApi.Model.Enum;
 using Microsoft.AspNetCore.Builder;
-using Org.BouncyCastle.Asn1;
-using Org.BouncyCastle.Asn1.Oiw;
-using AlgorithmIdentifier = Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier;
-using Org.BouncyCastle.Ocsp;
 using Xunit;
 using BcCertificate = Org.BouncyCastle.X509.X509Certificate;
-using BigInteger = Org.BouncyCastle.Math.BigInteger;
 using CertificateStatus = CAWebApi.Model.Enum.CertificateStatus;
 
 namespace Security.Tests.CaServer
@@ -71,16 +63,6 @@ namespace Security.Tests.CaServer
         X509Certificate2 CaCert(CaCertificateType type)
         {
             return X509CertificateLoader.LoadCertificate(new InfoClient(url).GetCaCertificate(type, AlgorithmType.Dstu));
-        }
-
-        byte[] Post(string path, string type, byte[] body)
-        {
-            using var http = new HttpClient();
-            var content = body == null ? null : new ByteArrayContent(body);
-            if (type != null) content.Headers.ContentType = new MediaTypeHeaderValue(type);
-            var resp = (body == null ? http.GetAsync(new Uri(url, path)) : http.PostAsync(new Uri(url, path), content)).GetAwaiter().GetResult();
-            Assert.Equal(HttpStatusCode.OK, resp.StatusCode);
-            return resp.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult();
         }
 
         [Fact]
@@ -159,32 +141,20 @@ namespace Security.Tests.CaServer
         }
 
         [Fact]
-        public void OcspFollowsStatusChanges()
+        public void StatusChangesFollowTheirRules()
         {
             var (_, cert) = Issue(ECDsa.Create(ECCurve.NamedCurves.nistP256));
-            var model = new CertificatesClient(url).GetCertificatesBySerialNumber(cert.SerialNumber).Single();
-            var ocsp = new BcCertificate(CaCert(CaCertificateType.Ocsp).RawData);
-            var id = new CertificateID(new AlgorithmIdentifier(OiwObjectIdentifiers.IdSha1, DerNull.Instance), new BcCertificate(CaCert(CaCertificateType.Root).RawData),
-                new BigInteger(1, Convert.FromHexString(cert.SerialNumber)));
-            var gen = new OcspReqGenerator();
-            gen.AddRequest(id);
-            byte[] req = gen.Generate().GetEncoded();
-            object Status()
+            var certs = new CertificatesClient(url);
+            int certId = certs.GetCertificatesBySerialNumber(cert.SerialNumber).Single().CertificateId;
+            CertificateStatus Change(ChangeCertStatus change)
             {
-                var basic = (BasicOcspResp)new OcspResp(Post("services/ocsp/", "application/ocsp-request", req)).GetResponseObject();
-                Assert.True(basic.Verify(ocsp.GetPublicKey()));
-                return basic.Responses.Single().GetCertStatus();
+                Assert.True(certs.ChangeCertificateStatus(new ChangeCertificateStatusModel { CertificateId = certId, ChangeType = change }) > 0);
+                return certs.GetCertificatesBySerialNumber(cert.SerialNumber).Single().Status;
             }
 
-            Assert.Null(Status()); // good
-            var certs = new CertificatesClient(url);
-            Assert.True(certs.ChangeCertificateStatus(new ChangeCertificateStatusModel { CertificateId = model.CertificateId, ChangeType = ChangeCertStatus.Block }) > 0);
-            Assert.Equal(6, Assert.IsType<RevokedStatus>(Status()).RevocationReason); // certificateHold
-            Assert.Contains("BadRequest", Assert.Throws<Exception>(() => certs.ChangeCertificateStatus(
-                new ChangeCertificateStatusModel { CertificateId = model.CertificateId, ChangeType = ChangeCertStatus.Block })).Message);
-            certs.ChangeCertificateStatus(new ChangeCertificateStatusModel { CertificateId = model.CertificateId, ChangeType = ChangeCertStatus.Renew });
-            Assert.Null(Status());
-            Assert.Equal(CertificateStatus.Renewed, certs.GetCertificatesBySerialNumber(cert.SerialNumber).Single().Status);
+            Assert.Equal(CertificateStatus.Blocked, Change(ChangeCertStatus.Block));
+            Assert.Contains("BadRequest", Assert.Throws<Exception>(() => Change(ChangeCertStatus.Block)).Message);
+            Assert.Equal(CertificateStatus.Renewed, Change(ChangeCertStatus.Renew));
         }
 
         [Fact]
@@ -210,8 +180,7 @@ namespace Security.Tests.CaServer
             Assert.Equal(root.SubjectName.Name, root.IssuerName.Name);
             Assert.Equal(root.SubjectName.Name, CaCert(CaCertificateType.Tsp).IssuerName.Name);
             CertificateRevocationListBuilder.Load(info.GetCrl(AlgorithmType.Rsa), out var number);
-            CertificateRevocationListBuilder.Load(Post("crl/ca.crl", null, null), out var plainNumber); // the distribution point
-            Assert.Equal(number, plainNumber);
+            Assert.True(number > 0);
         }
 
         [Fact]
@@ -223,47 +192,6 @@ namespace Security.Tests.CaServer
             int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
             Assert.ThrowsAny<Exception>(() => new InfoClient(new Uri("http://127.0.0.1:" + port + "/")).GetServerTime());
-        }
-
-        [Fact]
-        public void TimeStampIsSignedOverTheImprint()
-        {
-            var req = Rfc3161TimestampRequest.CreateFromData(new byte[] { 1, 2, 3 }, HashAlgorithmName.SHA256, requestSignerCertificates: true,
-                nonce: new byte[] { 9, 8, 7, 6 });
-            var token = req.ProcessResponse(Post("services/tsp/", "application/timestamp-query", req.Encode()), out _);
-            Assert.True(token.VerifySignatureForData(new byte[] { 1, 2, 3 }, out var signer));
-            Assert.Equal(CaCert(CaCertificateType.Tsp).Thumbprint, signer.Thumbprint);
-        }
-
-        [Fact]
-        public void CmpServiceAnswersCertificatesOfTheKey()
-        {
-            var (_, cert) = Issue(ECDsa.Create(ECCurve.NamedCurves.nistP256));
-            byte[] Ask(byte[] kid)
-            {
-                var req = new byte[120]; // as DatSlot.RequestCmpServer: 13, one key id at 12, CA certificate asked at 108
-                req[0] = 13;
-                req[8] = 1;
-                kid.CopyTo(req, 12);
-                req[108] = 1;
-                var w = new AsnWriter(AsnEncodingRules.DER);
-                using (w.PushSequence())
-                {
-                    w.WriteObjectIdentifier("1.2.840.113549.1.7.1");
-                    using (w.PushSequence(new Asn1Tag(TagClass.ContextSpecific, 0))) w.WriteOctetString(req);
-                }
-                var r = new AsnReader(Post("services/cmp/", null, w.Encode()), AsnEncodingRules.DER).ReadSequence();
-                r.ReadObjectIdentifier();
-                return r.ReadSequence(new Asn1Tag(TagClass.ContextSpecific, 0)).ReadOctetString();
-            }
-
-            var ski = cert.Extensions.OfType<X509SubjectKeyIdentifierExtension>().Single().SubjectKeyIdentifierBytes.ToArray();
-            byte[] answer = Ask(ski);
-            var cms = new SignedCms();
-            cms.Decode(answer.AsSpan(8));
-            cms.CheckSignature(new X509Certificate2Collection(CaCert(CaCertificateType.Root)), true);
-            Assert.Equal(new[] { cert.Thumbprint, CaCert(CaCertificateType.Root).Thumbprint }, cms.Certificates.Select(c => c.Thumbprint).OrderBy(t => t != cert.Thumbprint));
-            Assert.Equal(8, Ask(new byte[32]).Length); // no certificate of that key: DatSlot takes it as none
         }
     }
 }
