@@ -109,12 +109,11 @@ namespace EltaRio
                     label = Path.Combine(SettingPage.GetPfxDirPath(), DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".pfx");
                     manager = new PfxKeyManager(label, true);
                 }
-                string ids = SendRequest(manager, manager.GenerateSignKey(config.SignKeyLength, null, data, toDev), label, userType, toDev).ToString();
+                string ids = SendRequest(manager, manager.GenerateSignKey(config.SignKeyLength, null, data, toDev), label, userType).ToString();
                 if (config.ReqSecondCert)
                 {
-                    ids += ", " + SendRequest(manager, manager.GenerateEncKey(config.EncKeyLength, null, data, toDev), label, userType, toDev);
+                    ids += ", " + SendRequest(manager, manager.GenerateEncKey(config.EncKeyLength, null, data, toDev), label, userType);
                 }
-                userData.ClearData();
                 new MessagePage
                 {
                     Title = "Успіх",
@@ -139,12 +138,17 @@ namespace EltaRio
         }
 
         /// <summary>
-        ///     Сертификат запроса - к ключу, подписанный запрос - в ЦСК, затем сертификат запроса
-        ///     с номером запроса в ЦСК и типом пользователя (его находит страница запросов).
+        ///     Сертификат запроса - к ключу (им подписывается запрос; pfx-файл еще не пишется), подписанный
+        ///     запрос - в ЦСК, затем сертификат запроса с номером запроса в ЦСК и типом пользователя
+        ///     (его находит страница запросов).
         /// </summary>
-        private int SendRequest(KeyManager manager, Pkcs10Request request, string label, UserEnum userType, bool toDev)
+        private int SendRequest(KeyManager manager, Pkcs10Request request, string label, UserEnum userType)
         {
-            SetRequestCertificate(manager, new Certificate(request.getEncodedAsCert()), toDev, false);
+            var pfx = manager as PfxKeyManager;
+            if (pfx != null)
+                pfx.SetCertificateDirect(new Certificate(request.getEncodedAsCert()));
+            else
+                manager.SetCertificate(new Certificate(request.getEncodedAsCert()));
             byte[] signedRequest = manager.SignRequest(request, label);
             if (signedRequest == null)
                 throw new CryptoModuleException(ErrorCodes.ERR_CANCELED_BY_USER);
@@ -157,20 +161,8 @@ namespace EltaRio
             });
 
             request = KeyManager.InsertCARequestIdAndUserType(request, requestId, (int)(userType & UserEnum.ENTITY_BITS));
-            SetRequestCertificate(manager, new Certificate(request.getEncodedAsCert()), toDev, true);
+            manager.SetCertificate(new Certificate(request.getEncodedAsCert()));
             return requestId;
-        }
-
-        private static void SetRequestCertificate(KeyManager manager, Certificate cert, bool toDev, bool save)
-        {
-            if (toDev)
-            {
-                manager.SetCertificate(cert);
-                return;
-            }
-            ((PfxKeyManager)manager).SetCertificateDirect(cert);
-            if (save)
-                ((PfxKeyManager)manager).SaveContainer();
         }
 
         private void InfoClick(object sender, RoutedEventArgs e)
