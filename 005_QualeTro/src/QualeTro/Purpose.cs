@@ -3,7 +3,6 @@ namespace EltaRio
     /// <summary>  Назначение ключа (флаги KeyStore.USAGE_*)  </summary>
     public static class Purpose
     {
-        public const uint Sign = 1;
         public const uint Encrypt = 2;
     }
 

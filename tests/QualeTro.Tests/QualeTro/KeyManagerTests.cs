@@ -84,7 +84,7 @@ namespace Security.Tests.QualeTro
                 File.WriteAllBytes(Path.Combine(dir, "broken.pfx"), new byte[] { 0x30, 0x03, 0x02, 0x01 });
                 File.WriteAllBytes(Path.Combine(dir, "keys.cer"), signCert.getEncoded());
 
-                List<DnCertificateContainer> sign = PfxKeyManager.GetCertificateList(dir, Purpose.Sign, "1.2.804");
+                List<DnCertificateContainer> sign = PfxKeyManager.GetCertificateList(dir, 1, "1.2.804");
                 Assert.Single(sign);
                 Assert.True(sign[0].Cer.isEqualTo(signCert));
                 Assert.Equal(Path.Combine(dir, "keys.pfx"), sign[0].Container);

@@ -14,7 +14,7 @@ namespace EltaRio
     public class PfxKeyManager : KeyManager
     {
         private readonly string pfxPath;
-        private bool isNew;
+        private readonly bool isNew;
 
         /// <summary>
         ///     Открывает pfx-файл или, если isNew, готовит новый (он будет записан SaveContainer).
@@ -89,7 +89,6 @@ namespace EltaRio
         public void SaveContainer()
         {
             File.WriteAllBytes(pfxPath, KStore.getEncoded(SelectedSlot));
-            isNew = false;
         }
 
         public override bool SetCertificate(Certificate cert)

@@ -3,7 +3,6 @@ namespace EltaRio
     /// <summary> Запись о запросе, отправленном в ЦСК со страницы сертификатов </summary>
     public class RequestLogRecord
     {
-        public string Time { get; private set; }
         public string nCert { get; private set; }
         public int WebId { get; private set; }
         public string Reason { get; private set; }
@@ -11,7 +10,6 @@ namespace EltaRio
 
         public RequestLogRecord(string time, string certDn, int webId, string reason, string status)
         {
-            Time = time;
             nCert = certDn;
             WebId = webId;
             Reason = reason;
