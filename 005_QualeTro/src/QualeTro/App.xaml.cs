@@ -2,7 +2,7 @@ using System.Windows;
 
 namespace EltaRio
 {
-    /// <summary>  Приложение: один экземпляр для всех пользователей  </summary>
+    /// <summary>  Приложение: у каждого пользователя один экземпляр  </summary>
     public partial class App : Application
     {
         protected override void OnStartup(StartupEventArgs e)

@@ -18,9 +18,9 @@ namespace EltaRio
         /// <summary>  true - это первый экземпляр; иначе аргумент отдан первому экземпляру  </summary>
         internal static bool Make(SingleInstanceModes mode, string arg)
         {
-            string name = mode == SingleInstanceModes.ForEveryUser ? Name : Name + "." + Environment.UserName;
+            string name = mode == SingleInstanceModes.ForEveryUser ? Name + "." + Environment.UserName : Name;
             bool created;
-            mutex = new Mutex(true, (mode == SingleInstanceModes.ForEveryUser ? @"Global\" : "") + name, out created);
+            mutex = new Mutex(true, @"Global\" + name, out created);
             if (!created)
             {
                 try
