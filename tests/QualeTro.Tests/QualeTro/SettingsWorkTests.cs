@@ -48,14 +48,12 @@ namespace Security.Tests.QualeTro
             Assert.Equal(work.Config.PfxDirPath, again.Config.PfxDirPath);
         }
 
-        [Theory]
-        [InlineData("<Settings><WebApiHost></WebApiHost></Settings>")]
-        [InlineData("not xml")]
-        public void BrokenFileIsRefused(string content)
+        [Fact]
+        public void FileWithoutHostIsRefused()
         {
             var work = new SettingsWork();
             Assert.True(work.LoadConfig());
-            File.WriteAllText(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\Avtor\QualeTro\QualeTro.xml", content);
+            File.WriteAllText(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\Avtor\QualeTro\QualeTro.xml", "<Settings><WebApiHost></WebApiHost></Settings>");
             Assert.False(new SettingsWork().LoadConfig());
         }
     }

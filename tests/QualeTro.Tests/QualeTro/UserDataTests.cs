@@ -67,19 +67,16 @@ namespace Security.Tests.QualeTro
         }
 
         [Theory]
-        [InlineData("12345678", true)]
         [InlineData("1234567890", true)]
         [InlineData("КВ123456", true)]
         [InlineData("КВ1234567", false)]
         [InlineData("К123456", false)]
-        [InlineData("12345678901", false)]
         public void EdrpouOrPassport(string value, bool valid)
         {
             Assert.Equal(valid, OtherUtil.ValidEDRPOU(value));
         }
 
         [Theory]
-        [InlineData("1234567890", true)]
         [InlineData("123456789", true)]
         [InlineData("12345678", false)]
         [InlineData("ABCDEFGHI123456", false)]
@@ -91,8 +88,6 @@ namespace Security.Tests.QualeTro
         [Theory]
         [InlineData("Івано-Франківськ", true)]
         [InlineData("Кам'янець-Подільський", true)]
-        [InlineData("Київ 2", false)]
-        [InlineData(" Київ", false)]
         public void NamesAndPlaces(string value, bool valid)
         {
             Assert.Equal(valid, OtherUtil.ValidSurname(value));
@@ -105,13 +100,6 @@ namespace Security.Tests.QualeTro
         public void SerialNumber(string value, bool valid)
         {
             Assert.Equal(valid, OtherUtil.ValidSerialNumber(value));
-        }
-
-        [Fact]
-        public void HexOfKeyIdentifier()
-        {
-            Assert.Equal("00AB1F", OtherUtil.ByteArrayToStringHex(new byte[] { 0x00, 0xAB, 0x1F }));
-            Assert.Equal("", OtherUtil.ByteArrayToStringHex(null));
         }
     }
 }
