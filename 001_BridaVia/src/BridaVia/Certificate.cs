@@ -372,8 +372,7 @@ namespace BridaVia
 
         public bool isSelfSigned()
         {
-            byte[] aki = getAuthorityKeyIdentifier();
-            return isSame(getIssuerDN(), getSubjectDN()) && (aki == null || getSubjectKeyIdentifier() == null || isSame(aki, getSubjectKeyIdentifier()));
+            return isSignerOf(this);
         }
 
         /// <summary>
