@@ -116,7 +116,7 @@ namespace BridaVia
             return other != null && isSame(cert, other.cert);
         }
 
-        private static bool isSame(byte[] a, byte[] b)
+        internal static bool isSame(byte[] a, byte[] b)
         {
             return a != null && b != null && a.Length == b.Length && new Pointer(a).CompareTo(b);
         }

@@ -120,7 +120,7 @@ namespace BridaVia
             for (int rc = Ddec.DerFindFirstElement(basic, "SssgE0S", out rec); signerCert == null && rc == 0; rc = Ddec.DerFindNextElement(ref rec))
             {
                 Certificate c = new Certificate(rec.der.Copy(rec.size));
-                if (name != null ? isSame(name, c.getSubjectDN()) : isSame(keyHash, SHA1.HashData(c.getPublicKey())))
+                if (name != null ? Certificate.isSame(name, c.getSubjectDN()) : Certificate.isSame(keyHash, SHA1.HashData(c.getPublicKey())))
                 {
                     signerCert = c;
                 }
@@ -152,23 +152,18 @@ namespace BridaVia
         /// </summary>
         public int getCerificateStatus(OcspRequest request, out int certStatus, out DateTime revocationTime)
         {
-            return getStatus(Ddec.TryGetElementBuf(request.getEncoded(), "SSSSs"), null, null, null, out certStatus, out revocationTime);
+            return getStatus(Ddec.TryGetElementBuf(request.getEncoded(), "SSSSs"), null, null, out certStatus, out revocationTime);
         }
 
         /// <summary>
-        /// то же для сертификата cert (ключ издателя сверяется, если задан issuer)
+        /// то же для сертификата cert (по хешу имени издателя и серийному номеру; issuer не используется)
         /// </summary>
         public int getCerificateStatus(Certificate cert, Certificate issuer, CryptoAlgorithmFactory algs, out int certStatus, out DateTime revocationTime)
         {
-            return getStatus(null, cert, issuer, algs, out certStatus, out revocationTime);
+            return getStatus(null, cert, algs, out certStatus, out revocationTime);
         }
 
-        private static bool isSame(byte[] a, byte[] b)
-        {
-            return a != null && b != null && a.Length == b.Length && new Pointer(a).CompareTo(b);
-        }
-
-        private int getStatus(byte[] certId, Certificate cert, Certificate issuer, CryptoAlgorithmFactory algs, out int certStatus, out DateTime revocationTime)
+        private int getStatus(byte[] certId, Certificate cert, CryptoAlgorithmFactory algs, out int certStatus, out DateTime revocationTime)
         {
             certStatus = -1;
             revocationTime = DateTime.MinValue;
@@ -177,19 +172,14 @@ namespace BridaVia
             {
                 // CertID ::= SEQUENCE { hashAlgorithm, issuerNameHash, issuerKeyHash, serialNumber }
                 byte[] id = Ddec.TryGetElementBuf(rec.der, "Ss");
-                bool match = certId != null && isSame(Ddec.TryGetElementBuf(id, "SsQ"), Ddec.TryGetElementBuf(certId, "SsQ"))
-                    && isSame(Ddec.TryGetElementBuf(id, "SsqQ"), Ddec.TryGetElementBuf(certId, "SsqQ"))
-                    && isSame(Ddec.TryGetElementBuf(id, "Ssqqi"), Ddec.TryGetElementBuf(certId, "Ssqqi"));
+                bool match = certId != null && Certificate.isSame(Ddec.TryGetElementBuf(id, "SsQ"), Ddec.TryGetElementBuf(certId, "SsQ"))
+                    && Certificate.isSame(Ddec.TryGetElementBuf(id, "SsqQ"), Ddec.TryGetElementBuf(certId, "SsqQ"))
+                    && Certificate.isSame(Ddec.TryGetElementBuf(id, "Ssqqi"), Ddec.TryGetElementBuf(certId, "Ssqqi"));
                 MessageDigestAlg digest = cert == null ? null : algs.getDigestAlg(Ddec.TryGetElementOid(id, "SSD"), null, null);
                 if (digest != null)
                 {
                     digest.update(cert.getIssuerDN());
-                    match = isSame(digest.getDigest(), Ddec.TryGetElementBuf(id, "SsQ")) && isSame(cert.getSerial(), Ddec.TryGetElementBuf(id, "Ssqqi"));
-                    if (issuer != null)
-                    {
-                        digest.update(issuer.getPublicKey());
-                        match = match && isSame(digest.getDigest(), Ddec.TryGetElementBuf(id, "SsqQ"));
-                    }
+                    match = Certificate.isSame(digest.getDigest(), Ddec.TryGetElementBuf(id, "SsQ")) && Certificate.isSame(cert.getSerial(), Ddec.TryGetElementBuf(id, "Ssqqi"));
                 }
                 if (!match)
                 {
