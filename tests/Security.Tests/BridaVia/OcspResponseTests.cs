@@ -14,7 +14,7 @@ namespace Security.Tests.BridaVia
         static readonly CryptoAlgorithmFactory Algs = new InternationalAlgFactory();
         static readonly DateTimeOffset Produced = new DateTimeOffset(2025, 5, 6, 7, 8, 9, TimeSpan.Zero);
 
-        static byte[] Response(Certificate cert, bool withCerts, bool tamper)
+        static byte[] Response(Certificate cert, bool tamper)
         {
             var w = new AsnWriter(AsnEncodingRules.DER);
             using (w.PushSequence())
@@ -53,8 +53,6 @@ namespace Security.Tests.BridaVia
                         b.WriteEncodedValue(tbs);
                         using (b.PushSequence()) { b.WriteObjectIdentifier("1.2.840.113549.1.1.11"); b.WriteNull(); }
                         b.WriteBitString(sig);
-                        if (withCerts)
-                            using (b.PushSequence(new Asn1Tag(TagClass.ContextSpecific, 0))) using (b.PushSequence()) b.WriteEncodedValue(TestPki.Ca.RawData);
                     }
                     w.WriteOctetString(b.Encode());
                 }
@@ -62,34 +60,27 @@ namespace Security.Tests.BridaVia
             return w.Encode();
         }
 
+        // Cms/VerifyTests goes through a response that carries its signer and a status by OcspRequest;
+        // here: the status by certificate (certvalid's long-term path) and the signer looked for outside the response
         [Fact]
-        public void VerifiesTheResponderAndFindsTheRevokedCertificate()
+        public void FindsTheRevokedCertificateAndTheSignerThroughAFinder()
         {
             byte[] spki = ECDsa.Create(ECCurve.NamedCurves.nistP256).ExportSubjectPublicKeyInfo();
             Certificate cert = new Certificate(TestPki.MakeUser(spki, new byte[] { 0x31, 0x41 }).RawData);
             Certificate other = new Certificate(TestPki.MakeUser(spki, new byte[] { 0x31, 0x42 }).RawData);
-            Certificate ca = new Certificate(TestPki.Ca.RawData);
 
-            OcspResponse r = new OcspResponse(Response(cert, true, false));
-            Assert.Equal(0, r.getResponseStatus());
-            Assert.Equal(Produced.UtcDateTime, r.getResponseTime());
-            Assert.True(ca.isEqualTo(r.verifySignature(Algs, null, null)));
-            Assert.Equal(0, r.getVerificationStatus());
-            Assert.Equal(1, r.getCerificateStatus(cert, ca, Algs, out int reason, out DateTime revoked));
+            OcspResponse r = new OcspResponse(new OcspResponse(Response(cert, false)).getBasicOCSPResponse(), true);
+            Assert.Equal(1, r.getCerificateStatus(cert, null, Algs, out int reason, out DateTime revoked));
             Assert.Equal(1, reason);
             Assert.Equal(Produced.UtcDateTime.AddDays(-1), revoked);
-            Assert.Equal(1, r.getCerificateStatus(new OcspRequest("1.3.14.3.2.26", Algs, cert, ca), out reason, out revoked));
             Assert.Equal(-1, r.getCerificateStatus(other, null, Algs, out reason, out revoked));
 
-            // the basic response alone, its signer found through a finder; then a broken signature
-            OcspResponse basic = new OcspResponse(Response(cert, false, false), false);
-            basic = new OcspResponse(basic.getBasicOCSPResponse(), true);
-            Assert.Null(basic.verifySignature(Algs, null, null));
-            Assert.Equal(2, basic.getVerificationStatus());
+            Assert.Null(r.verifySignature(Algs, null, null));
+            Assert.Equal(2, r.getVerificationStatus());
             CertstoreCms finder = new CertstoreCms(null);
             finder.addCertificate(TestPki.Ca.RawData);
-            Assert.NotNull(basic.verifySignature(Algs, finder, null));
-            OcspResponse broken = new OcspResponse(Response(cert, true, true));
+            Assert.True(new Certificate(TestPki.Ca.RawData).isEqualTo(r.verifySignature(Algs, finder, null)));
+            OcspResponse broken = new OcspResponse(Response(cert, true));
             Assert.Null(broken.verifySignature(Algs, finder, null));
             Assert.Equal(5, broken.getVerificationStatus());
         }
