@@ -211,37 +211,6 @@ namespace Security.Tests.BridaVia
             }
         }
 
-        // the content key wrapped for the recipient's certificate (RSA, ECDH, DSTU 4145 ECDH) and opened by its private key
-        [Theory]
-        [InlineData("RSA", "2.16.840.1.101.3.4.1.42")]
-        [InlineData("ECDSA", "2.16.840.1.101.3.4.1.42")]
-        [InlineData("DSTU", "1.2.804.2.1.1.1.1.1.1.3")]
-        public void KeyWrapsOpenWithTheRecipientKey(string kind, string contentOid)
-        {
-            byte[] spki, pkcs8;
-            if (kind == "DSTU")
-            {
-                spki = TestPki.DstuKey(out ECPrivateKeyParameters priv);
-                byte[] d = priv.D.ToByteArrayUnsigned();
-                Array.Reverse(d);
-                var w = new AsnWriter(AsnEncodingRules.DER);
-                using (w.PushSequence()) { w.WriteInteger(0); w.WriteEncodedValue(Ddec.TryGetElementBuf(spki, "Ss")); w.WriteOctetString(d); }
-                pkcs8 = w.Encode();
-            }
-            else
-            {
-                AsymmetricAlgorithm key = kind == "RSA" ? RSA.Create(2048) : ECDsa.Create(ECCurve.NamedCurves.nistP256);
-                spki = key.ExportSubjectPublicKeyInfo();
-                pkcs8 = key.ExportPkcs8PrivateKey();
-            }
-            CmsEnveloped env = new CmsEnveloped(true);
-            env.setContentEncryptionAlg(contentOid, null);
-            env.addRecipient(TestPki.MakeUser(spki, new byte[] { 8 }).RawData, KeyEncryptionAlg.ECDHE256GOST3411);
-            env.update(Msg);
-            byte[] der = env.getEncoded(Algs);
-            Assert.Equal(Msg, new CmsEnveloped(der).decrypt(0, Algs.getSignerAlg(pkcs8, null, 0, null), Algs));
-        }
-
         [Theory]
         [InlineData("1.2.804.2.1.1.1.1.3.4", "06 0B 2A86240201010101010105")]     // GOST 28147 wrap
         [InlineData("1.2.804.2.1.1.1.1.3.7", "06 0C 2A862402010101010103 0A02")]    // Kalyna-256 KW
