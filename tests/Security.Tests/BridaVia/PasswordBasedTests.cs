@@ -6,34 +6,19 @@ using Xunit;
 
 namespace Security.Tests.BridaVia
 {
-    // password-based encryption (PBES1 of PKCS#12, PBES2) on encrypted PKCS#8 keys, both ways with .NET
+    // PBES2 (HMAC-SHA256, AES-256) as PfxSlot writes a key bag again with the scheme of a .NET PFX it read, opened by .NET;
+    // .NET's PFX opened by the library and the PBES1 of new stores read by .NET are KeyStores/Pkcs12Tests' path
     public class PasswordBasedTests
     {
         const string Password = "Пароль-1";
         static readonly CryptoAlgorithmFactory Algs = new InternationalAlgFactory();
 
-        static byte[] Decrypt(string password, byte[] encryptedPkcs8)
+        [Fact]
+        public void DotNetOpensWithThePasswordOnly()
         {
-            PasswordBasedAlg pbe = Algs.getPasswordBasedAlg(password, Ddec.TryGetElementOid(encryptedPkcs8, "SSD"), Ddec.TryGetElementBuf(encryptedPkcs8, "SSdx"));
-            byte[] buf = Ddec.TryGetElementBuf(encryptedPkcs8, "SsQ");
-            pbe.getEncryptor().decryptFinal(buf, 0, buf.Length, out int n);
-            return buf.AsSpan(0, n).ToArray();
-        }
-
-        [Theory]
-        [InlineData(PbeEncryptionAlgorithm.TripleDes3KeyPkcs12, "SHA1", "1.2.840.113549.1.12.1.3", null, null)]
-        [InlineData(PbeEncryptionAlgorithm.Aes256Cbc, "SHA256", "1.2.840.113549.1.5.13", "1.2.840.113549.2.9", "2.16.840.1.101.3.4.1.42")]
-        public void RoundTripsWithDotNetAndRefusesAWrongPassword(PbeEncryptionAlgorithm netAlg, string hash, string oid, string prf, string enc)
-        {
-            ECDsa key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-            byte[] plain = key.ExportPkcs8PrivateKey();
-            byte[] fromNet = key.ExportEncryptedPkcs8PrivateKey(Password, new PbeParameters(netAlg, new HashAlgorithmName(hash), 1000));
-            Assert.Equal(plain, Decrypt(Password, fromNet));
-            byte[] wrong = null;
-            try { wrong = Decrypt("Пароль-2", fromNet); } catch (CryptographicException) { }
-            Assert.NotEqual(plain, wrong);
-
-            PasswordBasedAlg pbe = Algs.getPasswordBasedAlg(Password, oid, new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }, 2000, prf, enc);
+            byte[] plain = ECDsa.Create(ECCurve.NamedCurves.nistP256).ExportPkcs8PrivateKey();
+            PasswordBasedAlg pbe = Algs.getPasswordBasedAlg(Password, "1.2.840.113549.1.5.13", new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }, 2000,
+                "1.2.840.113549.2.9", "2.16.840.1.101.3.4.1.42");
             byte[] cipher = new byte[plain.Length + 32];
             int n = pbe.getEncryptor().encryptFinal(plain, 0, plain.Length, cipher, 0);
             DerEncoder e = new DerEncoder();
