@@ -95,8 +95,9 @@ namespace Security.Tests.BridaVia
             Assert.False(c.isEqualTo(ca));
         }
 
+        // the key-identifier form is EnvelopeTests' path (recipient identifiers)
         [Fact]
-        public void KnowsItsIssuerAndSerialAndItsKeyIdentifier()
+        public void KnowsItsIssuerAndSerial()
         {
             Certificate c = new Certificate(TestPki.MakeUser(Spki("ECDSA"), new byte[] { 0x11, 0x22 }).RawData);
             DerEncoder e = new DerEncoder();
@@ -105,10 +106,7 @@ namespace Security.Tests.BridaVia
             e.addObject(c.getSerial());
             e.SeqEnd();
             Assert.True(c.isMyIdentifier(e.getEncoded()));
-            e = new DerEncoder();
-            e.addOctets(c.getSubjectKeyIdentifier());
-            Assert.True(c.isMyIdentifier(e.getEncoded()));
-            Assert.False(new Certificate(TestPki.Ca.RawData).isMyIdentifier(e.getEncoded()));
+            Assert.False(new Certificate(TestPki.MakeUser(Spki("ECDSA"), new byte[] { 0x11, 0x23 }).RawData).isMyIdentifier(e.getEncoded()));
         }
 
         [Theory]
