@@ -23,10 +23,9 @@ namespace Security.Tests.BridaVia
             byte[] der = b.Build(TestPki.Ca, new BigInteger(42), at.AddDays(7), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1, at);
 
             CertRevocationList crl = new CertRevocationList(der);
-            Assert.False(crl.isCertificateValid(revoked));
-            Assert.True(crl.isCertificateValid(good));
             Assert.False(crl.isCertificateValidAt(revoked, at.UtcDateTime.AddDays(1), out int reason));
             Assert.Equal(1, reason);
+            Assert.True(crl.isCertificateValidAt(good, at.UtcDateTime.AddDays(1), out reason));
             Assert.True(crl.isCertificateValidAt(revoked, at.UtcDateTime.AddDays(-1), out reason));
             Assert.True(crl.isSignedBy(new Certificate(TestPki.Ca.RawData)));
             Assert.Equal(42UL, crl.getCrlNumber());
