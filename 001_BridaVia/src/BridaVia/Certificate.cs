@@ -116,7 +116,7 @@ namespace BridaVia
             return other != null && isSame(cert, other.cert);
         }
 
-        private static bool isSame(byte[] a, byte[] b)
+        internal static bool isSame(byte[] a, byte[] b)
         {
             return a != null && b != null && a.Length == b.Length && new Pointer(a).CompareTo(b);
         }
@@ -372,8 +372,7 @@ namespace BridaVia
 
         public bool isSelfSigned()
         {
-            byte[] aki = getAuthorityKeyIdentifier();
-            return isSame(getIssuerDN(), getSubjectDN()) && (aki == null || getSubjectKeyIdentifier() == null || isSame(aki, getSubjectKeyIdentifier()));
+            return isSignerOf(this);
         }
 
         /// <summary>
