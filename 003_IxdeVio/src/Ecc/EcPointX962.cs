@@ -1,5 +1,3 @@
-using System;
-
 namespace IxdeVio
 {
 	public class EcPointX962
