@@ -361,7 +361,7 @@ namespace IxdeVio
 
 		public bool GenRandom(RandomNumberGenerator rng, uint[] a)
 		{
-			if (rng == null || fm == 0)
+			if (rng == null)
 				return false;
 			byte[] b = new byte[WL * 4];
 			rng.GetBytes(b);
@@ -397,8 +397,6 @@ namespace IxdeVio
 
 		public bool OnField(uint[] a)
 		{
-			if (a == null || a.Length < WL)
-				return false;
 			uint[] t = getElement(a);
 			Cut(t);
 			return IsEqual(t, a);
@@ -422,8 +420,6 @@ namespace IxdeVio
 		// f is then irreducible
 		public bool PolyIsPrimitive()
 		{
-			if (onb || fm < 2)
-				return false;
 			uint[] t = getElementZERO();
 			t[0] = 2;
 			uint[] x = getElement(t);
