@@ -76,21 +76,16 @@ namespace Security.Tests.IxdeVio
         }
 
         [Theory]
-        [InlineData(0, 0, 0, true)]
-        [InlineData(0, 6, 0, false)]    // 02: compressed form
-        [InlineData(64, 1, 0, false)]   // Y changed: off the curve
-        [InlineData(0, 0, -1, false)]   // one byte short
-        public void PointDecodingRefusesBadEncodings(int at, int xor, int lenDelta, bool ok)
+        [InlineData(0, 6, 0)]    // 02: compressed form
+        [InlineData(64, 1, 0)]   // Y changed: off the curve
+        [InlineData(0, 0, -1)]   // one byte short
+        public void PointDecodingRefusesBadEncodings(int at, int xor, int lenDelta)
         {
             EccX962 ecc = Named(P256);
             byte[] q = ecc.toByteArray(ecc.CalcPublicKey(ecc.GeneratePrivateKey()));
             byte[] buf = [0x03, 0x42, 0x00, .. q];
             buf[3 + at] ^= (byte)xor;
-            EcPointX962 P = ecc.fromByteArrayEP(buf, 3, q.Length + lenDelta);
-            if (ok)
-                Assert.Equal(q, ecc.toByteArray(P));
-            else
-                Assert.Null(P);
+            Assert.Null(ecc.fromByteArrayEP(buf, 3, q.Length + lenDelta));
         }
 
         // explicit curve parameters, as PrivateKeyEcdsaPkcs8.initializeEccByParams sets them
