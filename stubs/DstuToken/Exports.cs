@@ -2,9 +2,7 @@
 // CK_ULONG is 8 bytes, CK_ATTRIBUTE and CK_MECHANISM 24), exported by Native AOT. Token.cs holds the token.
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text;
 using static DstuToken.Token;
 
@@ -19,7 +17,6 @@ namespace DstuToken
     static unsafe class Exports
     {
         const ulong Unavailable = ulong.MaxValue;
-        static readonly IntPtr functionList = MakeFunctionList();
 
         delegate void Body();
 
@@ -73,20 +70,6 @@ namespace DstuToken
         [UnmanagedCallersOnly(EntryPoint = "C_Initialize")]
         static ulong C_Initialize(void* args) => Run(() => Initialize());
 
-        [UnmanagedCallersOnly(EntryPoint = "C_Finalize")]
-        static ulong C_Finalize(void* reserved) => Run(() => { Check(Initialized, NOT_INITIALIZED); Finalize_(); });
-
-        [UnmanagedCallersOnly(EntryPoint = "C_GetInfo")]
-        static ulong C_GetInfo(byte* p) => Run(() => {
-            new Span<byte>(p, 88).Clear();
-            p[0] = 2; p[1] = 40;
-            Pad(p + 2, 32, "Security stand-in");
-            Pad(p + 48, 32, "DSTU token stand-in");
-        });
-
-        [UnmanagedCallersOnly(EntryPoint = "C_GetFunctionList")]
-        static ulong C_GetFunctionList(IntPtr* pp) { *pp = functionList; return OK; }
-
         [UnmanagedCallersOnly(EntryPoint = "C_GetSlotList")]
         static ulong C_GetSlotList(byte present, ulong* list, ulong* count) => Run(() => {
             Check(Initialized, NOT_INITIALIZED);
@@ -130,13 +113,6 @@ namespace DstuToken
 
         [UnmanagedCallersOnly(EntryPoint = "C_CloseSession")]
         static ulong C_CloseSession(ulong h) => Run(() => CloseSession(h));
-
-        [UnmanagedCallersOnly(EntryPoint = "C_CloseAllSessions")]
-        static ulong C_CloseAllSessions(ulong slot) => Run(() => {
-            Check(slot == Slot, SLOT_ID_INVALID);
-            foreach (ulong h in new List<ulong>(Sessions.Keys))
-                CloseSession(h);
-        });
 
         [UnmanagedCallersOnly(EntryPoint = "C_GetSessionInfo")]
         static ulong C_GetSessionInfo(ulong h, byte* p) => Run(() => {
@@ -238,16 +214,6 @@ namespace DstuToken
         [UnmanagedCallersOnly(EntryPoint = "C_DigestFinal")]
         static ulong C_DigestFinal(ulong h, byte* p, ulong* len) => Run(() => DigestFinal(S(h), p, len));
 
-        [UnmanagedCallersOnly(EntryPoint = "C_Digest")]
-        static ulong C_Digest(ulong h, byte* data, ulong dataLen, byte* p, ulong* len) => Run(() => {
-            Session s = S(h);
-            Org.BouncyCastle.Crypto.IDigest d = s.Digest as Org.BouncyCastle.Crypto.IDigest;
-            Check(d != null, OPERATION_NOT_INITIALIZED);
-            if (p != null && *len >= (ulong)d.GetDigestSize())
-                d.BlockUpdate(new ReadOnlySpan<byte>(data, (int)dataLen));
-            DigestFinal(s, p, len);
-        });
-
         [UnmanagedCallersOnly(EntryPoint = "C_SignInit")]
         static ulong C_SignInit(ulong h, Mech* m, ulong key) => Run(() => {
             Session s = S(h);
@@ -306,79 +272,8 @@ namespace DstuToken
             *ph = Mechanisms.Derive(h, m->Type, dp[0], Bytes((byte*)dp[2], dp[1]), Bytes((byte*)dp[4], dp[3]), key, Template(t, n));
         });
 
-        [UnmanagedCallersOnly(EntryPoint = "C_WrapKey")]
-        static ulong C_WrapKey(ulong h, Mech* m, ulong wrapping, ulong key, byte* p, ulong* len) => Run(() =>
-            Output(Mechanisms.Wrap(h, m->Type, wrapping, key), p, len));
-
         [UnmanagedCallersOnly(EntryPoint = "C_UnwrapKey")]
         static ulong C_UnwrapKey(ulong h, Mech* m, ulong unwrapping, byte* wrapped, ulong wLen, Attr* t, ulong n, ulong* ph) => Run(() =>
             *ph = Mechanisms.Unwrap(h, m->Type, unwrapping, Bytes(wrapped, wLen) ?? new byte[0], Template(t, n)));
-
-        [UnmanagedCallersOnly(EntryPoint = "C_GenerateRandom")]
-        static ulong C_GenerateRandom(ulong h, byte* p, ulong len) => Run(() => { S(h); RandomNumberGenerator.Fill(new Span<byte>(p, (int)len)); });
-
-        // Functions the token does not offer (symmetric encryption, verification on the token, dual functions,
-        // secret key generation): CKR_FUNCTION_NOT_SUPPORTED. Declared without parameters: the C caller owns them.
-        [UnmanagedCallersOnly(EntryPoint = "C_EncryptInit")] static ulong C_EncryptInit() => FUNCTION_NOT_SUPPORTED;
-        [UnmanagedCallersOnly(EntryPoint = "C_Encrypt")] static ulong C_Encrypt() => FUNCTION_NOT_SUPPORTED;
-        [UnmanagedCallersOnly(EntryPoint = "C_EncryptUpdate")] static ulong C_EncryptUpdate() => FUNCTION_NOT_SUPPORTED;
-        [UnmanagedCallersOnly(EntryPoint = "C_EncryptFinal")] static ulong C_EncryptFinal() => FUNCTION_NOT_SUPPORTED;
-        [UnmanagedCallersOnly(EntryPoint = "C_DecryptInit")] static ulong C_DecryptInit() => FUNCTION_NOT_SUPPORTED;
-        [UnmanagedCallersOnly(EntryPoint = "C_Decrypt")] static ulong C_Decrypt() => FUNCTION_NOT_SUPPORTED;
-        [UnmanagedCallersOnly(EntryPoint = "C_DecryptUpdate")] static ulong C_DecryptUpdate() => FUNCTION_NOT_SUPPORTED;
-        [UnmanagedCallersOnly(EntryPoint = "C_DecryptFinal")] static ulong C_DecryptFinal() => FUNCTION_NOT_SUPPORTED;
-        [UnmanagedCallersOnly(EntryPoint = "C_VerifyInit")] static ulong C_VerifyInit() => FUNCTION_NOT_SUPPORTED;
-        [UnmanagedCallersOnly(EntryPoint = "C_Verify")] static ulong C_Verify() => FUNCTION_NOT_SUPPORTED;
-        [UnmanagedCallersOnly(EntryPoint = "C_VerifyUpdate")] static ulong C_VerifyUpdate() => FUNCTION_NOT_SUPPORTED;
-        [UnmanagedCallersOnly(EntryPoint = "C_VerifyFinal")] static ulong C_VerifyFinal() => FUNCTION_NOT_SUPPORTED;
-        [UnmanagedCallersOnly(EntryPoint = "C_DigestEncryptUpdate")] static ulong C_DigestEncryptUpdate() => FUNCTION_NOT_SUPPORTED;
-        [UnmanagedCallersOnly(EntryPoint = "C_DecryptDigestUpdate")] static ulong C_DecryptDigestUpdate() => FUNCTION_NOT_SUPPORTED;
-        [UnmanagedCallersOnly(EntryPoint = "C_SignEncryptUpdate")] static ulong C_SignEncryptUpdate() => FUNCTION_NOT_SUPPORTED;
-        [UnmanagedCallersOnly(EntryPoint = "C_DecryptVerifyUpdate")] static ulong C_DecryptVerifyUpdate() => FUNCTION_NOT_SUPPORTED;
-        [UnmanagedCallersOnly(EntryPoint = "C_GenerateKey")] static ulong C_GenerateKey() => FUNCTION_NOT_SUPPORTED;
-        [UnmanagedCallersOnly] static ulong NotSupported() => FUNCTION_NOT_SUPPORTED;
-
-        /// <summary>CK_FUNCTION_LIST: version 2.40, then the 68 functions in the order of pkcs11f.h</summary>
-        static IntPtr MakeFunctionList()
-        {
-            IntPtr ns = (IntPtr)(delegate* unmanaged<ulong>)&NotSupported;
-            IntPtr[] f = {
-                (IntPtr)(delegate* unmanaged<void*, ulong>)&C_Initialize, (IntPtr)(delegate* unmanaged<void*, ulong>)&C_Finalize,
-                (IntPtr)(delegate* unmanaged<byte*, ulong>)&C_GetInfo, (IntPtr)(delegate* unmanaged<IntPtr*, ulong>)&C_GetFunctionList,
-                (IntPtr)(delegate* unmanaged<byte, ulong*, ulong*, ulong>)&C_GetSlotList, (IntPtr)(delegate* unmanaged<ulong, byte*, ulong>)&C_GetSlotInfo,
-                (IntPtr)(delegate* unmanaged<ulong, byte*, ulong>)&C_GetTokenInfo, ns, ns, ns, ns,  // mechanism list/info, InitToken, InitPIN
-                (IntPtr)(delegate* unmanaged<ulong, byte*, ulong, byte*, ulong, ulong>)&C_SetPIN,
-                (IntPtr)(delegate* unmanaged<ulong, ulong, void*, void*, ulong*, ulong>)&C_OpenSession,
-                (IntPtr)(delegate* unmanaged<ulong, ulong>)&C_CloseSession, (IntPtr)(delegate* unmanaged<ulong, ulong>)&C_CloseAllSessions,
-                (IntPtr)(delegate* unmanaged<ulong, byte*, ulong>)&C_GetSessionInfo, ns, ns,          // Get/SetOperationState
-                (IntPtr)(delegate* unmanaged<ulong, ulong, byte*, ulong, ulong>)&C_Login, (IntPtr)(delegate* unmanaged<ulong, ulong>)&C_Logout,
-                (IntPtr)(delegate* unmanaged<ulong, Attr*, ulong, ulong*, ulong>)&C_CreateObject, ns,  // CopyObject
-                (IntPtr)(delegate* unmanaged<ulong, ulong, ulong>)&C_DestroyObject, ns,                // GetObjectSize
-                (IntPtr)(delegate* unmanaged<ulong, ulong, Attr*, ulong, ulong>)&C_GetAttributeValue,
-                (IntPtr)(delegate* unmanaged<ulong, ulong, Attr*, ulong, ulong>)&C_SetAttributeValue,
-                (IntPtr)(delegate* unmanaged<ulong, Attr*, ulong, ulong>)&C_FindObjectsInit,
-                (IntPtr)(delegate* unmanaged<ulong, ulong*, ulong, ulong*, ulong>)&C_FindObjects,
-                (IntPtr)(delegate* unmanaged<ulong, ulong>)&C_FindObjectsFinal,
-                ns, ns, ns, ns, ns, ns, ns, ns,                                                           // Encrypt*, Decrypt*
-                (IntPtr)(delegate* unmanaged<ulong, Mech*, ulong>)&C_DigestInit,
-                (IntPtr)(delegate* unmanaged<ulong, byte*, ulong, byte*, ulong*, ulong>)&C_Digest,
-                (IntPtr)(delegate* unmanaged<ulong, byte*, ulong, ulong>)&C_DigestUpdate, ns,          // DigestKey
-                (IntPtr)(delegate* unmanaged<ulong, byte*, ulong*, ulong>)&C_DigestFinal,
-                (IntPtr)(delegate* unmanaged<ulong, Mech*, ulong, ulong>)&C_SignInit,
-                (IntPtr)(delegate* unmanaged<ulong, byte*, ulong, byte*, ulong*, ulong>)&C_Sign,
-                (IntPtr)(delegate* unmanaged<ulong, byte*, ulong, ulong>)&C_SignUpdate,
-                (IntPtr)(delegate* unmanaged<ulong, byte*, ulong*, ulong>)&C_SignFinal, ns, ns,       // SignRecover*
-                ns, ns, ns, ns, ns, ns, ns, ns, ns, ns, ns,                                               // Verify*, dual functions, GenerateKey
-                (IntPtr)(delegate* unmanaged<ulong, Mech*, Attr*, ulong, Attr*, ulong, ulong*, ulong*, ulong>)&C_GenerateKeyPair,
-                (IntPtr)(delegate* unmanaged<ulong, Mech*, ulong, ulong, byte*, ulong*, ulong>)&C_WrapKey,
-                (IntPtr)(delegate* unmanaged<ulong, Mech*, ulong, byte*, ulong, Attr*, ulong, ulong*, ulong>)&C_UnwrapKey,
-                (IntPtr)(delegate* unmanaged<ulong, Mech*, ulong, Attr*, ulong, ulong*, ulong>)&C_DeriveKey, ns,   // SeedRandom
-                (IntPtr)(delegate* unmanaged<ulong, byte*, ulong, ulong>)&C_GenerateRandom, ns, ns, ns,     // function status, cancel, wait
-            };
-            IntPtr p = Marshal.AllocHGlobal(8 + 8 * f.Length);
-            Marshal.WriteInt16(p, 0x2802);                  // CK_VERSION 2.40 (major, minor), padded to 8
-            Marshal.Copy(f, 0, p + 8, f.Length);
-            return p;
-        }
     }
 }

@@ -185,7 +185,7 @@ namespace DstuToken
             return Add(hSession, t, (CLASS, U(CKO_SECRET_KEY)), (VALUE, value));
         }
 
-        static byte[] Cfb(byte[] key, byte[] iv, byte[] data, int ofs, bool enc)
+        static byte[] Cfb(byte[] key, byte[] iv, byte[] data, int ofs)
         {
             Gost28147Engine e = new Gost28147Engine();
             e.Init(true, new ParametersWithSBox(new KeyParameter(key), Sbox(null)));
@@ -193,7 +193,7 @@ namespace DstuToken
             for (int i = ofs; i < data.Length; i++) {
                 if ((i - ofs) % 8 == 0)
                     e.ProcessBlock(n, 0, g, 0);
-                byte c = enc ? (byte)(data[i] ^ g[(i - ofs) % 8]) : data[i];
+                byte c = data[i];
                 data[i] ^= g[(i - ofs) % 8];
                 n[(i - ofs) % 8] = c;
             }
@@ -218,22 +218,12 @@ namespace DstuToken
             return k.Get(VALUE);
         }
 
-        public static byte[] Wrap(ulong hSession, ulong mech, ulong hWrapping, ulong hKey)
-        {
-            byte[] kek = Kek(hSession, mech, hWrapping), key = Get(hSession, hKey).Get(VALUE), iv = new byte[8];
-            Check(key != null, KEY_HANDLE_INVALID);
-            random.NextBytes(iv);
-            byte[] r = iv.Concat(key).Concat(Mac4(kek, key, 0, key.Length)).ToArray();
-            Cfb(kek, iv, r, 8, true);
-            return Cfb(kek, wrapIV, r.Reverse().ToArray(), 0, true);
-        }
-
         public static ulong Unwrap(ulong hSession, ulong mech, ulong hUnwrapping, byte[] wrapped, Dictionary<ulong, byte[]> t)
         {
             byte[] kek = Kek(hSession, mech, hUnwrapping);
             Check(wrapped.Length > 12, WRAPPED_KEY_INVALID);
-            byte[] x = Cfb(kek, wrapIV, (byte[])wrapped.Clone(), 0, false).Reverse().ToArray();
-            Cfb(kek, x.Take(8).ToArray(), x, 8, false);
+            byte[] x = Cfb(kek, wrapIV, (byte[])wrapped.Clone(), 0).Reverse().ToArray();
+            Cfb(kek, x.Take(8).ToArray(), x, 8);
             Check(Mac4(kek, x, 8, x.Length - 12).SequenceEqual(x.Skip(x.Length - 4)), WRAPPED_KEY_INVALID);
             return Add(hSession, t, (CLASS, U(CKO_SECRET_KEY)), (VALUE, x.Skip(8).Take(x.Length - 12).ToArray()));
         }

@@ -1,7 +1,7 @@
 // Stand-in for the DSTU hardware token (a Ukrainian crypto token reached through its PKCS#11 module):
 // one slot with one token, its sessions, PIN login and object store. The vendor mechanisms are in Mechanisms.cs,
 // the exported C_* functions in Exports.cs. State lives in the memory of the process that loads the module.
-// DSTU_TOKEN_PIN (default 12345678) and DSTU_TOKEN_LABEL (default "DSTU token") configure it.
+// Its user PIN is 12345678, its label "DSTU token".
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -51,8 +51,8 @@ namespace DstuToken
 
         public static readonly object Gate = new object();
         public static bool Initialized, LoggedIn;
-        public static string Pin = Environment.GetEnvironmentVariable("DSTU_TOKEN_PIN") ?? "12345678";
-        public static readonly string Label = Environment.GetEnvironmentVariable("DSTU_TOKEN_LABEL") ?? "DSTU token";
+        public static string Pin = "12345678";
+        public const string Label = "DSTU token";
         public static readonly Dictionary<ulong, Obj> Objects = new Dictionary<ulong, Obj>();
         public static readonly Dictionary<ulong, Session> Sessions = new Dictionary<ulong, Session>();
         static ulong nextHandle = 1;
@@ -63,13 +63,6 @@ namespace DstuToken
         {
             Check(!Initialized, ALREADY_INITIALIZED);
             Initialized = true;
-        }
-
-        public static void Finalize_()
-        {
-            foreach (ulong h in Sessions.Keys.ToArray())
-                CloseSession(h);
-            Initialized = false;
         }
 
         public static Session S(ulong h)
