@@ -62,8 +62,9 @@ namespace CaServer
         readonly List<Issued> issued = new List<Issued>();
         long crlNumber = 1;
 
-        public Ca(Data data, string name)
+        public Ca(Data data)
         {
+            const string name = "Stand-in CA";
             Data = data;
             var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
             var req = new CertificateRequest("CN=" + name + ", O=Stand-in CA, C=UA", key, HashAlgorithmName.SHA256);

@@ -1,7 +1,7 @@
 // Stand-in for the CA's servers: its Web API (the routes CAWebApi.Client calls: api/info, api/users,
 // api/request, api/certificates), its time-stamp (TSP), OCSP and CRL servers and its CMP certificate
 // service for key stores (see Services.cs). Start: dotnet run --project stubs/CaServer -- --urls http://127.0.0.1:5080
-// Settings (appsettings.json or --name value): BaseUrl (empty: the first URL it listens on), DataFile, CaName, TspPolicy.
+// Setting (appsettings.json or --BaseUrl value): BaseUrl (empty: the first URL it listens on).
 using System;
 using System.IO;
 using System.Linq;
@@ -30,10 +30,10 @@ namespace CaServer
             var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
             builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.Converters.Add(new BytesConverter()));
             var cfg = builder.Configuration;
-            var ca = new Ca(Data.Load(Path.Combine(AppContext.BaseDirectory, cfg["DataFile"] ?? "data.json")), cfg["CaName"] ?? "Stand-in CA");
+            var ca = new Ca(Data.Load(Path.Combine(AppContext.BaseDirectory, "data.json")));
             var app = builder.Build();
             MapApi(app, ca);
-            Services.Map(app, ca, cfg["TspPolicy"] ?? "1.2.804.2.1.1.1.2.3.1");
+            Services.Map(app, ca);
             app.Start();
             ca.BaseUrl = (string.IsNullOrEmpty(cfg["BaseUrl"]) ? app.Urls.First() : cfg["BaseUrl"]).TrimEnd('/');
             return app;

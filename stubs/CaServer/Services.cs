@@ -11,7 +11,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
-using CAWebApi.Model.Enum;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Org.BouncyCastle.Asn1;
@@ -25,11 +24,13 @@ namespace CaServer
 {
     public static class Services
     {
-        public static void Map(WebApplication app, Ca ca, string tspPolicy)
+        const string TspPolicy = "1.2.804.2.1.1.1.2.3.1";
+
+        public static void Map(WebApplication app, Ca ca)
         {
             app.MapGet("/crl/ca.crl", () => Results.Bytes(ca.Crl(), "application/pkix-crl"));
             app.MapPost("/services/ocsp", async (HttpRequest q) => Results.Bytes(Ocsp(ca, await Body(q)), "application/ocsp-response"));
-            app.MapPost("/services/tsp", async (HttpRequest q) => Results.Bytes(Tsp(ca, tspPolicy, await Body(q)), "application/timestamp-reply"));
+            app.MapPost("/services/tsp", async (HttpRequest q) => Results.Bytes(Tsp(ca, await Body(q)), "application/timestamp-reply"));
             app.MapPost("/services/cmp", async (HttpRequest q) =>
             {
                 var answer = Cmp(ca, await Body(q));
@@ -75,7 +76,7 @@ namespace CaServer
             catch (Exception) { return false; }
         }
 
-        static byte[] Tsp(Ca ca, string policy, byte[] body)
+        static byte[] Tsp(Ca ca, byte[] body)
         {
             var w = new AsnWriter(AsnEncodingRules.DER);
             using (w.PushSequence())
@@ -89,7 +90,7 @@ namespace CaServer
                 else
                 {
                     using (w.PushSequence()) w.WriteInteger(0); // granted
-                    var info = new Rfc3161TimestampTokenInfo(req.RequestedPolicyId ?? new Oid(policy), req.HashAlgorithmId, req.GetMessageHash(),
+                    var info = new Rfc3161TimestampTokenInfo(req.RequestedPolicyId ?? new Oid(TspPolicy), req.HashAlgorithmId, req.GetMessageHash(),
                         RandomNumberGenerator.GetBytes(8).Select((b, i) => i == 0 ? (byte)(b & 0x7F) : b).ToArray(), DateTimeOffset.UtcNow,
                         nonce: req.GetNonce());
                     var cms = new SignedCms(new ContentInfo(new Oid("1.2.840.113549.1.9.16.1.4"), info.Encode()));
