@@ -10,9 +10,12 @@ using System.Security.Cryptography.X509Certificates;
 using CAWebApi.Model;
 using CAWebApi.Model.Enum;
 using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.UA;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Digests;
 using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Crypto.Signers;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
@@ -45,7 +48,7 @@ namespace CaServer
 
     public class Ca
     {
-        public const string Signature = "SHA256WITHECDSA";
+        public const string Signature = "SHA256WITHECDSA", DstuOid = "1.2.804.2.1.1.1.1.3.1.1";
         static readonly Dictionary<string, int> Usages = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase)
         {
             { "digitalSignature", KeyUsage.DigitalSignature }, { "nonRepudiation", KeyUsage.NonRepudiation },
@@ -140,11 +143,46 @@ namespace CaServer
             catch (Exception e) { throw new FormatException("Not a PKCS#10 request", e); }
         }
 
-        // false only when the signature was checked and is wrong; keys BouncyCastle can't check pass
+        // false when the signature is wrong or of no algorithm known here
         static bool Verified(Func<bool> check)
         {
             try { return check(); }
-            catch (Exception) { return true; }
+            catch (Exception) { return false; }
+        }
+
+        // GOST 34.311 of the data under the S-box of the key's DSTU 4145 parameters
+        static byte[] Gost(SubjectPublicKeyInfo spki, byte[] data)
+        {
+            var dke = Dstu4145Params.GetInstance(spki.Algorithm.Parameters).Dke ?? Dstu4145Params.GetDefaultDke();
+            return DigestUtilities.DoFinal(new Gost3411Digest(dke.GetOctets().SelectMany(b => new[] { (byte)(b >> 4), (byte)(b & 15) }).ToArray()), data);
+        }
+
+        // a DSTU 4145 signature as Ukrainian keys make it (BouncyCastle has no signer by that OID):
+        // r and s, each little-endian, over the GOST 34.311 hash
+        static bool Dstu(SubjectPublicKeyInfo spki, byte[] hash, byte[] rs)
+        {
+            BigInteger Half(int k) => new BigInteger(1, rs.Skip(k * rs.Length / 2).Take(rs.Length / 2).Reverse().ToArray());
+            var v = new Dstu4145Signer();
+            v.Init(false, PublicKeyFactory.CreateKey(spki));
+            return v.VerifySignature(hash, Half(0), Half(1));
+        }
+
+        // a request's signature; with DSTU 4145, r and s in an OCTET STRING
+        static bool Verify(Pkcs10CertificationRequest p10)
+        {
+            var spki = p10.GetCertificationRequestInfo().SubjectPublicKeyInfo;
+            return p10.SignatureAlgorithm.Algorithm.Id != DstuOid ? p10.Verify()
+                : Dstu(spki, Gost(spki, p10.GetCertificationRequestInfo().GetDerEncoded()), Asn1OctetString.GetInstance(p10.GetSignatureOctets()).GetOctets());
+        }
+
+        // a CMS signer by the certificate's key; with DSTU 4145 its signed attributes carry the content's hash
+        static bool Verify(SignerInformation signer, BcCertificate cert, byte[] content)
+        {
+            var spki = cert.SubjectPublicKeyInfo;
+            if (spki.Algorithm.Algorithm.Id != DstuOid) return signer.Verify(cert);
+            var digest = signer.SignedAttributes?[Org.BouncyCastle.Asn1.Cms.CmsAttributes.MessageDigest];
+            return digest != null && Asn1OctetString.GetInstance(digest.AttrValues[0]).GetOctets().SequenceEqual(Gost(spki, content))
+                && Dstu(spki, Gost(spki, signer.GetEncodedSignedAttributes()), signer.GetSignature());
         }
 
         static string Cn(X509Name name)
@@ -176,7 +214,7 @@ namespace CaServer
             var r = new Request { UserId = UserOf(info.Subject), TemplateName = template.Name, Status = RequestStatus.Refused };
             bool complete = (template.MandatoryFields ?? new List<string>()).All(f =>
                 X509Name.DefaultLookup.TryGetValue(f.ToLowerInvariant(), out var oid) && info.Subject.GetValueList(oid).Count > 0);
-            if (r.UserId == 0 || !complete || !Verified(p10.Verify)) return Add(r);
+            if (r.UserId == 0 || !complete || !Verified(() => Verify(p10))) return Add(r);
 
             var now = DateTime.UtcNow;
             var exts = p10.GetRequestedExtensions();
@@ -242,7 +280,7 @@ namespace CaServer
                 r.UserId = c.Model.UserId;
                 r.TemplateName = c.Model.TemplateName;
                 var signer = new CmsSignedData(model.EncodedRequest).GetSignerInfos().GetSigners().FirstOrDefault();
-                if (signer != null && (ski == null || ski.SequenceEqual(c.Ski)) && Verified(() => signer.Verify(c.Cert))
+                if (signer != null && (ski == null || ski.SequenceEqual(c.Ski)) && Verified(() => Verify(signer, c.Cert, cms.ContentInfo.Content))
                     && Change(c, ChangeCertStatus.Revoke, reason))
                     r.Status = RequestStatus.Certified;
             }

@@ -99,14 +99,13 @@ namespace Security.Tests.Cms
             Assert.True(got.verifyAll());
             Assert.Equal(req, got.getContent());
 
-            // the CA (stand-in) certifies the signed request; one with a changed byte is refused (the stand-in checks RSA and ECDSA signatures)
+            // the CA (stand-in) certifies the signed request; one with a changed byte is refused
             var rc = new RequestClient(ca.Url);
             int id = rc.CreateRegisteredRequest(new RequestModel { EncodedRequest = signed, TemplateName = "DstuSign" });
             Certificate issued = new Certificate(rc.GetCertificateForRequest(id).EncodedCertificate);
             Assert.Equal(cert.getSubjectDN(), issued.getSubjectDN());
             Assert.Equal(pk2.getPublicKeyInfo(), issued.getPublicKeyInfo());
             Assert.Equal(cert2.getSubjectKeyIdentifier(), issued.getSubjectKeyIdentifier());
-            if (kind == "DSTU") return;
             signed[System.MemoryExtensions.IndexOf(signed, req) + req.Length - 90] ^= 1;
             id = rc.CreateRegisteredRequest(new RequestModel { EncodedRequest = signed, TemplateName = "DstuSign" });
             Assert.Equal(CAWebApi.Model.Enum.RequestStatus.Refused, rc.GetRequestStatus(id));
