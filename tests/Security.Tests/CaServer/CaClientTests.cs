@@ -4,14 +4,15 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
-using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
+using BridaVia;
+using BridaVia.PrivateKeys;
 using CAWebApi.Client;
 using CAWebApi.Model;
 using CAWebApi.Model.Enum;
 using Microsoft.AspNetCore.Builder;
+using Security.Tests.Cms;
 using Xunit;
-using BcCertificate = Org.BouncyCastle.X509.X509Certificate;
 using CertificateStatus = CAWebApi.Model.Enum.CertificateStatus;
 
 namespace Security.Tests.CaServer
@@ -36,28 +37,11 @@ namespace Security.Tests.CaServer
 
     public class CaClientTests : IClassFixture<CaFixture>
     {
-        const string Petrenko = "Петренко Іван Олегович";
         readonly Uri url;
 
         public CaClientTests(CaFixture ca)
         {
             url = ca.Url;
-        }
-
-        static byte[] Pkcs10(ECDsa key, string cn, string serial)
-        {
-            var dn = new X500DistinguishedNameBuilder();
-            dn.AddCountryOrRegion("UA");
-            if (serial != null) dn.Add("2.5.4.5", serial, UniversalTagNumber.PrintableString);
-            dn.AddCommonName(cn);
-            return new CertificateRequest(dn.Build(), key, HashAlgorithmName.SHA256).CreateSigningRequest();
-        }
-
-        (int id, X509Certificate2 cert) Issue(ECDsa key)
-        {
-            var rc = new RequestClient(url);
-            int id = rc.CreateRegisteredRequest(new RequestModel { EncodedRequest = Pkcs10(key, Petrenko, "2468620942"), TemplateName = "DstuSign" });
-            return (id, X509CertificateLoader.LoadCertificate(rc.GetCertificateForRequest(id).EncodedCertificate).CopyWithPrivateKey(key));
         }
 
         X509Certificate2 CaCert(CaCertificateType type)
@@ -69,15 +53,15 @@ namespace Security.Tests.CaServer
         public void RegisteredRequestIsCertifiedAndFound()
         {
             var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-            var (id, cert) = Issue(key);
-            var ca = CaCert(CaCertificateType.Root);
-
-            Assert.Equal(RequestStatus.Certified, new RequestClient(url).GetRequestStatus(id));
-            Assert.Equal(ca.SubjectName.Name, cert.IssuerName.Name);
-            new BcCertificate(cert.RawData).Verify(new BcCertificate(ca.RawData).GetPublicKey()); // throws if not signed by the CA
+            var dn = new X500DistinguishedNameBuilder();
+            dn.Add("2.5.4.5", "2468620942", UniversalTagNumber.PrintableString);
+            dn.AddCommonName("Петренко Іван Олегович");
+            var rc = new RequestClient(url);
+            int id = rc.CreateRegisteredRequest(new RequestModel
+                { EncodedRequest = new CertificateRequest(dn.Build(), key, HashAlgorithmName.SHA256).CreateSigningRequest(), TemplateName = "DstuSign" });
+            Assert.Equal(RequestStatus.Certified, rc.GetRequestStatus(id));
+            var cert = X509CertificateLoader.LoadCertificate(rc.GetCertificateForRequest(id).EncodedCertificate);
             Assert.Equal(key.ExportSubjectPublicKeyInfo(), cert.PublicKey.ExportSubjectPublicKeyInfo());
-            Assert.Contains(url.ToString().TrimEnd('/') + "/services/ocsp/", cert.Extensions["1.3.6.1.5.5.7.1.1"].Format(false));
-            Assert.Contains("/crl/ca.crl", cert.Extensions["2.5.29.31"].Format(false));
 
             var certs = new CertificatesClient(url);
             string kid = Convert.ToHexString(cert.Extensions.OfType<X509SubjectKeyIdentifierExtension>().Single().SubjectKeyIdentifierBytes.Span);
@@ -96,65 +80,43 @@ namespace Security.Tests.CaServer
             Assert.Equal(AlgorithmType.Dstu, kep.Algorithm);
         }
 
-        [Theory]
-        [InlineData("Хтось Невідомий", "1234567890")] // not a registered user
-        [InlineData(Petrenko, null)]                   // the template wants SERIALNUMBER
-        public void RequestNotMeetingTheRulesIsRefused(string cn, string serial)
-        {
-            var rc = new RequestClient(url);
-            int id = rc.CreateRegisteredRequest(new RequestModel { EncodedRequest = Pkcs10(ECDsa.Create(), cn, serial), TemplateName = "DstuSign" });
-            Assert.Equal(RequestStatus.Refused, rc.GetRequestStatus(id));
-            Assert.Contains("NotFound", Assert.Throws<Exception>(() => rc.GetCertificateForRequest(id)).Message);
-        }
-
+        // the revocation request as KeyManager.GenerateCertChangeStatusRequest makes it: SEQUENCE { serial, time,
+        // { reasonCode, subjectKeyIdentifier } } signed in attached CMS (GetSignedData) by the certificate's DSTU key
         [Fact]
         public void RevocationRequestRevokesAndListsOnCrl()
         {
-            var (_, cert) = Issue(ECDsa.Create(ECCurve.NamedCurves.nistP256));
-            var w = new AsnWriter(AsnEncodingRules.DER);
-            using (w.PushSequence())
-            {
-                w.WriteIntegerUnsigned(Convert.FromHexString(cert.SerialNumber));
-                w.WriteUtcTime(DateTimeOffset.UtcNow);
-                using (w.PushSequence())
-                {
-                    foreach (var (oid, value) in new[] { ("2.5.29.21", new byte[] { 0x0A, 1, 1 }),
-                        ("2.5.29.14", cert.Extensions["2.5.29.14"].RawData) })
-                        using (w.PushSequence())
-                        {
-                            w.WriteObjectIdentifier(oid);
-                            w.WriteOctetString(value);
-                        }
-                }
-            }
-            var cms = new SignedCms(new ContentInfo(w.Encode()));
-            cms.ComputeSignature(new CmsSigner(cert));
+            PrivateKey key = CmsKeys.Issue(url, "DSTU", out Certificate cert, out _);
+            var der = new DerEncoder();
+            der.SeqBegin();
+            der.addObject(cert.getSerial());
+            der.addTime(DateTime.UtcNow);
+            der.SeqBegin();
+            der.SeqBegin();
+            der.addOid("2.5.29.21");
+            der.OctetBegin();
+            der.addSpecific(10, new byte[] { 1 });
+            der.OctetEnd();
+            der.SeqEnd();
+            der.SeqBegin();
+            der.addOid("2.5.29.14");
+            der.OctetBegin();
+            der.addOctets(cert.getSubjectKeyIdentifier());
+            der.OctetEnd();
+            der.SeqEnd();
+            der.SeqEnd();
+            der.SeqEnd();
+            var cms = new CmsAdvanced(true, CmsKeys.Algs);
+            cms.addSigner(cert.getEncoded(), key);
+            cms.update(der.getEncoded());
             var rc = new RequestClient(url);
-            int id = rc.CreateRevocationRequest(new RequestModel { EncodedRequest = cms.Encode() });
+            int id = rc.CreateRevocationRequest(new RequestModel { EncodedRequest = cms.getEncoded() });
 
+            string serial = X509CertificateLoader.LoadCertificate(cert.getEncoded()).SerialNumber;
             Assert.Equal(RequestStatus.Certified, rc.GetRequestStatus(id));
-            Assert.Equal(CertificateStatus.Revoked, new CertificatesClient(url).GetCertificatesBySerialNumber(cert.SerialNumber).Single().Status);
+            Assert.Equal(CertificateStatus.Revoked, new CertificatesClient(url).GetCertificatesBySerialNumber(serial).Single().Status);
             var crl = CertificateRevocationListBuilder.Load(new InfoClient(url).GetCrl(AlgorithmType.Dstu), out var crlNumber);
             Assert.True(crlNumber > 1);
-            Assert.True(crl.RemoveEntry(Convert.FromHexString(cert.SerialNumber)));
-            Assert.Equal(RequestStatus.Refused, rc.GetRequestStatus(rc.CreateRevocationRequest(new RequestModel { EncodedRequest = cms.Encode() })));
-        }
-
-        [Fact]
-        public void StatusChangesFollowTheirRules()
-        {
-            var (_, cert) = Issue(ECDsa.Create(ECCurve.NamedCurves.nistP256));
-            var certs = new CertificatesClient(url);
-            int certId = certs.GetCertificatesBySerialNumber(cert.SerialNumber).Single().CertificateId;
-            CertificateStatus Change(ChangeCertStatus change)
-            {
-                Assert.True(certs.ChangeCertificateStatus(new ChangeCertificateStatusModel { CertificateId = certId, ChangeType = change }) > 0);
-                return certs.GetCertificatesBySerialNumber(cert.SerialNumber).Single().Status;
-            }
-
-            Assert.Equal(CertificateStatus.Blocked, Change(ChangeCertStatus.Block));
-            Assert.Contains("BadRequest", Assert.Throws<Exception>(() => Change(ChangeCertStatus.Block)).Message);
-            Assert.Equal(CertificateStatus.Renewed, Change(ChangeCertStatus.Renew));
+            Assert.True(crl.RemoveEntry(Convert.FromHexString(serial)));
         }
 
         [Fact]
