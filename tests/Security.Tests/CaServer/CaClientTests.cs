@@ -12,6 +12,7 @@ using CAWebApi.Model;
 using CAWebApi.Model.Enum;
 using Microsoft.AspNetCore.Builder;
 using Security.Tests.Cms;
+using Security.Tests.KeyStores;
 using Xunit;
 using CertificateStatus = CAWebApi.Model.Enum.CertificateStatus;
 
@@ -105,7 +106,7 @@ namespace Security.Tests.CaServer
             der.SeqEnd();
             der.SeqEnd();
             der.SeqEnd();
-            var cms = new CmsAdvanced(true, CmsKeys.Algs);
+            var cms = new CmsAdvanced(true, KeyFiles.Algs);
             cms.addSigner(cert.getEncoded(), key);
             cms.update(der.getEncoded());
             var rc = new RequestClient(url);

@@ -1,11 +1,11 @@
 using System;
 using BridaVia;
-using BridaVia.Algorithms;
 using BridaVia.KeyStores;
 using BridaVia.PrivateKeys;
 using CAWebApi.Client;
 using CAWebApi.Model;
 using Security.Tests.BridaVia;
+using Security.Tests.KeyStores;
 
 namespace Security.Tests.Cms
 {
@@ -14,15 +14,12 @@ namespace Security.Tests.Cms
     internal static class CmsKeys
     {
         internal const string Pass = "пароль-1";
-        internal static readonly CryptoAlgorithmFactory Algs = new InternationalAlgFactory();
 
         // KeyManager.GenKey on a new store (one slot)
         internal static PrivateKey Generate(string kind, bool toEnc, out KeyStorePKCS12 store)
         {
-            store = new KeyStorePKCS12(Algs);
-            store.changePassword(0, null, Pass);
-            store.login(0, Pass);
-            return kind == "DSTU" ? store.generatePrivateKey(0, toEnc ? "dstuEnc_1" : "dstuSign_1", toEnc, "1.2.804.2.1.1.1.1.3.1.1", 257, null)
+            store = Pkcs12Tests.NewStore(Pass);
+            return kind == "DSTU" ? store.generatePrivateKey(0, toEnc ? "dstuEnc_1" : "dstuSign_1", toEnc, KeyFiles.Dstu, 257, null)
                 : kind == "RSA" ? store.generatePrivateKey(0, "rsa", toEnc, "1.2.840.113549.1.1.1", 2048, null)
                 : store.generatePrivateKey(0, "ecdsa", toEnc, "1.2.840.10045.2.1", 256, null);
         }
@@ -31,7 +28,7 @@ namespace Security.Tests.Cms
         internal static PrivateKey Stored(KeyStorePKCS12 store, PrivateKey key, Certificate cert)
         {
             store.setCertificate(0, key, cert);
-            var saved = new KeyStorePKCS12(store.getEncoded(0), Algs);
+            var saved = new KeyStorePKCS12(store.getEncoded(0), KeyFiles.Algs);
             int slot = saved.findSlot(cert);
             saved.login(slot, Pass);
             return saved.getPrivateKey(slot, cert);
@@ -44,16 +41,18 @@ namespace Security.Tests.Cms
             return Stored(store, key, cert);
         }
 
+        // the CA stand-in certifies a registered user's request (RequestClient)
+        internal static CertificateModel Certify(Uri ca, byte[] request)
+        {
+            var rc = new RequestClient(ca);
+            return rc.GetCertificateForRequest(rc.CreateRegisteredRequest(new RequestModel { EncodedRequest = request, TemplateName = "DstuSign" }));
+        }
+
         // the certificate the CA stand-in issues for the key's request
         internal static PrivateKey Issue(Uri ca, string kind, out Certificate cert, out int certificateId)
         {
             PrivateKey key = Generate(kind, false, out KeyStorePKCS12 store);
-            var rc = new RequestClient(ca);
-            int id = rc.CreateRegisteredRequest(new RequestModel
-            {
-                EncodedRequest = Pkcs10Tests.NewRequest(key, "Петренко Іван Олегович", "2468620942", false).getEncoded(), TemplateName = "DstuSign"
-            });
-            CertificateModel m = rc.GetCertificateForRequest(id);
+            CertificateModel m = Certify(ca, Pkcs10Tests.NewRequest(key, "Петренко Іван Олегович", "2468620942", false).getEncoded());
             cert = new Certificate(m.EncodedCertificate);
             certificateId = m.CertificateId;
             return Stored(store, key, cert);

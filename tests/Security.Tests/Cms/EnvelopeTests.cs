@@ -6,6 +6,7 @@ using System.Text;
 using BridaVia;
 using BridaVia.Algorithms;
 using BridaVia.PrivateKeys;
+using Security.Tests.KeyStores;
 using Xunit;
 
 namespace Security.Tests.Cms
@@ -56,7 +57,7 @@ namespace Security.Tests.Cms
             }
             if (attached) { env.update(Doc, 0, 7); env.update(Doc, 7, Doc.Length - 7); }
             env.setContentEncryptionAlg(contentOid, contentOid.StartsWith("1.2.804") ? GostParams : null);
-            byte[] p7e = env.getEncoded(CmsKeys.Algs);
+            byte[] p7e = env.getEncoded(KeyFiles.Algs);
             byte[] enc = attached ? null : Stream(env.newContentEncryptor(), Doc, true);
 
             CmsEnveloped got = new CmsEnveloped(p7e);
@@ -66,14 +67,14 @@ namespace Security.Tests.Cms
             {
                 int ind = ids.FindIndex(x => certs[k].isMyIdentifier(x));
                 Assert.Equal(k, ind);
-                byte[] plain = attached ? got.decrypt(ind, keys[k], CmsKeys.Algs) : Stream(got.newContentDecryptor(ind, keys[k], CmsKeys.Algs), enc, false);
+                byte[] plain = attached ? got.decrypt(ind, keys[k], KeyFiles.Algs) : Stream(got.newContentDecryptor(ind, keys[k], KeyFiles.Algs), enc, false);
                 Assert.Equal(Doc, plain);
             }
 
             // someone else's key of the same kind: not among the recipients, and refused when tried anyway
             PrivateKey other = CmsKeys.Make(kinds.Split(' ')[0], out Certificate oc, 9, true);
             Assert.DoesNotContain(ids, x => oc.isMyIdentifier(x));
-            Assert.ThrowsAny<Exception>(() => got.newContentDecryptor(0, other, CmsKeys.Algs));
+            Assert.ThrowsAny<Exception>(() => got.newContentDecryptor(0, other, KeyFiles.Algs));
         }
     }
 }

@@ -1,10 +1,10 @@
-using System;
 using BridaVia;
 using BridaVia.KeyStores;
 using BridaVia.PrivateKeys;
 using CAWebApi.Client;
 using CAWebApi.Model;
 using Security.Tests.CaServer;
+using Security.Tests.KeyStores;
 using Xunit;
 
 namespace Security.Tests.Cms
@@ -89,12 +89,12 @@ namespace Security.Tests.Cms
             // SignRequest / SignReissueReq: the request signed in attached CMS by the slot's current certificate and its key
             Certificate current = store.getCertificates(0, true, 0, null)[0];
             Assert.True(current.isEqualTo(cert));
-            CmsAdvanced cms = new CmsAdvanced(true, CmsKeys.Algs);
+            CmsAdvanced cms = new CmsAdvanced(true, KeyFiles.Algs);
             cms.addSigner(current.getEncoded(), store.getPrivateKey(0, current));
             byte[] req = re.getEncoded();
             cms.update(req);
             byte[] signed = cms.getEncoded();
-            CmsAdvanced got = new CmsAdvanced(signed, CmsKeys.Algs);
+            CmsAdvanced got = new CmsAdvanced(signed, KeyFiles.Algs);
             got.verifyBegin(null);
             Assert.True(got.verifyAll());
             Assert.Equal(req, got.getContent());

@@ -1,6 +1,7 @@
 using System.Text;
 using BridaVia;
 using BridaVia.PrivateKeys;
+using Security.Tests.KeyStores;
 using Xunit;
 
 namespace Security.Tests.Cms
@@ -12,7 +13,7 @@ namespace Security.Tests.Cms
 
         static CmsAdvanced Open(byte[] der, bool attached, byte[] doc)
         {
-            CmsAdvanced cms = new CmsAdvanced(der, CmsKeys.Algs);
+            CmsAdvanced cms = new CmsAdvanced(der, KeyFiles.Algs);
             cms.verifyBegin(null);
             if (!attached) cms.verifyUpdate(doc);
             return cms;
@@ -25,14 +26,14 @@ namespace Security.Tests.Cms
         public void SignedThenCosignedVerifiesAndAChangedByteDoesNot(string first, string second, bool attached)
         {
             PrivateKey pk1 = CmsKeys.Make(first, out Certificate c1, 1), pk2 = CmsKeys.Make(second, out Certificate c2, 2);
-            CmsAdvanced cms = new CmsAdvanced(attached, CmsKeys.Algs);
+            CmsAdvanced cms = new CmsAdvanced(attached, KeyFiles.Algs);
             cms.addSigner(c1.getEncoded(), pk1);
             cms.update(Doc[..10]);
             cms.update(Doc[10..]);
             byte[] der = cms.getEncoded();
 
             // a second signer on the existing signature, as GetSecondSignedData feeds it
-            CmsAdvanced existing = new CmsAdvanced(der, CmsKeys.Algs);
+            CmsAdvanced existing = new CmsAdvanced(der, KeyFiles.Algs);
             existing.addSigner(c2.getEncoded(), pk2);
             existing.update(existing.isContentAttached() ? existing.getContent() : Doc);
             der = existing.getEncoded();

@@ -9,6 +9,7 @@ using BridaVia.Transport;
 using CAWebApi.Client;
 using CAWebApi.Model.Enum;
 using Security.Tests.CaServer;
+using Security.Tests.KeyStores;
 using Xunit;
 
 namespace Security.Tests.Cms
@@ -36,7 +37,7 @@ namespace Security.Tests.Cms
         static CmsAdvanced Signed(string kind, string tspUrl, CmsAdvanced cms = null)
         {
             PrivateKey pk = CmsKeys.Make(kind, out Certificate cert);
-            cms = cms ?? new CmsAdvanced(false, CmsKeys.Algs);
+            cms = cms ?? new CmsAdvanced(false, KeyFiles.Algs);
             cms.addSigner(cert.getEncoded(), pk);
             cms.update(Encoding.UTF8.GetBytes("Документ з позначкою часу"));
             cms.setSignatureTimeStampServer(new HttpTransport("", Convert.ToInt32(0), "", ""), tspUrl);
@@ -52,8 +53,8 @@ namespace Security.Tests.Cms
             DateTime before = DateTime.UtcNow.AddSeconds(-2);
             byte[] first = Signed(kind, ca.Url + "services/tsp/").getEncoded();
             // a second signer stamped in turn; the first one's stamp stays as it was
-            CmsAdvanced cms = new CmsAdvanced(Signed("RSA", ca.Url + "services/tsp/", new CmsAdvanced(first, CmsKeys.Algs)).getEncoded(), CmsKeys.Algs);
-            Assert.Equal(new CmsAdvanced(first, CmsKeys.Algs).getSigner(0).getUnsignedAttribute(Tst), cms.getSigner(0).getUnsignedAttribute(Tst));
+            CmsAdvanced cms = new CmsAdvanced(Signed("RSA", ca.Url + "services/tsp/", new CmsAdvanced(first, KeyFiles.Algs)).getEncoded(), KeyFiles.Algs);
+            Assert.Equal(new CmsAdvanced(first, KeyFiles.Algs).getSigner(0).getUnsignedAttribute(Tst), cms.getSigner(0).getUnsignedAttribute(Tst));
 
             // CheckPage: each stamp's token, its TSP certificate's path (trusted folder) and the time
             var cache = new CertificateDirHttpCache(dir, dir, null, 0, null, null);
@@ -69,7 +70,7 @@ namespace Security.Tests.Cms
             // a stamp that does not cover the signature (one byte of the signature changed) is refused with status 5
             byte[] der = cms.getEncoded(), sig = cms.getSigner(0).getSignature();
             der[System.MemoryExtensions.IndexOf(der, sig) + 7] ^= 1;
-            Assert.False(new CmsAdvanced(der, CmsKeys.Algs).validateTimeStamp(0, cache, new UkraineStdPolicy(), out _, out res));
+            Assert.False(new CmsAdvanced(der, KeyFiles.Algs).validateTimeStamp(0, cache, new UkraineStdPolicy(), out _, out res));
             Assert.Equal(5, res);
         }
 

@@ -8,6 +8,7 @@ using CAWebApi.Client;
 using CAWebApi.Model;
 using CAWebApi.Model.Enum;
 using Security.Tests.CaServer;
+using Security.Tests.KeyStores;
 using Xunit;
 
 namespace Security.Tests.Cms
@@ -38,7 +39,7 @@ namespace Security.Tests.Cms
 
         static byte[] Sign(PrivateKey pk, Certificate cert)
         {
-            CmsAdvanced cms = new CmsAdvanced(false, CmsKeys.Algs);
+            CmsAdvanced cms = new CmsAdvanced(false, KeyFiles.Algs);
             cms.addSigner(cert.getEncoded(), pk);
             cms.update(Doc);
             return cms.getEncoded();
@@ -47,12 +48,12 @@ namespace Security.Tests.Cms
         // CheckPage's steps for a detached signature; the validation result of the first signer, or the signer's status when the signature fails
         int Check(byte[] p7s, byte[] doc, bool preferOcsp)
         {
-            CmsAdvanced cms = new CmsAdvanced(p7s, CmsKeys.Algs);
+            CmsAdvanced cms = new CmsAdvanced(p7s, KeyFiles.Algs);
             cms.verifyBegin(null);
             cms.verifyUpdate(doc);
             if (!cms.verifyAll()) return 100 + cms.getSigner(0).getVerificationStatus();
             var cache = new CertificateDirHttpCache(trusted, intermediate, null, 0, null, null);
-            var validator = new CertificatePathValidator(CmsKeys.Algs, cache, preferOcsp);
+            var validator = new CertificatePathValidator(KeyFiles.Algs, cache, preferOcsp);
             validator.validate(cms.getSigner(0).getCertificate(), DateTime.MinValue, new UkraineStdPolicy(), out int res);
             return res;
         }

@@ -17,6 +17,7 @@ using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Crypto.Signers;
 using Org.BouncyCastle.Math;
 using Security.Tests.BridaVia;
+using Security.Tests.KeyStores;
 using Xunit;
 
 namespace Security.Tests.DstuToken
@@ -26,8 +27,7 @@ namespace Security.Tests.DstuToken
     // One module per process (a second C_Initialize is refused), so one store and one key for all the tests.
     public class DstuTokenTests
     {
-        const string Pin = "12345678", DstuOid = "1.2.804.2.1.1.1.1.3.1.1";
-        static readonly CryptoAlgorithmFactory Algs = new InternationalAlgFactory();
+        const string Pin = "12345678";
         static readonly byte[] Msg = Encoding.UTF8.GetBytes("Заява на сертифікат / a request for a certificate");
         static readonly Lazy<KeyStorePKCS11> store = new Lazy<KeyStorePKCS11>(() => new KeyStorePKCS11(Module()));
         static readonly Lazy<PrivateKey> key = new Lazy<PrivateKey>(() => Generate("dstuEnc_test"));
@@ -58,7 +58,7 @@ namespace Security.Tests.DstuToken
         static PrivateKey Generate(string label)
         {
             Login();
-            return store.Value.generatePrivateKey(Slot, label, true, DstuOid, 257, null);
+            return store.Value.generatePrivateKey(Slot, label, true, KeyFiles.Dstu, 257, null);
         }
 
         static byte[] Certificate(PrivateKey pk) => TestPki.MakeUser(pk.getPublicKeyInfo(), new byte[] { 0x41 }).RawData;
@@ -85,7 +85,7 @@ namespace Security.Tests.DstuToken
         {
             PrivateKey pk = Generate("dstuSign_test");
             var spki = SubjectPublicKeyInfo.GetInstance(pk.getPublicKeyInfo());
-            Assert.Equal(DstuOid, spki.Algorithm.Algorithm.Id);
+            Assert.Equal(KeyFiles.Dstu, spki.Algorithm.Algorithm.Id);
             Assert.Equal("1.2.804.2.1.1.1.1.3.1.1.2.6", Dstu4145Params.GetInstance(spki.Algorithm.Parameters).NamedCurve.Id);  // m = 257
             Assert.Equal(2 + 33, spki.PublicKey.GetOctets().Length);
             // the store finds it again by its label and by its certificate
@@ -103,7 +103,7 @@ namespace Security.Tests.DstuToken
             csr.addExtensionSubjectKeyId();
             var req = CertificationRequest.GetInstance(csr.getEncoded());
             byte[] info = req.GetCertificationRequestInfo().GetDerEncoded(), sig = req.Signature.GetOctets();
-            Assert.Equal(DstuOid, req.SignatureAlgorithm.Algorithm.Id);
+            Assert.Equal(KeyFiles.Dstu, req.SignatureAlgorithm.Algorithm.Id);
             Assert.True(Verifies(req.GetCertificationRequestInfo().SubjectPublicKeyInfo, info, sig));
             sig[sig.Length - 1] ^= 1;
             Assert.False(Verifies(req.GetCertificationRequestInfo().SubjectPublicKeyInfo, info, sig));
@@ -120,7 +120,7 @@ namespace Security.Tests.DstuToken
             byte[] der = cms.getEncoded();
             for (int bad = 0; bad < 2; bad++) {
                 CmsSigned check = new CmsSigned(der);
-                check.verifyBegin(Algs, null);
+                check.verifyBegin(KeyFiles.Algs, null);
                 Assert.Equal(bad == 0, check.verifyAll());
                 der[der.Length - 3] ^= 1;   // inside the signature value
             }
@@ -138,7 +138,7 @@ namespace Security.Tests.DstuToken
             env.setContentEncryptionAlg(contentOid, null);
             env.addRecipient(Certificate(key.Value), schema);
             env.update(Msg);
-            Assert.Equal(Msg, new CmsEnveloped(env.getEncoded(Algs)).decrypt(0, key.Value, Algs));
+            Assert.Equal(Msg, new CmsEnveloped(env.getEncoded(KeyFiles.Algs)).decrypt(0, key.Value, KeyFiles.Algs));
         }
 
         [Fact]

@@ -3,10 +3,8 @@ using BridaVia;
 using BridaVia.KeyStores;
 using BridaVia.PrivateKeys;
 using BridaVia.Transport;
-using CAWebApi.Client;
-using CAWebApi.Model;
-using CAWebApi.Model.Enum;
 using Security.Tests.CaServer;
+using Security.Tests.Cms;
 using Xunit;
 
 namespace Security.Tests.KeyStores
@@ -19,14 +17,6 @@ namespace Security.Tests.KeyStores
         public CmpTests(CaFixture ca)
         {
             url = ca.Url;
-        }
-
-        Certificate Certify(PrivateKey key)
-        {
-            var rc = new RequestClient(url);
-            int id = rc.CreateRegisteredRequest(new RequestModel { EncodedRequest = KeyFiles.Request(key, "Петренко Іван Олегович", 0xC0).getEncoded(), TemplateName = "DstuSign" });
-            Assert.Equal(RequestStatus.Certified, rc.GetRequestStatus(id));
-            return new Certificate(rc.GetCertificateForRequest(id).EncodedCertificate);
         }
 
         [Theory]
@@ -48,7 +38,7 @@ namespace Security.Tests.KeyStores
                     : KeyFiles.Dat(key, KeyFiles.DstuKey(), "secret-1", out _));
                 ks.login(0, "secret-1");
             }
-            Certificate cert = Certify(key);
+            Certificate cert = new Certificate(CmsKeys.Certify(url, KeyFiles.Request(key, "Петренко Іван Олегович", 0xC0).getEncoded()).EncodedCertificate);
             Assert.Equal(1, ks.findAssociatedCertificatesByCMP(0, new HttpTransport(null, 0, null, null), url.ToString().TrimEnd('/')));
             Certificate found = Assert.Single(ks.getCertificates(0, true, KeyStore.USAGE_SIGN, null));
             Assert.True(found.isEqualTo(cert));

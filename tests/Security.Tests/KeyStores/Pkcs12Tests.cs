@@ -69,7 +69,7 @@ namespace Security.Tests.KeyStores
             pk.signatureUpdate(Data);
             byte[] sig = pk.signatureGet();
             bool dstu = pk.getSignatureOid().StartsWith("1.2.804");
-            MessageVerifierAlg v = Algs.getVerifierAlg(pk.getDigestOid(), null, dstu ? "1.2.804.2.1.1.1.1.3.1.1" : pk.getHashWithSignOid(), null, cert);
+            MessageVerifierAlg v = Algs.getVerifierAlg(pk.getDigestOid(), null, dstu ? KeyFiles.Dstu : pk.getHashWithSignOid(), null, cert);
             v.update(Data, 0, Data.Length);
             Assert.True(v.verify(sig));
         }
