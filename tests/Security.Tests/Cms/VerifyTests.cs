@@ -45,13 +45,13 @@ namespace Security.Tests.Cms
             return cms.getEncoded();
         }
 
-        // CheckPage's steps for a detached signature; the validation result of the first signer, or the signer's status when the signature fails
-        int Check(byte[] p7s, byte[] doc, bool preferOcsp)
+        // CheckPage's steps for a detached signature; the validation result of the first signer
+        int Check(byte[] p7s, bool preferOcsp)
         {
             CmsAdvanced cms = new CmsAdvanced(p7s, KeyFiles.Algs);
             cms.verifyBegin(null);
-            cms.verifyUpdate(doc);
-            if (!cms.verifyAll()) return 100 + cms.getSigner(0).getVerificationStatus();
+            cms.verifyUpdate(Doc);
+            Assert.True(cms.verifyAll());
             var cache = new CertificateDirHttpCache(trusted, intermediate, null, 0, null, null);
             var validator = new CertificatePathValidator(KeyFiles.Algs, cache, preferOcsp);
             validator.validate(cms.getSigner(0).getCertificate(), DateTime.MinValue, new UkraineStdPolicy(), out int res);
@@ -66,23 +66,20 @@ namespace Security.Tests.Cms
         {
             PrivateKey pk = CmsKeys.Issue(ca.Url, kind, out Certificate cert, out int certId);
             byte[] p7s = Sign(pk, cert);
-            Assert.Equal(0, Check(p7s, Doc, preferOcsp));
+            Assert.Equal(0, Check(p7s, preferOcsp));
             new CertificatesClient(ca.Url).ChangeCertificateStatus(new ChangeCertificateStatusModel
             {
                 CertificateId = certId, ChangeType = ChangeCertStatus.Revoke, Reason = CrlReason.KeyCompromise
             });
-            Assert.Equal(-1, Check(p7s, Doc, preferOcsp));
+            Assert.Equal(-1, Check(p7s, preferOcsp));
         }
 
+        // a signer whose CA the folders do not hold (a changed byte's status 5 is SignTests' case)
         [Fact]
-        public void ChangedByteAndUnknownIssuerAreReported()
+        public void UnknownIssuerIsReported()
         {
-            PrivateKey pk = CmsKeys.Issue(ca.Url, "DSTU", out Certificate cert, out _);
-            byte[] bad = (byte[])Doc.Clone();
-            bad[0] ^= 1;
-            Assert.Equal(105, Check(Sign(pk, cert), bad, true));   // the signature does not match: status 5
-            pk = CmsKeys.Make("ECDSA", out cert);                   // issued by a CA the folders do not hold
-            Assert.Equal(-8, Check(Sign(pk, cert), Doc, true));
+            PrivateKey pk = CmsKeys.Make("ECDSA", out Certificate cert);
+            Assert.Equal(-8, Check(Sign(pk, cert), true));
         }
     }
 }
