@@ -117,12 +117,11 @@ namespace CaServer
         }
     }
 
-    // byte[] as RestSharp's JSON writes it (an array of numbers) or as a base64 string
+    // byte[] read as RestSharp's JSON writes it (an array of numbers), written as base64 (what Newtonsoft reads)
     public class BytesConverter : JsonConverter<byte[]>
     {
         public override byte[] Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
         {
-            if (reader.TokenType == JsonTokenType.String) return reader.GetBytesFromBase64();
             var bytes = new System.Collections.Generic.List<byte>();
             while (reader.Read() && reader.TokenType != JsonTokenType.EndArray) bytes.Add(reader.GetByte());
             return bytes.ToArray();
