@@ -122,9 +122,8 @@ namespace CaServer
         // req[8] = number of key identifiers (1 or 2), req[12..44) and req[44..76) the identifiers (zero-padded),
         // req[108] = 1 to add the CA's certificate, req[112] = 1 to add its TSP and OCSP ones too.
         // It reads the answer's SEQUENCE { OID, [0] { OCTET STRING } }, skips 8 bytes and takes the rest as
-        // CMS SignedData whose certificates it searches by subject key identifier. Those 8 bytes (never read
-        // there) carry here 13 and the number of certificates found, little-endian; with none found the
-        // answer holds only them, which that code takes as no answer.
+        // CMS SignedData whose certificates it searches by subject key identifier. Those 8 bytes are never read
+        // there (zeros here); with none found the answer holds only them, which that code takes as no answer.
         static byte[] Cmp(Ca ca, byte[] body)
         {
             byte[] req;
@@ -145,8 +144,6 @@ namespace CaServer
                     && kid.Skip(c.Ski.Length).All(b => b == 0) && !found.Contains(c)));
             }
             var answer = new byte[8];
-            answer[0] = 13;
-            BitConverter.TryWriteBytes(new Span<byte>(answer, 4, 4), found.Count);
             if (found.Count > 0)
             {
                 var signer = new CmsSigner(SubjectIdentifierType.IssuerAndSerialNumber, ca.Root) { IncludeOption = X509IncludeOption.None };
