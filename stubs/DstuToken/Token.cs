@@ -32,18 +32,18 @@ namespace DstuToken
         public Mechanisms.SignOp Sign;  // the signing operation of C_SignInit
     }
 
-    static partial class Token
+    static class Token
     {
         public const ulong Slot = 1;
         public const uint OK = 0, SLOT_ID_INVALID = 3, GENERAL_ERROR = 5, ARGUMENTS_BAD = 7, ATTRIBUTE_READ_ONLY = 0x10, ATTRIBUTE_SENSITIVE = 0x11,
-            ATTRIBUTE_TYPE_INVALID = 0x12, ATTRIBUTE_VALUE_INVALID = 0x13, FUNCTION_NOT_SUPPORTED = 0x54, KEY_HANDLE_INVALID = 0x60,
+            ATTRIBUTE_TYPE_INVALID = 0x12, KEY_HANDLE_INVALID = 0x60,
             KEY_TYPE_INCONSISTENT = 0x63, KEY_FUNCTION_NOT_PERMITTED = 0x68, MECHANISM_INVALID = 0x70, MECHANISM_PARAM_INVALID = 0x71,
             OBJECT_HANDLE_INVALID = 0x82, OPERATION_ACTIVE = 0x90, OPERATION_NOT_INITIALIZED = 0x91, PIN_INCORRECT = 0xA0,
             PIN_LEN_RANGE = 0xA2, SESSION_HANDLE_INVALID = 0xB3, SESSION_PARALLEL_NOT_SUPPORTED = 0xB4, SESSION_READ_ONLY = 0xB5,
             TEMPLATE_INCOMPLETE = 0xD0, USER_ALREADY_LOGGED_IN = 0x100, USER_NOT_LOGGED_IN = 0x101, USER_TYPE_INVALID = 0x103,
             WRAPPED_KEY_INVALID = 0x110, DOMAIN_PARAMS_INVALID = 0x130, BUFFER_TOO_SMALL = 0x150,
             NOT_INITIALIZED = 0x190, ALREADY_INITIALIZED = 0x191;
-        public const ulong CLASS = 0, TOKEN = 1, PRIVATE = 2, LABEL = 3, VALUE = 0x11, KEY_TYPE = 0x100, ID = 0x102,
+        public const ulong CLASS = 0, TOKEN = 1, PRIVATE = 2, VALUE = 0x11, KEY_TYPE = 0x100,
             SENSITIVE = 0x103, SIGN = 0x108, DERIVE = 0x10C, EXTRACTABLE = 0x162, EC_PARAMS = 0x180, EC_POINT = 0x181;
         public const ulong CKO_PUBLIC_KEY = 2, CKO_PRIVATE_KEY = 3, CKO_SECRET_KEY = 4;
         /// <summary>Attributes whose value is a CK_ULONG: stored as 8 bytes, a 4-byte value is widened</summary>
