@@ -93,9 +93,17 @@ namespace CaServer
             req.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(SHA256.HashData(req.PublicKey.EncodedKeyValue.RawData), false));
             req.CertificateExtensions.Add(X509AuthorityKeyIdentifierExtension.CreateFromSubjectKeyIdentifier(RootSki));
             var cert = req.Create(Root.SubjectName, X509SignatureGenerator.CreateForECDsa(rootEcdsa), DateTimeOffset.UtcNow.AddDays(-1),
-                DateTimeOffset.UtcNow.AddYears(5), RandomNumberGenerator.GetBytes(8).Select((b, i) => i == 0 ? (byte)(b & 0x7F) : b).ToArray());
+                DateTimeOffset.UtcNow.AddYears(5), Serial());
             bcKey = PrivateKeyFactory.CreateKey(key.ExportPkcs8PrivateKey());
             return cert.CopyWithPrivateKey(key);
+        }
+
+        // a random positive serial number as a minimal DER INTEGER wants it: the first byte 0x40..0x7F
+        public static byte[] Serial()
+        {
+            byte[] s = RandomNumberGenerator.GetBytes(8);
+            s[0] = (byte)(s[0] & 0x3F | 0x40);
+            return s;
         }
 
         public X509Certificate2 CaCertificate(CaCertificateType type)

@@ -91,8 +91,7 @@ namespace CaServer
                 {
                     using (w.PushSequence()) w.WriteInteger(0); // granted
                     var info = new Rfc3161TimestampTokenInfo(req.RequestedPolicyId ?? new Oid(TspPolicy), req.HashAlgorithmId, req.GetMessageHash(),
-                        RandomNumberGenerator.GetBytes(8).Select((b, i) => i == 0 ? (byte)(b & 0x7F) : b).ToArray(), DateTimeOffset.UtcNow,
-                        nonce: req.GetNonce());
+                        Ca.Serial(), DateTimeOffset.UtcNow, nonce: req.GetNonce());
                     var cms = new SignedCms(new ContentInfo(new Oid("1.2.840.113549.1.9.16.1.4"), info.Encode()));
                     var signer = new CmsSigner(SubjectIdentifierType.IssuerAndSerialNumber, ca.Tsp)
                     {
