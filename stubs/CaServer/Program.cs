@@ -1,7 +1,7 @@
 // Stand-in for the CA's servers: its Web API (the routes CAWebApi.Client calls: api/info, api/users,
 // api/request, api/certificates), its time-stamp (TSP), OCSP and CRL servers and its CMP certificate
 // service for key stores (see Services.cs). Start: dotnet run --project stubs/CaServer -- --urls http://127.0.0.1:5080
-// Settings (appsettings.json or --name value): BaseUrl (empty: the first URL it listens on), DataFile, CaName, TspPolicy.
+// Setting (appsettings.json or --BaseUrl value): BaseUrl (empty: the first URL it listens on).
 using System;
 using System.IO;
 using System.Linq;
@@ -30,10 +30,10 @@ namespace CaServer
             var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
             builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.Converters.Add(new BytesConverter()));
             var cfg = builder.Configuration;
-            var ca = new Ca(Data.Load(Path.Combine(AppContext.BaseDirectory, cfg["DataFile"] ?? "data.json")), cfg["CaName"] ?? "Stand-in CA");
+            var ca = new Ca(Data.Load(Path.Combine(AppContext.BaseDirectory, "data.json")));
             var app = builder.Build();
             MapApi(app, ca);
-            Services.Map(app, ca, cfg["TspPolicy"] ?? "1.2.804.2.1.1.1.2.3.1");
+            Services.Map(app, ca);
             app.Start();
             ca.BaseUrl = (string.IsNullOrEmpty(cfg["BaseUrl"]) ? app.Urls.First() : cfg["BaseUrl"]).TrimEnd('/');
             return app;
@@ -117,12 +117,11 @@ namespace CaServer
         }
     }
 
-    // byte[] as RestSharp's JSON writes it (an array of numbers) or as a base64 string
+    // byte[] read as RestSharp's JSON writes it (an array of numbers), written as base64 (what Newtonsoft reads)
     public class BytesConverter : JsonConverter<byte[]>
     {
         public override byte[] Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
         {
-            if (reader.TokenType == JsonTokenType.String) return reader.GetBytesFromBase64();
             var bytes = new System.Collections.Generic.List<byte>();
             while (reader.Read() && reader.TokenType != JsonTokenType.EndArray) bytes.Add(reader.GetByte());
             return bytes.ToArray();

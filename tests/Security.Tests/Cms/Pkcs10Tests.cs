@@ -1,10 +1,10 @@
-using System;
 using BridaVia;
 using BridaVia.KeyStores;
 using BridaVia.PrivateKeys;
 using CAWebApi.Client;
 using CAWebApi.Model;
 using Security.Tests.CaServer;
+using Security.Tests.KeyStores;
 using Xunit;
 
 namespace Security.Tests.Cms
@@ -89,24 +89,23 @@ namespace Security.Tests.Cms
             // SignRequest / SignReissueReq: the request signed in attached CMS by the slot's current certificate and its key
             Certificate current = store.getCertificates(0, true, 0, null)[0];
             Assert.True(current.isEqualTo(cert));
-            CmsAdvanced cms = new CmsAdvanced(true, CmsKeys.Algs);
+            CmsAdvanced cms = new CmsAdvanced(true, KeyFiles.Algs);
             cms.addSigner(current.getEncoded(), store.getPrivateKey(0, current));
             byte[] req = re.getEncoded();
             cms.update(req);
             byte[] signed = cms.getEncoded();
-            CmsAdvanced got = new CmsAdvanced(signed, CmsKeys.Algs);
+            CmsAdvanced got = new CmsAdvanced(signed, KeyFiles.Algs);
             got.verifyBegin(null);
             Assert.True(got.verifyAll());
             Assert.Equal(req, got.getContent());
 
-            // the CA (stand-in) certifies the signed request; one with a changed byte is refused (the stand-in checks RSA and ECDSA signatures)
+            // the CA (stand-in) certifies the signed request; one with a changed byte is refused
             var rc = new RequestClient(ca.Url);
             int id = rc.CreateRegisteredRequest(new RequestModel { EncodedRequest = signed, TemplateName = "DstuSign" });
             Certificate issued = new Certificate(rc.GetCertificateForRequest(id).EncodedCertificate);
             Assert.Equal(cert.getSubjectDN(), issued.getSubjectDN());
             Assert.Equal(pk2.getPublicKeyInfo(), issued.getPublicKeyInfo());
             Assert.Equal(cert2.getSubjectKeyIdentifier(), issued.getSubjectKeyIdentifier());
-            if (kind == "DSTU") return;
             signed[System.MemoryExtensions.IndexOf(signed, req) + req.Length - 90] ^= 1;
             id = rc.CreateRegisteredRequest(new RequestModel { EncodedRequest = signed, TemplateName = "DstuSign" });
             Assert.Equal(CAWebApi.Model.Enum.RequestStatus.Refused, rc.GetRequestStatus(id));
