@@ -120,7 +120,7 @@ namespace DstuToken
             *U(p, 0) = Slot;
             *U(p, 8) = State(s);
             *U(p, 16) = s.Flags;
-            *U(p, 24) = 0;
+            *U(p, 24) = Tries < MaxTries ? 0x63C0u | (ulong)Tries : 0;   // ulDeviceError: the tries left after a wrong PIN
         });
 
         [UnmanagedCallersOnly(EntryPoint = "C_Login")]

@@ -1,7 +1,7 @@
 // Stand-in for the DSTU hardware token (a Ukrainian crypto token reached through its PKCS#11 module):
 // one slot with one token, its sessions, PIN login and object store. The vendor mechanisms are in Mechanisms.cs,
 // the exported C_* functions in Exports.cs. State lives in the memory of the process that loads the module.
-// Its user PIN is 12345678, its label "DSTU token".
+// Its user PIN is 12345678 (seven tries), its label "DSTU token".
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -39,7 +39,7 @@ namespace DstuToken
             ATTRIBUTE_TYPE_INVALID = 0x12, KEY_HANDLE_INVALID = 0x60,
             KEY_TYPE_INCONSISTENT = 0x63, KEY_FUNCTION_NOT_PERMITTED = 0x68, MECHANISM_INVALID = 0x70, MECHANISM_PARAM_INVALID = 0x71,
             OBJECT_HANDLE_INVALID = 0x82, OPERATION_ACTIVE = 0x90, OPERATION_NOT_INITIALIZED = 0x91, PIN_INCORRECT = 0xA0,
-            PIN_LEN_RANGE = 0xA2, SESSION_HANDLE_INVALID = 0xB3, SESSION_PARALLEL_NOT_SUPPORTED = 0xB4, SESSION_READ_ONLY = 0xB5,
+            PIN_LEN_RANGE = 0xA2, PIN_LOCKED = 0xA4, SESSION_HANDLE_INVALID = 0xB3, SESSION_PARALLEL_NOT_SUPPORTED = 0xB4, SESSION_READ_ONLY = 0xB5,
             TEMPLATE_INCOMPLETE = 0xD0, USER_ALREADY_LOGGED_IN = 0x100, USER_NOT_LOGGED_IN = 0x101, USER_TYPE_INVALID = 0x103,
             WRAPPED_KEY_INVALID = 0x110, DOMAIN_PARAMS_INVALID = 0x130, BUFFER_TOO_SMALL = 0x150,
             NOT_INITIALIZED = 0x190, ALREADY_INITIALIZED = 0x191;
@@ -52,6 +52,9 @@ namespace DstuToken
         public static readonly object Gate = new object();
         public static bool Initialized, LoggedIn;
         public static string Pin = "12345678";
+        /// <summary>PIN tries left: after a wrong PIN the program reads 0x63C0 | tries in ulDeviceError and tells 1..6 of them</summary>
+        public const int MaxTries = 7;
+        public static int Tries = MaxTries;
         public const string Label = "DSTU token";
         public static readonly Dictionary<ulong, Obj> Objects = new Dictionary<ulong, Obj>();
         public static readonly Dictionary<ulong, Session> Sessions = new Dictionary<ulong, Session>();
@@ -101,6 +104,8 @@ namespace DstuToken
             S(h);
             Check(user == 1, USER_TYPE_INVALID);
             Check(!LoggedIn, USER_ALREADY_LOGGED_IN);
+            Check(Tries > 0, PIN_LOCKED);
+            Tries = pin == Pin ? MaxTries : Tries - 1;
             Check(pin == Pin, PIN_INCORRECT);
             LoggedIn = true;
         }

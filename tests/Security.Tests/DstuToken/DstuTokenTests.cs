@@ -24,14 +24,15 @@ namespace Security.Tests.DstuToken
 {
     // The program's token jobs with DSTU 4145 keys, through KeyStorePKCS11 on the DSTU token stand-in
     // (stubs/DstuToken, a PKCS#11 module that .ci/run builds; built here too when missing).
-    // One module per process (a second C_Initialize is refused), so one store and one key for all the tests.
+    // As the program does, one store finds the token and a new one in the same process works with it; one key for all the tests.
     public class DstuTokenTests
     {
         const string Pin = "12345678";
         static readonly byte[] Msg = Encoding.UTF8.GetBytes("Заява на сертифікат / a request for a certificate");
         static readonly Lazy<KeyStorePKCS11> store = new Lazy<KeyStorePKCS11>(() => new KeyStorePKCS11(Module()));
         static readonly Lazy<PrivateKey> key = new Lazy<PrivateKey>(() => Generate("dstuEnc_test"));
-        static int Slot => store.Value.findSlot("DSTU token");
+        static readonly Lazy<int> slot = new Lazy<int>(() => new KeyStorePKCS11(Module()).findSlot("DSTU token"));
+        static int Slot => slot.Value;
 
         static string Module()
         {

@@ -16,8 +16,8 @@ using Xunit;
 
 namespace Security.Tests.Pkcs11
 {
-    // One SoftHSM token in a temporary folder, opened once per test run as the program opens it
-    // (a second C_Initialize in a process is refused with CKR_CRYPTOKI_ALREADY_INITIALIZED).
+    // One SoftHSM token in a temporary folder, opened as the program opens it: a new store for each action
+    // (TokenKeyManager), so the module is initialized again in the same process.
     internal sealed class SoftHsm
     {
         internal const string Lib = "/usr/lib/softhsm/libsofthsm2.so", Label = "BridaVia test", Pin = "1234";
@@ -40,9 +40,10 @@ namespace Security.Tests.Pkcs11
                 { RedirectStandardOutput = true, RedirectStandardError = true };
             psi.Environment["SOFTHSM2_CONF"] = conf;
             using (Process p = Process.Start(psi)) { p.WaitForExit(); Assert.Equal(0, p.ExitCode); }
-            // a module that does not load is skipped when others do
-            Store = (KeyStorePKCS11)new KeyStoreFactory(Algs).openKeyFile("?KS=PKCS11&libs=/nonexistent/pkcs11.so;" + Lib);
-            Slot = Store.findSlot(Label);
+            // a module that does not load is skipped when others do; one store finds the token, another works with it
+            string libs = "?KS=PKCS11&libs=/nonexistent/pkcs11.so;" + Lib;
+            Slot = new KeyStoreFactory(Algs).openKeyFile(libs).findSlot(Label);
+            Store = (KeyStorePKCS11)new KeyStoreFactory(Algs).openKeyFile(libs);
         }
 
         internal void Login()

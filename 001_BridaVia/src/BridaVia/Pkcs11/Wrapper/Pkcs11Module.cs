@@ -220,7 +220,9 @@ namespace BridaVia.Pkcs11.Wrapper
             try {
                 Marshal.Copy(new byte[64], 0, args, 64);
                 putUL(args, 4 * IntPtr.Size, 0x2);
-                check(F<C_Initialize>()(args));
+                CK_ULONG rv = F<C_Initialize>()(args);
+                if (rv.Value != (uint)CKR.CRYPTOKI_ALREADY_INITIALIZED)   // a module already opened by another store in the process
+                    check(rv);
             } finally {
                 Marshal.FreeHGlobal(args);
             }
