@@ -44,6 +44,7 @@ namespace CaServer
         public string TemplateName;
         public RequestStatus Status;
         public Issued Certificate;
+        public bool Pending;    // came in as a pending request (its template is asked by the request id)
     }
 
     public class Ca
@@ -205,24 +206,23 @@ namespace CaServer
             return user == null ? 0 : user.User.UserId;
         }
 
+        // a new user's request: the registrar (not stood in for) approves it as it comes, without the registered-user match
         public Request Pending(PendingRequestModel model)
         {
-            var p10 = Parse(model.EncodedRequest);
-            if (Data.Template(model.TemplateName) == null) throw new FormatException("Unknown template");
-            return Add(new Request { UserId = UserOf(p10.GetCertificationRequestInfo().Subject), TemplateName = model.TemplateName, Status = RequestStatus.Received });
+            return Register(model, true);
         }
 
         // a registered user's request: checked and certified at once
-        public Request Register(RequestModel model)
+        public Request Register(RequestModel model, bool pending = false)
         {
             var p10 = Parse(model.EncodedRequest);
             var template = Data.Template(model.TemplateName);
             if (template == null) throw new FormatException("Unknown template");
             var info = p10.GetCertificationRequestInfo();
-            var r = new Request { UserId = UserOf(info.Subject), TemplateName = template.Name, Status = RequestStatus.Refused };
+            var r = new Request { UserId = UserOf(info.Subject), TemplateName = template.Name, Status = RequestStatus.Refused, Pending = pending };
             bool complete = (template.MandatoryFields ?? new List<string>()).All(f =>
                 X509Name.DefaultLookup.TryGetValue(f.ToLowerInvariant(), out var oid) && info.Subject.GetValueList(oid).Count > 0);
-            if (r.UserId == 0 || !complete || !Verified(() => Verify(p10))) return Add(r);
+            if ((r.UserId == 0 && !pending) || !complete || !Verified(() => Verify(p10))) return Add(r);
 
             var now = DateTime.UtcNow;
             var exts = p10.GetRequestedExtensions();
@@ -261,7 +261,8 @@ namespace CaServer
             return Add(r);
         }
 
-        // CMS signed by the certificate's own key over SEQUENCE { serial, time, { reasonCode, subjectKeyIdentifier } }
+        // CMS signed by the certificate's own key over SEQUENCE { serial, time, { reasonCode, subjectKeyIdentifier } };
+        // the reason chooses the change: certificateHold blocks, removeFromCRL (8, as RFC 5280 and the program number it) unblocks
         public Request Revoke(RequestModel model)
         {
             BigInteger serial;
@@ -289,7 +290,7 @@ namespace CaServer
                 r.TemplateName = c.Model.TemplateName;
                 var signer = new CmsSignedData(model.EncodedRequest).GetSignerInfos().GetSigners().FirstOrDefault();
                 if (signer != null && (ski == null || ski.SequenceEqual(c.Ski)) && Verified(() => Verify(signer, c.Cert, cms.ContentInfo.Content))
-                    && Change(c, ChangeCertStatus.Revoke, reason))
+                    && Change(c, reason == CrlReason.CertificateHold ? ChangeCertStatus.Block : (int)reason == 8 ? ChangeCertStatus.Renew : ChangeCertStatus.Revoke, reason))
                     r.Status = RequestStatus.Certified;
             }
             return Add(r);

@@ -89,7 +89,7 @@ namespace CaServer
             request.MapGet("{requestWebId:int}/certificate", (int requestWebId) =>
                 ca.Find(requestWebId)?.Certificate is Issued c ? Results.Ok(c.Model) : Results.NotFound());
             request.MapGet("pending/{requestWebId:int}/template", (int requestWebId) =>
-                ca.Find(requestWebId) is Request r && r.Status == RequestStatus.Received ? Results.Ok(r.TemplateName) : Results.NotFound());
+                ca.Find(requestWebId) is Request r && r.Pending ? Results.Ok(r.TemplateName) : Results.NotFound());
             request.MapPost("CreatePendingRequest", (PendingRequestModel m) => BadRequest(() => Results.Ok(ca.Pending(m).Id)));
             request.MapPost("CreateRegisteredRequest", (RequestModel m) => BadRequest(() => Results.Ok(ca.Register(m).Id)));
             request.MapPost("CreateRevocationRequest", (RequestModel m) => BadRequest(() => Results.Ok(ca.Revoke(m).Id)));

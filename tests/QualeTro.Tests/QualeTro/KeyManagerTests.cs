@@ -1,19 +1,50 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BridaVia;
 using BridaVia.Algorithms;
 using BridaVia.KeyStores;
 using BridaVia.PrivateKeys;
+using CAWebApi.Client;
+using CAWebApi.Model;
+using CAWebApi.Model.Enum;
 using EltaRio;
+using Security.Tests.CaServer;
 using Xunit;
+using CertificateStatus = CAWebApi.Model.Enum.CertificateStatus;
 
 namespace Security.Tests.QualeTro
 {
     /// <summary> Requests as GenerationPage makes them, and the PFX files of the working folder. </summary>
-    public class KeyManagerTests
+    public class KeyManagerTests : IClassFixture<CaFixture>
     {
         const string RequestAttr = "1.3.6.1.4.1.27990.2.6.4";
         const string Dstu4145 = "1.2.804.2.1.1.1.1.3.1.1";
+        readonly Uri ca;
+
+        public KeyManagerTests(CaFixture fixture)
+        {
+            ca = fixture.Url;
+        }
+
+        /// <summary> A PfxKeyManager whose password dialog (PinPage, WPF) is answered: its LoginF as after the dialog. </summary>
+        sealed class AnsweredPfx : PfxKeyManager
+        {
+            public AnsweredPfx(string pfxPath, bool isNew)
+                : base(pfxPath, isNew)
+            {
+                if (isNew)
+                    KStore.changePassword(0, null, "password");
+            }
+
+            protected override bool LoginF(int slot, string labelToShow, string whyLogin, string greeting)
+            {
+                if (!KStore.isLoggedIn(slot))
+                    KStore.login(slot, "password");
+                return true;
+            }
+        }
 
         static Dictionary<string, string> Data()
         {
@@ -97,6 +128,49 @@ namespace Security.Tests.QualeTro
 
                 Assert.Equal(2, PfxKeyManager.GetCertificateList(dir, 0, null).Count);
                 Assert.Empty(PfxKeyManager.GetCertificateList(dir, 0, "1.2.840"));
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
+        /// <summary>
+        ///     GenerationPage with a new PFX (GenerateSignKey, SendRequest), then the requests page: the request found by the
+        ///     attribute of its certificate, its status asked, its certificate fetched and stored at the key (SetCertificateDirect, SaveContainer).
+        /// </summary>
+        [Fact]
+        public void APendingRequestIsCertifiedAndItsCertificateStoredAtTheKey()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "qt-req-" + Guid.NewGuid().ToString("N")), pfx = Path.Combine(dir, "keys.pfx");
+            Directory.CreateDirectory(dir);
+            try
+            {
+                var data = Data();
+                data["SERIALNUMBER"] = "UA-12345678-1";
+                var manager = new AnsweredPfx(pfx, true);
+                Pkcs10Request request = manager.GenerateSignKey(257, null, data, false);
+                manager.SetCertificateDirect(new Certificate(request.getEncodedAsCert()));
+                var requests = new RequestClient(ca);
+                int requestId = requests.CreatePendingRequest(new PendingRequestModel
+                    { EncodedRequest = manager.SignRequest(request, pfx), TemplateName = "DstuSign" });
+                manager.SetCertificate(new Certificate(KeyManager.InsertCARequestIdAndUserType(request, requestId, (int)UserEnum.FOP).getEncodedAsCert()));
+
+                DnCertificateContainer dn = PfxKeyManager.GetCertificateList(dir, 0, "1.2.804").Single();
+                int id = Convert.ToInt32(dn.Cer.getDirectoryAttribute(RequestAttr).Split(';')[0]);
+                Assert.Equal(RequestStatus.Certified, requests.GetRequestStatus(id));
+                Assert.Equal("DstuSign", requests.GetPendingRequestTemplateName(id));
+                byte[] issued = requests.GetCertificateForRequest(id).EncodedCertificate;
+                var stored = new AnsweredPfx(dn.Container, false);
+                stored.SetCertificateDirect(new Certificate(issued));
+                stored.SaveContainer();
+
+                Certificate cert = PfxKeyManager.GetCertificateList(dir, 0, "1.2.804").Single().Cer;
+                Assert.Equal(issued, cert.getEncoded());
+                Assert.Equal(192, cert.getKu());
+                // the certificates page finds it by its key identifier, as Issued
+                var model = new CertificatesClient(ca).GetCertificatesByPublicKeyId(OtherUtil.ByteArrayToStringHex(cert.getSubjectKeyIdentifier())).Single();
+                Assert.Equal(CertificateStatus.Issued, model.Status);
             }
             finally
             {

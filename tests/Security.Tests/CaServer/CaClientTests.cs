@@ -10,7 +10,6 @@ using BridaVia.PrivateKeys;
 using CAWebApi.Client;
 using CAWebApi.Model;
 using CAWebApi.Model.Enum;
-using Microsoft.AspNetCore.Builder;
 using Security.Tests.Cms;
 using Security.Tests.KeyStores;
 using Xunit;
@@ -18,24 +17,6 @@ using CertificateStatus = CAWebApi.Model.Enum.CertificateStatus;
 
 namespace Security.Tests.CaServer
 {
-    // the CA stand-in (stubs/CaServer) started once, in this process, on a free loopback port
-    public sealed class CaFixture : IDisposable
-    {
-        public readonly WebApplication App;
-        public readonly Uri Url;
-
-        public CaFixture()
-        {
-            App = global::CaServer.Program.Start(new[] { "--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning" });
-            Url = new Uri(App.Urls.First() + "/");
-        }
-
-        public void Dispose()
-        {
-            App.StopAsync().GetAwaiter().GetResult();
-        }
-    }
-
     public class CaClientTests : IClassFixture<CaFixture>
     {
         readonly Uri url;
@@ -81,43 +62,47 @@ namespace Security.Tests.CaServer
             Assert.Equal(AlgorithmType.Dstu, kep.Algorithm);
         }
 
-        // the revocation request as KeyManager.GenerateCertChangeStatusRequest makes it: SEQUENCE { serial, time,
-        // { reasonCode, subjectKeyIdentifier } } signed in attached CMS (GetSignedData) by the certificate's DSTU key
+        // the certificates page's block (6), unblock (8) and revoke (1) requests as KeyManager.GenerateCertChangeStatusRequest
+        // makes them (its GetSignedData names WPF types, so it can't run here): SEQUENCE { serial, time,
+        // { reasonCode, subjectKeyIdentifier } } signed in attached CMS by the certificate's DSTU key
         [Fact]
-        public void RevocationRequestRevokesAndListsOnCrl()
+        public void StatusRequestsBlockUnblockAndRevoke()
         {
             PrivateKey key = CmsKeys.Issue(url, "DSTU", out Certificate cert, out _);
-            var der = new DerEncoder();
-            der.SeqBegin();
-            der.addObject(cert.getSerial());
-            der.addTime(DateTime.UtcNow);
-            der.SeqBegin();
-            der.SeqBegin();
-            der.addOid("2.5.29.21");
-            der.OctetBegin();
-            der.addSpecific(10, new byte[] { 1 });
-            der.OctetEnd();
-            der.SeqEnd();
-            der.SeqBegin();
-            der.addOid("2.5.29.14");
-            der.OctetBegin();
-            der.addOctets(cert.getSubjectKeyIdentifier());
-            der.OctetEnd();
-            der.SeqEnd();
-            der.SeqEnd();
-            der.SeqEnd();
-            var cms = new CmsAdvanced(true, KeyFiles.Algs);
-            cms.addSigner(cert.getEncoded(), key);
-            cms.update(der.getEncoded());
-            var rc = new RequestClient(url);
-            int id = rc.CreateRevocationRequest(new RequestModel { EncodedRequest = cms.getEncoded() });
-
             string serial = X509CertificateLoader.LoadCertificate(cert.getEncoded()).SerialNumber;
-            Assert.Equal(RequestStatus.Certified, rc.GetRequestStatus(id));
-            Assert.Equal(CertificateStatus.Revoked, new CertificatesClient(url).GetCertificatesBySerialNumber(serial).Single().Status);
-            var crl = CertificateRevocationListBuilder.Load(new InfoClient(url).GetCrl(AlgorithmType.Dstu), out var crlNumber);
-            Assert.True(crlNumber > 1);
-            Assert.True(crl.RemoveEntry(Convert.FromHexString(serial)));
+            foreach (var (reason, status, onCrl) in new[] { (6, CertificateStatus.Blocked, true), (8, CertificateStatus.Renewed, false), (1, CertificateStatus.Revoked, true) })
+            {
+                var der = new DerEncoder();
+                der.SeqBegin();
+                der.addObject(cert.getSerial());
+                der.addTime(DateTime.UtcNow);
+                der.SeqBegin();
+                der.SeqBegin();
+                der.addOid("2.5.29.21");
+                der.OctetBegin();
+                der.addSpecific(10, new byte[] { (byte)reason });
+                der.OctetEnd();
+                der.SeqEnd();
+                der.SeqBegin();
+                der.addOid("2.5.29.14");
+                der.OctetBegin();
+                der.addOctets(cert.getSubjectKeyIdentifier());
+                der.OctetEnd();
+                der.SeqEnd();
+                der.SeqEnd();
+                der.SeqEnd();
+                var cms = new CmsAdvanced(true, KeyFiles.Algs);
+                cms.addSigner(cert.getEncoded(), key);
+                cms.update(der.getEncoded());
+                var rc = new RequestClient(url);
+                int id = rc.CreateRevocationRequest(new RequestModel { EncodedRequest = cms.getEncoded() });
+
+                Assert.Equal(RequestStatus.Certified, rc.GetRequestStatus(id));
+                Assert.Equal(status, new CertificatesClient(url).GetCertificatesBySerialNumber(serial).Single().Status);
+                var crl = CertificateRevocationListBuilder.Load(new InfoClient(url).GetCrl(AlgorithmType.Dstu), out var crlNumber);
+                Assert.True(crlNumber > 1);
+                Assert.Equal(onCrl, crl.RemoveEntry(Convert.FromHexString(serial)));
+            }
         }
 
         [Fact]

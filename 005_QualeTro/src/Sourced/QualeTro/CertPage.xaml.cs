@@ -158,6 +158,7 @@ namespace EltaRio
                     break;
 
                 case CertificateStatus.Issued:
+                case CertificateStatus.Renewed:
                     this.rbRevoke.IsEnabled = ((MainWindow)App.Current.MainWindow).stGlobal.Config.bCanRevoke;
                     this.rbBlock.IsEnabled = ((MainWindow)App.Current.MainWindow).stGlobal.Config.bCanBlock;
                     this.rbReIssue.IsEnabled = ((MainWindow)App.Current.MainWindow).stGlobal.Config.bCanReissue;
