@@ -411,6 +411,11 @@ namespace BridaVia
                 ix = NAMES.IndexOf('=', ix) + 1;
                 oid = NAMES.Substring(ix, NAMES.IndexOf(',', ix) - ix);
             }
+            else if (!System.Text.RegularExpressions.Regex.IsMatch(attr, @"^[0-9]+(\.[0-9]+)+$"))
+            {
+                value = null;   // neither a name of NAMES nor an OID (the page's "email"): not in the subject
+                return false;
+            }
             return Ddec.DerGetElementStr(getSubjectDN(), "F" + oid + "C", out value) == 0;
         }
 

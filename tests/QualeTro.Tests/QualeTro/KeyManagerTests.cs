@@ -177,5 +177,39 @@ namespace Security.Tests.QualeTro
                 Directory.Delete(dir, true);
             }
         }
+
+        /// <summary>
+        ///     The decryption page's detached envelope (AES-256-CBC as EncryptPage makes it) whose .enc fills the 16 MiB page
+        ///     exactly (a 16,777,215-byte file): DecryptDetachedData reads it with the key of a PFX.
+        /// </summary>
+        [Fact]
+        public void ADetachedEncOfOneFullPageIsDecrypted()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "qt-enc-" + Guid.NewGuid().ToString("N")), pfx = Path.Combine(dir, "keys.pfx");
+            Directory.CreateDirectory(dir);
+            try
+            {
+                var manager = new AnsweredPfx(pfx, true);
+                var cert = new Certificate(manager.GenerateEncKey(257, null, Data(), false).getEncodedAsCert());
+                manager.SetCertificate(cert);
+                var env = new CmsEnveloped(false);
+                env.addRecipient(cert.getEncoded(), KeyEncryptionAlg.ECDHE256GOST3411);
+                env.setContentEncryptionAlg("2.16.840.1.101.3.4.1.42", null);
+                byte[] p7e = env.getEncoded(new InternationalAlgFactory());
+                byte[] content = new byte[0xFFFFFF], page = new byte[0x1000000 + 16];
+                new Random(7).NextBytes(content);
+                content.CopyTo(page, 0);
+                env.newContentEncryptor().encryptFinal(page, 0, content.Length, out int encLength);
+                Assert.Equal(0x1000000, encLength);
+                File.WriteAllBytes(Path.Combine(dir, "doc.enc"), page.Take(encLength).ToArray());
+
+                new AnsweredPfx(pfx, false).DecryptDetachedData(new CmsEnveloped(p7e), 0, cert, Path.Combine(dir, "doc.enc"), Path.Combine(dir, "doc"), pfx);
+                Assert.Equal(content, File.ReadAllBytes(Path.Combine(dir, "doc")));
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
     }
 }

@@ -47,6 +47,8 @@ namespace Security.Tests.BridaVia
             Assert.True(c.getSubjectName("G", out string g) && g == "Іван");
             Assert.True(c.getSubjectName("2.5.4.5", out string sn) && sn == "TINUA-1234567890");
             Assert.False(c.getSubjectName("L", out _));
+            Assert.False(c.getSubjectName("email", out string email));   // a tag of the request form, not a subject name
+            Assert.Null(email);
             Assert.Equal("1234567890", c.getDirectoryAttribute(TestPki.Drfo));
             Assert.Null(c.getDirectoryAttribute("1.2.804.2.1.1.1.11.1.4.2.1"));
             Assert.Equal("ivan@test.ua", c.getEMail());

@@ -368,7 +368,7 @@ namespace EltaRio
 
                         BridaVia.Algorithms.ContentEncryptionAlg contentEncryptionAlg = envData.newContentEncryptor();
 
-                        byte[] tmpBuff = new byte[buffLength];
+                        byte[] tmpBuff = new byte[buffLength + 64];   // room for the padded last block (Kalyna's up to 64 bytes) after a full page
                         using (FileStream fsInput = File.OpenRead(fname))
                         {
                             using (FileStream fsOutput = File.OpenWrite(destFnameEnc))
@@ -520,14 +520,14 @@ namespace EltaRio
                     Dispatcher.BeginInvoke(DispatcherPriority.Normal, new ThreadStart(() => { new MessagePage { ErrorText = { Text = "Помилка доступу до каталогу абонентів. Перевірте файл конфігурації." } }.ShowDialog(); }));
                     return;
                 }
+                BridaVia.Certificate recipCert = allCerts[certInCollIndex].Cer;
                 foreach (string fn in Directory.EnumerateFiles(recipPath, "*.crt"))
                 {
                     try
                     {
-                        if (new BridaVia.Certificate(fn).isEqualTo(allCerts[certInCollIndex].Cer))
+                        if (new BridaVia.Certificate(fn).isEqualTo(recipCert))
                         {
                             File.Delete(fn);
-                            allCerts.RemoveAt(certInCollIndex);
                         }
                     }
                     catch (Exception ex)
@@ -539,10 +539,9 @@ namespace EltaRio
                 {
                     try
                     {
-                        if (new BridaVia.Certificate(fn).isEqualTo(allCerts[certInCollIndex].Cer))
+                        if (new BridaVia.Certificate(fn).isEqualTo(recipCert))
                         {
                             File.Delete(fn);
-                            allCerts.RemoveAt(certInCollIndex);
                         }
                     }
                     catch (Exception ex)
@@ -550,6 +549,7 @@ namespace EltaRio
 
                     }
                 }
+                allCerts.RemoveAt(certInCollIndex);
             }
 
             for (int i = lstRecepients.SelectedItems.Count - 1; i >= 0; i--)

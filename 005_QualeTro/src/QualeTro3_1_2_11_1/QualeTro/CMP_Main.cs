@@ -927,7 +927,7 @@ namespace EltaRio
                     long fileLength = encFile.Length;
                     int remainingLength = 0;
 
-                    byte[] buff = new byte[buffLength];
+                    byte[] buff = new byte[buffLength + 64];   // room for the last block (Kalyna's up to 64 bytes) that decryptFinal writes after a full page
 
                     int decLength;
 
