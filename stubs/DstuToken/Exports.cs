@@ -1,5 +1,12 @@
-// Stand-in for the DSTU hardware token: the C_* functions of its PKCS#11 module (v2.40 ABI of 64-bit Linux:
-// CK_ULONG is 8 bytes, CK_ATTRIBUTE and CK_MECHANISM 24), exported by Native AOT. Token.cs holds the token.
+// Stand-in for the DSTU hardware token: the C_* functions of its PKCS#11 module (v2.40), exported by Native AOT,
+// in the ABI of the runtime it is built for: 64-bit Linux has CK_ULONG of 8 bytes (CK_ATTRIBUTE and CK_MECHANISM 24);
+// Windows (WINDOWS_ABI, a win-* runtime identifier) CK_ULONG of 4 bytes and structures packed to 1 byte, as cryptoki.h
+// has them there (CK_ATTRIBUTE and CK_MECHANISM 16). Token.cs holds the token.
+#if WINDOWS_ABI
+using CK_ULONG = System.UInt32;
+#else
+using CK_ULONG = System.UInt64;
+#endif
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -8,20 +15,25 @@ using static DstuToken.Token;
 
 namespace DstuToken
 {
-    [StructLayout(LayoutKind.Sequential)]
-    unsafe struct Attr { public ulong Type; public byte* Value; public ulong Len; }
+    [StructLayout(LayoutKind.Sequential, Pack = Pack)]
+    unsafe struct Attr { public CK_ULONG Type; public byte* Value; public CK_ULONG Len; }
 
-    [StructLayout(LayoutKind.Sequential)]
-    unsafe struct Mech { public ulong Type; public byte* Param; public ulong ParamLen; }
+    [StructLayout(LayoutKind.Sequential, Pack = Pack)]
+    unsafe struct Mech { public CK_ULONG Type; public byte* Param; public CK_ULONG ParamLen; }
+
+    /// <summary>CK_ECDH1_DERIVE_PARAMS</summary>
+    [StructLayout(LayoutKind.Sequential, Pack = Pack)]
+    unsafe struct Ecdh1 { public CK_ULONG Kdf, SharedLen; public byte* Shared; public CK_ULONG PublicLen; public byte* Public; }
 
     static unsafe class Exports
     {
-        const ulong Unavailable = ulong.MaxValue;
+        const CK_ULONG Unavailable = CK_ULONG.MaxValue;
+        const int L = sizeof(CK_ULONG);
 
         delegate void Body();
 
         /// <summary>Runs a call under the module's lock and turns its outcome into a CKR code</summary>
-        static ulong Run(Body body)
+        static CK_ULONG Run(Body body)
         {
             lock (Gate) {
                 try {
@@ -35,26 +47,26 @@ namespace DstuToken
             }
         }
 
-        static byte[] Bytes(byte* p, ulong len) { return p == null ? null : new ReadOnlySpan<byte>(p, (int)len).ToArray(); }
+        static byte[] Bytes(byte* p, CK_ULONG len) { return p == null ? null : new ReadOnlySpan<byte>(p, (int)len).ToArray(); }
 
-        static Dictionary<ulong, byte[]> Template(Attr* t, ulong n)
+        static Dictionary<ulong, byte[]> Template(Attr* t, CK_ULONG n)
         {
             Check(t != null || n == 0, ARGUMENTS_BAD);
             Dictionary<ulong, byte[]> r = new Dictionary<ulong, byte[]>();
-            for (ulong i = 0; i < n; i++)
+            for (CK_ULONG i = 0; i < n; i++)
                 r[t[i].Type] = Bytes(t[i].Value, t[i].Len) ?? new byte[0];
             return r;
         }
 
         /// <summary>The PKCS#11 output convention: a null buffer asks for the length</summary>
-        static void Output(byte[] r, byte* p, ulong* len)
+        static void Output(byte[] r, byte* p, CK_ULONG* len)
         {
             Check(len != null, ARGUMENTS_BAD);
-            ulong have = *len;
-            *len = (ulong)r.Length;
+            CK_ULONG have = *len;
+            *len = (CK_ULONG)r.Length;
             if (p == null)
                 return;
-            Check(have >= (ulong)r.Length, BUFFER_TOO_SMALL);
+            Check(have >= (CK_ULONG)r.Length, BUFFER_TOO_SMALL);
             r.CopyTo(new Span<byte>(p, r.Length));
         }
 
@@ -65,88 +77,88 @@ namespace DstuToken
             b.AsSpan(0, Math.Min(b.Length, len)).CopyTo(new Span<byte>(p, len));
         }
 
-        static ulong* U(byte* p, int ofs) { return (ulong*)(p + ofs); }
+        static CK_ULONG* U(byte* p, int ofs) { return (CK_ULONG*)(p + ofs); }
 
         [UnmanagedCallersOnly(EntryPoint = "C_Initialize")]
-        static ulong C_Initialize(void* args) => Run(() => Initialize());
+        static CK_ULONG C_Initialize(void* args) => Run(() => Initialize());
 
         [UnmanagedCallersOnly(EntryPoint = "C_GetSlotList")]
-        static ulong C_GetSlotList(byte present, ulong* list, ulong* count) => Run(() => {
+        static CK_ULONG C_GetSlotList(byte present, CK_ULONG* list, CK_ULONG* count) => Run(() => {
             Check(Initialized, NOT_INITIALIZED);
-            ulong have = *count;
+            CK_ULONG have = *count;
             *count = 1;
             if (list != null) {
                 Check(have >= 1, BUFFER_TOO_SMALL);
-                list[0] = Slot;
+                list[0] = (CK_ULONG)Slot;
             }
         });
 
         [UnmanagedCallersOnly(EntryPoint = "C_GetSlotInfo")]
-        static ulong C_GetSlotInfo(ulong slot, byte* p) => Run(() => {
+        static CK_ULONG C_GetSlotInfo(CK_ULONG slot, byte* p) => Run(() => {
             Check(Initialized, NOT_INITIALIZED);
             Check(slot == Slot, SLOT_ID_INVALID);
-            new Span<byte>(p, 112).Clear();
+            new Span<byte>(p, 96 + 2 * L).Clear();
             Pad(p, 64, "DSTU token reader");
             Pad(p + 64, 32, "Security stand-in");
             *U(p, 96) = 1 | 4;                              // CKF_TOKEN_PRESENT | CKF_HW_SLOT
         });
 
         [UnmanagedCallersOnly(EntryPoint = "C_GetTokenInfo")]
-        static ulong C_GetTokenInfo(ulong slot, byte* p) => Run(() => {
+        static CK_ULONG C_GetTokenInfo(CK_ULONG slot, byte* p) => Run(() => {
             Check(Initialized, NOT_INITIALIZED);
             Check(slot == Slot, SLOT_ID_INVALID);
-            new Span<byte>(p, 208).Clear();
+            new Span<byte>(p, 96 + 11 * L + 20).Clear();
             Pad(p, 32, Label);
             Pad(p + 32, 32, "Security stand-in");
             Pad(p + 64, 16, "DSTU token");
             Pad(p + 80, 16, "0000000000000001");
             *U(p, 96) = 1 | 4 | 8 | 0x400;                  // RNG, LOGIN_REQUIRED, USER_PIN_INITIALIZED, TOKEN_INITIALIZED
-            *U(p, 112) = *U(p, 128) = (ulong)Sessions.Count;   // the maximum counts stay 0: CK_EFFECTIVELY_INFINITE
-            *U(p, 136) = 32;
-            *U(p, 144) = 4;
-            for (int i = 152; i < 184; i += 8)
-                *U(p, i) = Unavailable;
+            *U(p, 96 + 2 * L) = *U(p, 96 + 4 * L) = (CK_ULONG)Sessions.Count;   // the maximum counts stay 0: CK_EFFECTIVELY_INFINITE
+            *U(p, 96 + 5 * L) = 32;
+            *U(p, 96 + 6 * L) = 4;
+            for (int i = 7; i < 11; i++)
+                *U(p, 96 + i * L) = Unavailable;
         });
 
         [UnmanagedCallersOnly(EntryPoint = "C_OpenSession")]
-        static ulong C_OpenSession(ulong slot, ulong flags, void* app, void* notify, ulong* ph) => Run(() => *ph = OpenSession(slot, flags));
+        static CK_ULONG C_OpenSession(CK_ULONG slot, CK_ULONG flags, void* app, void* notify, CK_ULONG* ph) => Run(() => *ph = (CK_ULONG)OpenSession(slot, flags));
 
         [UnmanagedCallersOnly(EntryPoint = "C_CloseSession")]
-        static ulong C_CloseSession(ulong h) => Run(() => CloseSession(h));
+        static CK_ULONG C_CloseSession(CK_ULONG h) => Run(() => CloseSession(h));
 
         [UnmanagedCallersOnly(EntryPoint = "C_GetSessionInfo")]
-        static ulong C_GetSessionInfo(ulong h, byte* p) => Run(() => {
+        static CK_ULONG C_GetSessionInfo(CK_ULONG h, byte* p) => Run(() => {
             Session s = S(h);
-            *U(p, 0) = Slot;
-            *U(p, 8) = State(s);
-            *U(p, 16) = s.Flags;
-            *U(p, 24) = Tries < MaxTries ? 0x63C0u | (ulong)Tries : 0;   // ulDeviceError: the tries left after a wrong PIN
+            *U(p, 0) = (CK_ULONG)Slot;
+            *U(p, L) = (CK_ULONG)State(s);
+            *U(p, 2 * L) = (CK_ULONG)s.Flags;
+            *U(p, 3 * L) = Tries < MaxTries ? 0x63C0u | (uint)Tries : 0;   // ulDeviceError: the tries left after a wrong PIN
         });
 
         [UnmanagedCallersOnly(EntryPoint = "C_Login")]
-        static ulong C_Login(ulong h, ulong user, byte* pin, ulong len) => Run(() => Login(h, user, Encoding.UTF8.GetString(Bytes(pin, len) ?? new byte[0])));
+        static CK_ULONG C_Login(CK_ULONG h, CK_ULONG user, byte* pin, CK_ULONG len) => Run(() => Login(h, user, Encoding.UTF8.GetString(Bytes(pin, len) ?? new byte[0])));
 
         [UnmanagedCallersOnly(EntryPoint = "C_Logout")]
-        static ulong C_Logout(ulong h) => Run(() => Logout(h));
+        static CK_ULONG C_Logout(CK_ULONG h) => Run(() => Logout(h));
 
         [UnmanagedCallersOnly(EntryPoint = "C_SetPIN")]
-        static ulong C_SetPIN(ulong h, byte* oldPin, ulong oldLen, byte* newPin, ulong newLen) => Run(() =>
+        static CK_ULONG C_SetPIN(CK_ULONG h, byte* oldPin, CK_ULONG oldLen, byte* newPin, CK_ULONG newLen) => Run(() =>
             SetPin(h, Encoding.UTF8.GetString(Bytes(oldPin, oldLen) ?? new byte[0]), Encoding.UTF8.GetString(Bytes(newPin, newLen) ?? new byte[0])));
 
         [UnmanagedCallersOnly(EntryPoint = "C_CreateObject")]
-        static ulong C_CreateObject(ulong h, Attr* t, ulong n, ulong* ph) => Run(() => *ph = Add(h, Template(t, n)));
+        static CK_ULONG C_CreateObject(CK_ULONG h, Attr* t, CK_ULONG n, CK_ULONG* ph) => Run(() => *ph = (CK_ULONG)Add(h, Template(t, n)));
 
         [UnmanagedCallersOnly(EntryPoint = "C_DestroyObject")]
-        static ulong C_DestroyObject(ulong h, ulong o) => Run(() => Destroy(h, o));
+        static CK_ULONG C_DestroyObject(CK_ULONG h, CK_ULONG o) => Run(() => Destroy(h, o));
 
         [UnmanagedCallersOnly(EntryPoint = "C_GetAttributeValue")]
-        static ulong C_GetAttributeValue(ulong h, ulong hObject, Attr* t, ulong n) => Run(() => {
+        static CK_ULONG C_GetAttributeValue(CK_ULONG h, CK_ULONG hObject, Attr* t, CK_ULONG n) => Run(() => {
             Obj o = Get(h, hObject);
             uint last = OK;
-            for (ulong i = 0; i < n; i++) {
+            for (CK_ULONG i = 0; i < n; i++) {
                 uint rv;
                 byte[] v = Read(o, t[i].Type, out rv);
-                if (v != null && t[i].Value != null && t[i].Len < (ulong)v.Length)
+                if (v != null && t[i].Value != null && t[i].Len < (CK_ULONG)v.Length)
                     rv = BUFFER_TOO_SMALL;
                 if (rv != OK) {
                     t[i].Len = Unavailable;
@@ -155,13 +167,13 @@ namespace DstuToken
                 }
                 if (t[i].Value != null)
                     v.CopyTo(new Span<byte>(t[i].Value, v.Length));
-                t[i].Len = (ulong)v.Length;
+                t[i].Len = (CK_ULONG)v.Length;
             }
             Check(last == OK, last);
         });
 
         [UnmanagedCallersOnly(EntryPoint = "C_SetAttributeValue")]
-        static ulong C_SetAttributeValue(ulong h, ulong hObject, Attr* t, ulong n) => Run(() => {
+        static CK_ULONG C_SetAttributeValue(CK_ULONG h, CK_ULONG hObject, Attr* t, CK_ULONG n) => Run(() => {
             Obj o = Get(h, hObject);
             foreach (var a in Template(t, n)) {
                 Check(a.Key != CLASS && a.Key != KEY_TYPE && a.Key != VALUE, ATTRIBUTE_READ_ONLY);
@@ -170,27 +182,28 @@ namespace DstuToken
         });
 
         [UnmanagedCallersOnly(EntryPoint = "C_FindObjectsInit")]
-        static ulong C_FindObjectsInit(ulong h, Attr* t, ulong n) => Run(() => FindInit(h, Template(t, n)));
+        static CK_ULONG C_FindObjectsInit(CK_ULONG h, Attr* t, CK_ULONG n) => Run(() => FindInit(h, Template(t, n)));
 
         [UnmanagedCallersOnly(EntryPoint = "C_FindObjects")]
-        static ulong C_FindObjects(ulong h, ulong* ph, ulong max, ulong* count) => Run(() => {
+        static CK_ULONG C_FindObjects(CK_ULONG h, CK_ULONG* ph, CK_ULONG max, CK_ULONG* count) => Run(() => {
             ulong[] r = Find(h, (int)Math.Min(max, int.MaxValue));
-            r.CopyTo(new Span<ulong>(ph, r.Length));
-            *count = (ulong)r.Length;
+            for (int i = 0; i < r.Length; i++)
+                ph[i] = (CK_ULONG)r[i];
+            *count = (CK_ULONG)r.Length;
         });
 
         [UnmanagedCallersOnly(EntryPoint = "C_FindObjectsFinal")]
-        static ulong C_FindObjectsFinal(ulong h) => Run(() => FindFinal(h));
+        static CK_ULONG C_FindObjectsFinal(CK_ULONG h) => Run(() => FindFinal(h));
 
         [UnmanagedCallersOnly(EntryPoint = "C_DigestInit")]
-        static ulong C_DigestInit(ulong h, Mech* m) => Run(() => {
+        static CK_ULONG C_DigestInit(CK_ULONG h, Mech* m) => Run(() => {
             Session s = S(h);
             Check(s.Digest == null, OPERATION_ACTIVE);
             Check(m->Type == Mechanisms.GOST34311, MECHANISM_INVALID);
             s.Digest = Mechanisms.Digest(Bytes(m->Param, m->ParamLen));
         });
 
-        static void DigestFinal(Session s, byte* p, ulong* len)
+        static void DigestFinal(Session s, byte* p, CK_ULONG* len)
         {
             Org.BouncyCastle.Crypto.IDigest d = s.Digest as Org.BouncyCastle.Crypto.IDigest;
             Check(d != null, OPERATION_NOT_INITIALIZED);
@@ -198,55 +211,55 @@ namespace DstuToken
             if (p == null)
                 return;
             byte[] r = new byte[d.GetDigestSize()];
-            Check(*len >= (ulong)r.Length, BUFFER_TOO_SMALL);
+            Check(*len >= (CK_ULONG)r.Length, BUFFER_TOO_SMALL);
             d.DoFinal(r, 0);
             s.Digest = null;
             Output(r, p, len);
         }
 
         [UnmanagedCallersOnly(EntryPoint = "C_DigestUpdate")]
-        static ulong C_DigestUpdate(ulong h, byte* data, ulong len) => Run(() => {
+        static CK_ULONG C_DigestUpdate(CK_ULONG h, byte* data, CK_ULONG len) => Run(() => {
             Org.BouncyCastle.Crypto.IDigest d = S(h).Digest as Org.BouncyCastle.Crypto.IDigest;
             Check(d != null, OPERATION_NOT_INITIALIZED);
             d.BlockUpdate(new ReadOnlySpan<byte>(data, (int)len));
         });
 
         [UnmanagedCallersOnly(EntryPoint = "C_DigestFinal")]
-        static ulong C_DigestFinal(ulong h, byte* p, ulong* len) => Run(() => DigestFinal(S(h), p, len));
+        static CK_ULONG C_DigestFinal(CK_ULONG h, byte* p, CK_ULONG* len) => Run(() => DigestFinal(S(h), p, len));
 
         [UnmanagedCallersOnly(EntryPoint = "C_SignInit")]
-        static ulong C_SignInit(ulong h, Mech* m, ulong key) => Run(() => {
+        static CK_ULONG C_SignInit(CK_ULONG h, Mech* m, CK_ULONG key) => Run(() => {
             Session s = S(h);
             Check(s.Sign == null, OPERATION_ACTIVE);
             s.Sign = Mechanisms.SignInit(h, m->Type, key);
         });
 
         [UnmanagedCallersOnly(EntryPoint = "C_SignUpdate")]
-        static ulong C_SignUpdate(ulong h, byte* data, ulong len) => Run(() => {
+        static CK_ULONG C_SignUpdate(CK_ULONG h, byte* data, CK_ULONG len) => Run(() => {
             Session s = S(h);
             Check(s.Sign != null && s.Sign.Digest != null, OPERATION_NOT_INITIALIZED);
             s.Sign.Digest.BlockUpdate(new ReadOnlySpan<byte>(data, (int)len));
         });
 
         /// <summary>Signs once the buffer is large enough; a length query leaves the operation active</summary>
-        static void SignFinal(Session s, byte[] hash, byte* p, ulong* len)
+        static void SignFinal(Session s, byte[] hash, byte* p, CK_ULONG* len)
         {
             Check(s.Sign != null, OPERATION_NOT_INITIALIZED);
             int n = Mechanisms.SignatureLength(s.Sign);
             Output(new byte[n], null, len);
             if (p == null)
                 return;
-            Check(*len >= (ulong)n, BUFFER_TOO_SMALL);
+            Check(*len >= (CK_ULONG)n, BUFFER_TOO_SMALL);
             Mechanisms.SignOp op = s.Sign;
             s.Sign = null;
             Output(Mechanisms.Sign(op, hash), p, len);
         }
 
         [UnmanagedCallersOnly(EntryPoint = "C_SignFinal")]
-        static ulong C_SignFinal(ulong h, byte* p, ulong* len) => Run(() => SignFinal(S(h), null, p, len));
+        static CK_ULONG C_SignFinal(CK_ULONG h, byte* p, CK_ULONG* len) => Run(() => SignFinal(S(h), null, p, len));
 
         [UnmanagedCallersOnly(EntryPoint = "C_Sign")]
-        static ulong C_Sign(ulong h, byte* data, ulong dataLen, byte* p, ulong* len) => Run(() => {
+        static CK_ULONG C_Sign(CK_ULONG h, byte* data, CK_ULONG dataLen, byte* p, CK_ULONG* len) => Run(() => {
             Session s = S(h);
             byte[] d = Bytes(data, dataLen);
             if (s.Sign != null && s.Sign.Digest != null && p != null) {
@@ -257,23 +270,24 @@ namespace DstuToken
         });
 
         [UnmanagedCallersOnly(EntryPoint = "C_GenerateKeyPair")]
-        static ulong C_GenerateKeyPair(ulong h, Mech* m, Attr* pub, ulong nPub, Attr* priv, ulong nPriv, ulong* hPub, ulong* hPriv) => Run(() => {
+        static CK_ULONG C_GenerateKeyPair(CK_ULONG h, Mech* m, Attr* pub, CK_ULONG nPub, Attr* priv, CK_ULONG nPriv, CK_ULONG* hPub, CK_ULONG* hPriv) => Run(() => {
             S(h);
             Check(m->Type == Mechanisms.DSTU4145_KEY_PAIR_GEN, MECHANISM_INVALID);
-            Mechanisms.GenerateKeyPair(h, Template(pub, nPub), Template(priv, nPriv), out *hPub, out *hPriv);
+            Mechanisms.GenerateKeyPair(h, Template(pub, nPub), Template(priv, nPriv), out ulong pubKey, out ulong privKey);
+            *hPub = (CK_ULONG)pubKey;
+            *hPriv = (CK_ULONG)privKey;
         });
 
         [UnmanagedCallersOnly(EntryPoint = "C_DeriveKey")]
-        static ulong C_DeriveKey(ulong h, Mech* m, ulong key, Attr* t, ulong n, ulong* ph) => Run(() => {
+        static CK_ULONG C_DeriveKey(CK_ULONG h, Mech* m, CK_ULONG key, Attr* t, CK_ULONG n, CK_ULONG* ph) => Run(() => {
             S(h);
-            // CK_ECDH1_DERIVE_PARAMS: kdf, ulSharedDataLen, pSharedData, ulPublicDataLen, pPublicData
-            Check(m->Param != null && m->ParamLen >= 40, MECHANISM_PARAM_INVALID);
-            ulong* dp = (ulong*)m->Param;
-            *ph = Mechanisms.Derive(h, m->Type, dp[0], Bytes((byte*)dp[2], dp[1]), Bytes((byte*)dp[4], dp[3]), key, Template(t, n));
+            Check(m->Param != null && m->ParamLen >= (CK_ULONG)sizeof(Ecdh1), MECHANISM_PARAM_INVALID);
+            Ecdh1* dp = (Ecdh1*)m->Param;
+            *ph = (CK_ULONG)Mechanisms.Derive(h, m->Type, dp->Kdf, Bytes(dp->Shared, dp->SharedLen), Bytes(dp->Public, dp->PublicLen), key, Template(t, n));
         });
 
         [UnmanagedCallersOnly(EntryPoint = "C_UnwrapKey")]
-        static ulong C_UnwrapKey(ulong h, Mech* m, ulong unwrapping, byte* wrapped, ulong wLen, Attr* t, ulong n, ulong* ph) => Run(() =>
-            *ph = Mechanisms.Unwrap(h, m->Type, unwrapping, Bytes(wrapped, wLen) ?? new byte[0], Template(t, n)));
+        static CK_ULONG C_UnwrapKey(CK_ULONG h, Mech* m, CK_ULONG unwrapping, byte* wrapped, CK_ULONG wLen, Attr* t, CK_ULONG n, CK_ULONG* ph) => Run(() =>
+            *ph = (CK_ULONG)Mechanisms.Unwrap(h, m->Type, unwrapping, Bytes(wrapped, wLen) ?? new byte[0], Template(t, n)));
     }
 }

@@ -35,6 +35,11 @@ namespace DstuToken
     static class Token
     {
         public const ulong Slot = 1;
+#if WINDOWS_ABI
+        public const int UL = 4, Pack = 1;      // CK_ULONG and the structures' packing of cryptoki.h on Windows
+#else
+        public const int UL = 8, Pack = 0;
+#endif
         public const uint OK = 0, SLOT_ID_INVALID = 3, GENERAL_ERROR = 5, ARGUMENTS_BAD = 7, ATTRIBUTE_READ_ONLY = 0x10, ATTRIBUTE_SENSITIVE = 0x11,
             ATTRIBUTE_TYPE_INVALID = 0x12, KEY_HANDLE_INVALID = 0x60,
             KEY_TYPE_INCONSISTENT = 0x63, KEY_FUNCTION_NOT_PERMITTED = 0x68, MECHANISM_INVALID = 0x70, MECHANISM_PARAM_INVALID = 0x71,
@@ -46,7 +51,7 @@ namespace DstuToken
         public const ulong CLASS = 0, TOKEN = 1, PRIVATE = 2, VALUE = 0x11, KEY_TYPE = 0x100,
             SENSITIVE = 0x103, SIGN = 0x108, DERIVE = 0x10C, EXTRACTABLE = 0x162, EC_PARAMS = 0x180, EC_POINT = 0x181;
         public const ulong CKO_PUBLIC_KEY = 2, CKO_PRIVATE_KEY = 3, CKO_SECRET_KEY = 4;
-        /// <summary>Attributes whose value is a CK_ULONG: stored as 8 bytes, a 4-byte value is widened</summary>
+        /// <summary>Attributes whose value is a CK_ULONG: stored as 8 bytes, a 4-byte value is widened; read as UL bytes</summary>
         static readonly ulong[] ulongTypes = { CLASS, 0x80, KEY_TYPE, 0x121, 0x161 };
 
         public static readonly object Gate = new object();
@@ -204,6 +209,8 @@ namespace DstuToken
                 rv = ATTRIBUTE_SENSITIVE;
                 v = null;
             }
+            if (v != null && Array.IndexOf(ulongTypes, type) >= 0)
+                v = v.Take(UL).ToArray();
             return v;
         }
     }
