@@ -28,7 +28,6 @@ namespace DstuToken
     static unsafe class Exports
     {
         const CK_ULONG Unavailable = CK_ULONG.MaxValue;
-        const int L = sizeof(CK_ULONG);
 
         delegate void Body();
 
@@ -97,7 +96,7 @@ namespace DstuToken
         static CK_ULONG C_GetSlotInfo(CK_ULONG slot, byte* p) => Run(() => {
             Check(Initialized, NOT_INITIALIZED);
             Check(slot == Slot, SLOT_ID_INVALID);
-            new Span<byte>(p, 96 + 2 * L).Clear();
+            new Span<byte>(p, 96 + 2 * UL).Clear();
             Pad(p, 64, "DSTU token reader");
             Pad(p + 64, 32, "Security stand-in");
             *U(p, 96) = 1 | 4;                              // CKF_TOKEN_PRESENT | CKF_HW_SLOT
@@ -107,17 +106,17 @@ namespace DstuToken
         static CK_ULONG C_GetTokenInfo(CK_ULONG slot, byte* p) => Run(() => {
             Check(Initialized, NOT_INITIALIZED);
             Check(slot == Slot, SLOT_ID_INVALID);
-            new Span<byte>(p, 96 + 11 * L + 20).Clear();
+            new Span<byte>(p, 96 + 11 * UL + 20).Clear();
             Pad(p, 32, Label);
             Pad(p + 32, 32, "Security stand-in");
             Pad(p + 64, 16, "DSTU token");
             Pad(p + 80, 16, "0000000000000001");
             *U(p, 96) = 1 | 4 | 8 | 0x400;                  // RNG, LOGIN_REQUIRED, USER_PIN_INITIALIZED, TOKEN_INITIALIZED
-            *U(p, 96 + 2 * L) = *U(p, 96 + 4 * L) = (CK_ULONG)Sessions.Count;   // the maximum counts stay 0: CK_EFFECTIVELY_INFINITE
-            *U(p, 96 + 5 * L) = 32;
-            *U(p, 96 + 6 * L) = 4;
+            *U(p, 96 + 2 * UL) = *U(p, 96 + 4 * UL) = (CK_ULONG)Sessions.Count;   // the maximum counts stay 0: CK_EFFECTIVELY_INFINITE
+            *U(p, 96 + 5 * UL) = 32;
+            *U(p, 96 + 6 * UL) = 4;
             for (int i = 7; i < 11; i++)
-                *U(p, 96 + i * L) = Unavailable;
+                *U(p, 96 + i * UL) = Unavailable;
         });
 
         [UnmanagedCallersOnly(EntryPoint = "C_OpenSession")]
@@ -130,9 +129,9 @@ namespace DstuToken
         static CK_ULONG C_GetSessionInfo(CK_ULONG h, byte* p) => Run(() => {
             Session s = S(h);
             *U(p, 0) = (CK_ULONG)Slot;
-            *U(p, L) = (CK_ULONG)State(s);
-            *U(p, 2 * L) = (CK_ULONG)s.Flags;
-            *U(p, 3 * L) = Tries < MaxTries ? 0x63C0u | (uint)Tries : 0;   // ulDeviceError: the tries left after a wrong PIN
+            *U(p, UL) = (CK_ULONG)State(s);
+            *U(p, 2 * UL) = (CK_ULONG)s.Flags;
+            *U(p, 3 * UL) = Tries < MaxTries ? 0x63C0u | (uint)Tries : 0;   // ulDeviceError: the tries left after a wrong PIN
         });
 
         [UnmanagedCallersOnly(EntryPoint = "C_Login")]
