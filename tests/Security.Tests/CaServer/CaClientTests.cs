@@ -1,8 +1,6 @@
 using System;
 using System.Formats.Asn1;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using BridaVia;
@@ -135,11 +133,7 @@ namespace Security.Tests.CaServer
         public void ClientErrorsSurface()
         {
             Assert.Contains("NotFound", Assert.Throws<Exception>(() => new UsersClient(url).GetUserById(999)).Message);
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
-            Assert.ThrowsAny<Exception>(() => new InfoClient(new Uri("http://127.0.0.1:" + port + "/")).GetServerTime());
+            Assert.ThrowsAny<Exception>(() => new InfoClient(new Uri(CaFixture.NoServerUrl() + "/")).GetServerTime());
         }
     }
 }

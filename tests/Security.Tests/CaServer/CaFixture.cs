@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using Microsoft.AspNetCore.Builder;
 
 namespace Security.Tests.CaServer
@@ -14,6 +16,16 @@ namespace Security.Tests.CaServer
         {
             App = global::CaServer.Program.Start(new[] { "--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning" });
             Url = new Uri(App.Urls.First() + "/");
+        }
+
+        // an address on this machine where nothing listens
+        public static string NoServerUrl()
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            return "http://127.0.0.1:" + port;
         }
 
         public void Dispose()

@@ -9,7 +9,8 @@ using Xunit;
 
 namespace Security.Tests.KeyStores
 {
-    // each store asks the CA stand-in's certificate service (POST /services/cmp/) for the certificates of its keys
+    // each store asks the CA stand-in's certificate service (POST /services/cmp/) for the certificates of its keys,
+    // after an address where no server answers
     public class CmpTests : IClassFixture<CaFixture>
     {
         readonly Uri url;
@@ -39,7 +40,8 @@ namespace Security.Tests.KeyStores
                 ks.login(0, "secret-1");
             }
             Certificate cert = new Certificate(CmsKeys.Certify(url, KeyFiles.Request(key, "Петренко Іван Олегович", 0xC0).getEncoded()).EncodedCertificate);
-            Assert.Equal(1, ks.findAssociatedCertificatesByCMP(0, new HttpTransport(null, 0, null, null), url.ToString().TrimEnd('/')));
+            Assert.Equal(1, ks.findAssociatedCertificatesByCMP(0, new HttpTransport(null, 0, null, null),
+                CaFixture.NoServerUrl() + ";" + url.ToString().TrimEnd('/')));
             Certificate found = Assert.Single(ks.getCertificates(0, true, KeyStore.USAGE_SIGN, null));
             Assert.True(found.isEqualTo(cert));
             Pkcs12Tests.AssertSigns(ks.getPrivateKey(0, found), cert);

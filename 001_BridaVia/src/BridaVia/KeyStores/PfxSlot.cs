@@ -647,7 +647,7 @@ namespace BridaVia.KeyStores {
 					if (p != null && p.Length > 0) {
 						CertificateFinder cert;
 						try { cert = DatSlot.RequestCmpServer(transport, p, findCert[0], findCert[1], 0); }
-						catch (IOException) { cert = null; }
+						catch (Exception) { cert = null; }
 						bool insertAll = false;
 						if (cert != null) {
 							for (int i = 0; i < bags.Length; i++) {

@@ -1025,7 +1025,7 @@ public class KeyStorePKCS11 : KeyStore {
                     CertificateFinder cf;
                     try {
                         cf = DatSlot.RequestCmpServer(transport, sUrl, aAuth[0], aAuth[1], 0);
-                    } catch (System.IO.IOException) {
+                    } catch (Exception) {
                         cf = null;
                     }
                     bool bFound = false;
