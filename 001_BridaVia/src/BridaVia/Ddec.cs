@@ -671,7 +671,13 @@ namespace BridaVia {
                 f = 0xFF;
             for(int i = 0; i < Value.Length; i++)
                 Value[i] = f;
-            Array.Copy(p, Value, p.Length);
+            int n = p.Length;
+            while(n > Value.Length) {
+                if(p[n-1] != f)
+                    return derrElementTooLong;
+                n--;
+            }
+            Array.Copy(p, Value, n);
             return 0;
         }
 
