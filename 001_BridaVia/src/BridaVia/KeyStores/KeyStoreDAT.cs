@@ -57,7 +57,7 @@ namespace BridaVia.KeyStores {
 
             bool spl = fname.IndexOfAny(new char[]{  '*' , '?' }) >= 0;
             if(spl){
-                ffounds = Directory.GetFiles(folder, fname);
+                ffounds = Directory.GetFiles(string.IsNullOrEmpty(folder) ? "." : folder, fname);
             } else
             if(!File.Exists(ffounds[0]))
                 throw new FileNotFoundException( "" , ffounds[0] );

@@ -35,7 +35,7 @@ namespace BridaVia.KeyStores
 			string[] files = new string[] { fileMask };
 
 			if (file.IndexOfAny(new char[] {'*', '?'}) >= 0) {
-				files = Directory.GetFiles(dir, file);
+				files = Directory.GetFiles(string.IsNullOrEmpty(dir) ? "." : dir, file);
 			} else if (!File.Exists(files[0])) {
 				throw new FileNotFoundException("", files[0]);
 			}
