@@ -54,7 +54,8 @@ namespace BridaVia.Transport
             try {
                 req.Proxy = proxy;
 
-                req.Expect = expectedContent;  // null or "application/pkix-cert,application/pkix-crl,application/ocsp-response"
+                if (acceptedContent == null)
+                    req.Accept = expectedContent;  // null or "application/pkix-cert,application/pkix-crl,application/ocsp-response"
 
                 WebResponse resp = req.GetResponse();
                 if (!uri.Equals(resp.ResponseUri))
@@ -128,7 +129,7 @@ namespace BridaVia.Transport
                 req.Proxy = this.proxy;
                 req.Timeout = 120000;
 
-                req.Expect = expectedContent;  // "application/ocsp-response";
+                req.Accept = expectedContent;  // "application/ocsp-response";
 
                 Stream requestStream = req.GetRequestStream();
                 requestStream.Write(postBytes, 0, postBytes.Length);
