@@ -366,7 +366,7 @@ namespace BridaVia.KeyStores
 				for (int n=0; n<slots.Length; n++) {
 					for (int k=0; k<slots[n].bagsLength; k++) {
 						Certificate c = slots[n].getCert(k);
-						if (c.isSignerOf(cert)) {
+						if ((c != null) && c.isSignerOf(cert)) {
 							cert = c;
 							list[i++] = cert;
 							found = true;
