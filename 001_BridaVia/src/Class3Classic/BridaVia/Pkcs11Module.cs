@@ -74,7 +74,8 @@ namespace PrivateKeys {
 				if (slots.Length > 0) slotID = slots[0];
 			} else
 			if (findName[0] == '#') {
-				int num = findName.Length > 1 ? findName[1] - '0' : -1;
+				int num;
+				if (!int.TryParse(findName.Substring(1), System.Globalization.NumberStyles.None, null, out num)) num = -1;
 				if (num >= 0 && num < slots.Length) {
 					slotID = slots[num];
 				} else {
