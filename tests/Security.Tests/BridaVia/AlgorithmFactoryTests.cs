@@ -214,6 +214,7 @@ namespace Security.Tests.BridaVia
         [Theory]
         [InlineData("1.2.804.2.1.1.1.1.3.4", "06 0B 2A86240201010101010105")]     // GOST 28147 wrap
         [InlineData("1.2.804.2.1.1.1.1.3.7", "06 0C 2A862402010101010103 0A02")]    // Kalyna-256 KW
+        [InlineData("1.3.133.16.840.63.0.2", "06 0B 2A864886F70D0109100306")]       // CMS 3DES wrap, ECDH with the SHA-1 KDF
         public void SymmetricKeyWrapRoundTripsAndRefusesAnotherSecret(string kdfOid, string eid)
         {
             byte[] oid = Convert.FromHexString(eid.Replace(" ", "")), prm = new byte[oid.Length + 2];

@@ -137,7 +137,9 @@ namespace BridaVia.Algorithms
             tr.TransformBlock(buf, 0, buf.Length, buf, 0);
             Array.Reverse(buf);
 
-            tr = des.CreateDecryptor(kekOctets, buf);
+            byte[] iv = new byte[8];
+            Array.Copy(buf, 0, iv, 0, 8);
+            tr = des.CreateDecryptor(kekOctets, iv);
             tr.TransformBlock(buf, 8, buf.Length - 8, buf, 8);
             byte[] keyOctets = new byte[keySize];
             Array.Copy(buf, 8, keyOctets, 0, keySize);
