@@ -216,7 +216,7 @@ namespace BridaVia
             g.addOid(getDigestOid());
             g.addDerParams(getDigestParams());
             g.SeqEnd();
-            byte[] signedAttrsEnc = getSignedAttributes();
+            byte[] signedAttrsEnc = hasSignedAttributes() ? getSignedAttributes() : null;
             if (signedAttrsEnc != null) g.addObjectImplicit(0xA0, signedAttrsEnc);
             g.SeqBegin();
             g.addOid(getSignatureOid());
