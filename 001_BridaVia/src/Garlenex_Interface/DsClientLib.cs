@@ -564,9 +564,9 @@ namespace BridaVia.PrivateKeys
 				return key_value;
 			}
 			dp=new CK_ECDH1_DERIVE_PARAMS();
-			dp.pPublicData=KernelUtil.AllocHGlobal(pubData.Length);
-			Marshal.Copy(pubData,0,dp.pPublicData,pubData.Length);
-			dp.ulPublicDataLen=(uint)pubData.Length;
+			dp.pPublicData=KernelUtil.AllocHGlobal(peerKey.Length);
+			Marshal.Copy(peerKey,0,dp.pPublicData,peerKey.Length);
+			dp.ulPublicDataLen=(uint)peerKey.Length;
 			dp.kdf=0x00000001;
 			mech=new CK_MECHANISM();
 			try {
