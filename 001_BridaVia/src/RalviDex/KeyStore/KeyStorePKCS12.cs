@@ -63,7 +63,7 @@ namespace BridaVia.KeyStores
             string[] filenames = { fileMask };
             if (filePart.IndexOfAny(new char[] { '*', '?' }) >= 0)
             {
-                filenames = Directory.GetFiles(directoryPart, filePart);
+                filenames = Directory.GetFiles(String.IsNullOrEmpty(directoryPart) ? "." : directoryPart, filePart);
             }
             else
             {
