@@ -31,6 +31,9 @@ namespace Security.Tests.KeyStores
             Assert.Empty(ks.getCertificates(0, true, KeyStore.USAGE_ENCRYPT, null));
             Assert.Equal(0, ks.findSlot(found));
             Pkcs12Tests.AssertSigns(ks.getPrivateKey(0, found), cert);
+            ks.logout(0);
+            ks.login(0, "secret-1");
+            Pkcs12Tests.AssertSigns(ks.getPrivateKey(0, found), cert);
         }
 
         [Fact]

@@ -243,6 +243,7 @@ namespace BridaVia.KeyStores {
 				Array.Clear(decryptedKey, 0, decryptedKey.Length);
 			if (pkcs8key!=null)
 				Array.Clear(pkcs8key, 0, pkcs8key.Length);
+			pkcs8key=null;
 			cachedPsw=null;
 			loggedIn=false;
 		}
