@@ -388,7 +388,7 @@ namespace BridaVia.KeyStores
                      return false;
                  }
                  this.cachedPsw = newPassword;
-                 this.modified = true;
+                 this.modified = !this.empty;
              }
              else if (this.empty)
              {

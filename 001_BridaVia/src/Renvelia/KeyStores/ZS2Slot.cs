@@ -257,7 +257,7 @@ namespace BridaVia.KeyStores {
 				if (!oldPassword.Equals(cachedPsw))
 					return false;
 				cachedPsw=newPassword;
-				modified=true;
+				modified=!empty;
 			} else if (empty) {
 				cachedPsw=newPassword;
 			} else {
