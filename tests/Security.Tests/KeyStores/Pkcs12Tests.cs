@@ -28,17 +28,18 @@ namespace Security.Tests.KeyStores
         }
 
         [Theory]
-        [InlineData("RSA", "1.2.840.113549", Pkcs12ExportPbeParameters.Pkcs12TripleDesSha1)]
-        [InlineData("ECDSA", "1.2.840.10045", Pkcs12ExportPbeParameters.Pbes2Aes256Sha256)]
-        public void DotNetPfxOpensAndItsKeySigns(string kind, string algPrefix, Pkcs12ExportPbeParameters pbe)
+        [InlineData("RSA", "1.2.840.113549", Pkcs12ExportPbeParameters.Pkcs12TripleDesSha1, Password)]
+        [InlineData("ECDSA", "1.2.840.10045", Pkcs12ExportPbeParameters.Pbes2Aes256Sha256, Password)]
+        [InlineData("RSA", "1.2.840.113549", Pkcs12ExportPbeParameters.Pkcs12TripleDesSha1, "Довгий пароль, що не вміщується в один блок SHA-1")]
+        public void DotNetPfxOpensAndItsKeySigns(string kind, string algPrefix, Pkcs12ExportPbeParameters pbe, string password)
         {
             AsymmetricAlgorithm key = kind == "RSA" ? RSA.Create(2048) : ECDsa.Create(ECCurve.NamedCurves.nistP256);
             X509Certificate2 cert = SelfSigned(key);
-            string file = KeyFiles.Write(cert.ExportPkcs12(pbe, Password), "key.pfx");
+            string file = KeyFiles.Write(cert.ExportPkcs12(pbe, password), "key.pfx");
 
             KeyStore ks = new KeyStoreFactory(Algs).openKeyFile(file);
             Assert.IsType<KeyStorePKCS12>(ks);
-            ks.login(0, Password);
+            ks.login(0, password);
             Assert.Single(ks.enumLabels(0));
             Assert.Empty(ks.getCertificates(0, true, KeyStore.USAGE_ENCRYPT, null));
             Assert.Empty(ks.getCertificates(0, true, KeyStore.USAGE_SIGN, "1.2.804"));

@@ -30,14 +30,15 @@ namespace BridaVia.Algorithms
                 diverData[p] = diverser;
             }
 
-            byte[] i = new byte[len * 2];
+            int passLen = ((pass.Length + 2 + len - 1) / len) * len;
+            byte[] i = new byte[len + passLen];
 
             for (p = 0; p < len; p++)
             {
                 i[p] = salt[p % salt.Length];
             }
 
-            for (p = 0; p < len; p++)
+            for (p = 0; p < passLen; p++)
             {
                 int k = p % (pass.Length + 2);
                 if (k < pass.Length)
@@ -77,13 +78,16 @@ namespace BridaVia.Algorithms
                     i[j] = (byte)s;
                     s >>= 8;
                 }
-                s = 1;
-                for (int j = len - 1; j >= 0; j--)
+                for (int blk = len; blk < i.Length; blk += len)
                 {
-                    s += i[len + j];
-                    s += b[j % b.Length];
-                    i[len + j] = (byte)s;
-                    s >>= 8;
+                    s = 1;
+                    for (int j = len - 1; j >= 0; j--)
+                    {
+                        s += i[blk + j];
+                        s += b[j % b.Length];
+                        i[blk + j] = (byte)s;
+                        s >>= 8;
+                    }
                 }
             } while (diverser == 1 && retval.Length < 32);
 
