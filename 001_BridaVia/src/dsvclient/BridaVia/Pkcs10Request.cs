@@ -498,7 +498,7 @@ namespace BridaVia
             pub.addObject(getSubjectDN()); //4
             pub.addObject(getPublicKeyInfo()); //4
 
-            if (extensions.Count > 0)
+            if (extensions.Count > 0 || dirattribs.Count > 0)
             {
                 pub.SpecificBegin(0xA0); //4
                 pub.SeqBegin(); //5
@@ -600,7 +600,7 @@ namespace BridaVia
             pub.SeqEnd();
             pub.addObject(getSubjectDN());
             pub.addObject(getPublicKeyInfo());
-            if (extensions.Count > 0)
+            if (extensions.Count > 0 || dirattribs.Count > 0)
             {
                 pub.SpecificBegin(0xA3);
                 pub.addObject(getExtensions());
