@@ -63,6 +63,7 @@ namespace BridaVia.PrivateKeys
 			clone.session = session.newSession();
 
 			clone.cloned = true;
+			clone.algs = algs;
 			clone.privKey = privKey;
 			clone.setDigestAlg(getDigestOid(), getDigestParams());
 
