@@ -601,7 +601,7 @@ namespace BridaVia.PrivateKeys
             {
                 mech.pParameter = KernelUtil.AllocHGlobal(IV.Length);
                 Marshal.Copy(IV, 0, mech.pParameter, IV.Length);
-                mech.ulParameterLen = 8;
+                mech.ulParameterLen = (uint)IV.Length;
             }
             f.EncryptInit(this.hSession, mech, key);
             KernelUtil.FreeHGlobal(mech.pParameter);
@@ -615,7 +615,7 @@ namespace BridaVia.PrivateKeys
             {
                 mech.pParameter = KernelUtil.AllocHGlobal(IV.Length);
                 Marshal.Copy(IV, 0, mech.pParameter, IV.Length);
-                mech.ulParameterLen = 8;
+                mech.ulParameterLen = (uint)IV.Length;
             }
             f.DecryptInit(this.hSession, mech, key);
             KernelUtil.FreeHGlobal(mech.pParameter);
