@@ -86,7 +86,10 @@ namespace BridaVia.Algorithms
 
         ~ContentEncryptionAes()
         {
-            Array.Clear(key, 0, key.Length);
+            if (key != null)
+            {
+                Array.Clear(key, 0, key.Length);
+            }
         }
 
         // Get algorithm Object Identifier (OID)
