@@ -519,6 +519,7 @@ namespace IxdeVio
                 decryptBlock(buf, ofs);
                 for (int i = 0; i < sz; i++)
                     buf[ofs + i] ^= gamma[i];
+                shiftGamma();
             }
             else
             {
