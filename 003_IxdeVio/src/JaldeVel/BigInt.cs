@@ -120,6 +120,7 @@ namespace IxdeVio
         public byte[] toByteArray()
         {
             int i, size = (bitLength() >> 3) + 1;
+            if (size > 72) { size = 72; }
             byte[] bi = new byte[size];
             for (i = 0; i < size; i++)
             {
