@@ -464,13 +464,15 @@ namespace EltaRio
             Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\Avtor\QualeTro\RecepientsCertificates");
             Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\Avtor\QualeTro\IntermediateCertificates");
 
-            StreamWriter FileWriter = System.IO.File.CreateText(m_sConfigFileName);
+            MemoryStream Buffer = new MemoryStream();
+            StreamWriter FileWriter = new StreamWriter(Buffer);
             Type ObjectType = m_oConfig.GetType();
             if (ObjectType.IsSerializable)
             {
                 XmlSerializer SerializeXML = new XmlSerializer(ObjectType);
                 SerializeXML.Serialize(FileWriter, m_oConfig);
                 FileWriter.Close();
+                System.IO.File.WriteAllBytes(m_sConfigFileName, Buffer.ToArray());
             }
         }
     }

@@ -53,8 +53,13 @@ namespace Security.Tests.QualeTro
         {
             var work = new SettingsWork();
             Assert.True(work.LoadConfig());
-            File.WriteAllText(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\Avtor\QualeTro\QualeTro.xml", "<Settings><WebApiHost></WebApiHost></Settings>");
+            string file = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\Avtor\QualeTro\QualeTro.xml";
+            File.WriteAllText(file, "<Settings><WebApiHost></WebApiHost></Settings>");
             Assert.False(new SettingsWork().LoadConfig());
+            // without the element the host can't be written back: the file stays as it was
+            File.WriteAllText(file, "<Settings><WebApiPort>5080</WebApiPort></Settings>");
+            Assert.ThrowsAny<InvalidOperationException>(() => new SettingsWork().LoadConfig());
+            Assert.Equal("<Settings><WebApiPort>5080</WebApiPort></Settings>", File.ReadAllText(file));
         }
     }
 }
