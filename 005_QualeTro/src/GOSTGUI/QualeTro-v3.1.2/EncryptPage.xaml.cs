@@ -143,9 +143,20 @@ namespace EltaRio
                 tbFileToEncPath.Focus();
                 return;
             }
+            List<int> usedRecipIdx = new List<int>();
             foreach (object currRecip in lstRecepients.SelectedItems)
             {
-                recepients.Add(allCerts.ToList()[lstRecepients.Items.IndexOf(currRecip)]);
+                int recipIdx = -1;
+                for (int j = 0; j < lstRecepients.Items.Count; j++)
+                {
+                    if (lstRecepients.Items[j].Equals(currRecip) && !usedRecipIdx.Contains(j))
+                    {
+                        recipIdx = j;
+                        break;
+                    }
+                }
+                usedRecipIdx.Add(recipIdx);
+                recepients.Add(allCerts.ToList()[recipIdx]);
             }
             if (recepients.Count == 0)
             {
@@ -358,6 +369,7 @@ namespace EltaRio
                                     break;
                                 }
                             }
+                            destFnameEnc = Path.Combine(destDir, Path.GetFileName(fname)) + ".enc";
                             File.WriteAllBytes(destFname, envCoded);
                         }
                         catch (Exception exStatic)
@@ -371,7 +383,7 @@ namespace EltaRio
                         byte[] tmpBuff = new byte[buffLength + 64];   // room for the padded last block (Kalyna's up to 64 bytes) after a full page
                         using (FileStream fsInput = File.OpenRead(fname))
                         {
-                            using (FileStream fsOutput = File.OpenWrite(destFnameEnc))
+                            using (FileStream fsOutput = File.Create(destFnameEnc))
                             {
                                 long alreadyRead = 0, overallVol = new FileInfo(fname).Length;
                                 int ostatok = 0;
@@ -412,6 +424,11 @@ namespace EltaRio
             catch (BridaVia.DsAlgorithmException dsalexc)
             {
                 Dispatcher.BeginInvoke(DispatcherPriority.Normal, new ThreadStart(() => { MessagePage messenger = new MessagePage(); messenger.ErrorText.Text = string.Format("Сертифікат не відповідає алгоритму шифрування"); messenger.ShowDialog(); }));
+                return;
+            }
+            catch (Exception ioExc) when (ioExc is IOException || ioExc is UnauthorizedAccessException)
+            {
+                Dispatcher.BeginInvoke(DispatcherPriority.Normal, new ThreadStart(() => { new MessagePage { ErrorText = { Text = "Помилка доступу до файлу під час зашифровування." } }.ShowDialog(); }));
                 return;
             }
 
