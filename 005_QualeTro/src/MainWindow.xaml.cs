@@ -110,7 +110,21 @@ namespace EltaRio
                 }));
                 return;
 			}
-            File.Delete(p + lbTrusted.SelectedItem);
+            try
+            {
+                File.Delete(p + lbTrusted.SelectedItem);
+            }
+            catch (Exception)
+            {
+                Dispatcher.BeginInvoke(DispatcherPriority.Normal, new ThreadStart(delegate()
+                {
+                    MessagePage msgPage = new MessagePage
+                    {
+                        ErrorText = { Text = "Неможливо видалити файл сертифіката. Імовірно у Вас недостатньо прав для виконання цієї операції." },
+                    };
+                    msgPage.ShowDialog();
+                }));
+            }
             ShowIntermediateList();
 		}
 
@@ -600,6 +614,10 @@ namespace EltaRio
             if (lbTrusted.SelectedItems.Count == 1)
             {
                 btnDelTrusted.IsEnabled = true;
+            }
+            else
+            {
+                btnDelTrusted.IsEnabled = false;
             }
         }
     }
