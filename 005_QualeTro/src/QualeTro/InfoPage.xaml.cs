@@ -17,6 +17,7 @@ namespace EltaRio
             InitializeComponent();
             Loaded += (e, f) =>
             {
+                NavigationService.Navigating -= new NavigatingCancelEventHandler(NavServiceOnNavigating);
                 NavigationService.Navigating += new NavigatingCancelEventHandler(NavServiceOnNavigating);
             };
         }
