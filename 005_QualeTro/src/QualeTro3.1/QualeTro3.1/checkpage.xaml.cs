@@ -189,7 +189,7 @@ namespace EltaRio
                 var buff = new byte[this.buffLength];
                 using (var fsDataFile = File.OpenRead(inFile.FileName))
                 {
-                    var nOffset = 0;
+                    long nOffset = 0;
                     var full = new System.IO.FileInfo(inFile.FileName).Length;
                     while (nOffset < full)
                     {

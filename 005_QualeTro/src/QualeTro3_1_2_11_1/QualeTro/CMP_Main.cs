@@ -925,7 +925,7 @@ namespace EltaRio
                 using (FileStream decFile = File.Create(decFilePath))
                 {
                     long fileLength = encFile.Length;
-                    int remainingLength = 0;
+                    long remainingLength = 0;
 
                     byte[] buff = new byte[buffLength + 64];   // room for the last block (Kalyna's up to 64 bytes) that decryptFinal writes after a full page
 
