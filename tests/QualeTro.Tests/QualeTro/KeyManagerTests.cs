@@ -211,5 +211,32 @@ namespace Security.Tests.QualeTro
                 Directory.Delete(dir, true);
             }
         }
+
+        /// <summary> An attached envelope whose recipient's key is not the one given: an error, not an empty document. </summary>
+        [Fact]
+        public void AnAttachedEnvelopeForAnotherKeyIsNotDecrypted()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "qt-enc-" + Guid.NewGuid().ToString("N")), pfx = Path.Combine(dir, "keys.pfx");
+            Directory.CreateDirectory(dir);
+            try
+            {
+                var manager = new AnsweredPfx(pfx, true);
+                var cert = new Certificate(manager.GenerateEncKey(257, null, Data(), false).getEncodedAsCert());
+                manager.SetCertificate(cert);
+                var other = new AnsweredPfx(Path.Combine(dir, "other.pfx"), true);
+                var env = new CmsEnveloped(true);
+                env.addRecipient(other.GenerateEncKey(257, null, Data(), false).getEncodedAsCert(), KeyEncryptionAlg.ECDHE256GOST3411);
+                env.update(new byte[] { 1, 2, 3 }, 0, 3);
+                env.setContentEncryptionAlg("1.2.804.2.1.1.1.1.1.1.3", KeyManager.fullGostEncryptionParams);
+                byte[] p7e = env.getEncoded(new InternationalAlgFactory());
+
+                var e = Assert.Throws<CryptoModuleException>(() => new AnsweredPfx(pfx, false).DecryptAttachedData(new CmsEnveloped(p7e), 0, cert, pfx));
+                Assert.Equal((int)ErrorCodes.ERR_USAGE_KEY, e.ErrorId);
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
     }
 }

@@ -208,6 +208,11 @@ namespace EltaRio
                 throw new CryptoModuleException(ErrorCodes.ERR_GEN_KEY, ex);
             }
 
+            if (csr == null)
+            {
+                throw new CryptoModuleException(ErrorCodes.ERR_CANCELED_BY_USER);
+            }
+
             csr.setSubjectDN(cert.getSubjectDN());
 
             string params2Add = null;
@@ -228,6 +233,7 @@ namespace EltaRio
             { }
             if (!string.IsNullOrEmpty(tempOidVal)) { csr.addDirectoryAttribute("1.2.804.2.1.1.1.11.1.4.1.1", tempOidVal); }
 
+            tempOidVal = null;
             try
             {
                 tempOidVal = cert.getDirectoryAttribute("1.2.804.2.1.1.1.11.1.4.11.1");
@@ -236,6 +242,7 @@ namespace EltaRio
             { }
             if (!string.IsNullOrEmpty(tempOidVal)) { csr.addDirectoryAttribute("1.2.804.2.1.1.1.11.1.4.11.1", tempOidVal); }
 
+            params2Add = null;
             try
             {
                 params2Add = cert.getDirectoryAttribute("1.2.804.2.1.1.1.11.1.4.7.1");
@@ -895,7 +902,7 @@ namespace EltaRio
             }
             catch (DsException e)
             {
-                string temp = e.Message;
+                throw new CryptoModuleException(ErrorCodes.ERR_USAGE_KEY, e);
             }
             return decrBuff;
         }
