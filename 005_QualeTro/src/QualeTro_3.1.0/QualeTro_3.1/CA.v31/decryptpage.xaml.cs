@@ -120,7 +120,7 @@ namespace EltaRio
                 {
                     env = new CmsEnveloped(data);
                 }
-                catch (DsDataCorruptedException)
+                catch (Exception)
                 {
                     Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new ThreadStart(() =>
                     {
@@ -160,7 +160,23 @@ namespace EltaRio
                 return;
             }
 
-            var env = new CmsEnveloped(File.ReadAllBytes(tbFileToDecPath.Text));
+            CmsEnveloped env;
+            try
+            {
+                env = new CmsEnveloped(File.ReadAllBytes(tbFileToDecPath.Text));
+            }
+            catch (Exception)
+            {
+                Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new ThreadStart(() =>
+                {
+                    new MessagePage
+                    {
+                        ErrorText = {Text = "Файл конверту пошкоджено або не розпізнано"}
+                    }.ShowDialog();
+                }));
+                tbFileToDecPath.Focus();
+                return;
+            }
             var certslist = new List<DnCertificateContainer>();
 
             if (!Directory.Exists(SettingPage.GetPfxDirPath()))
