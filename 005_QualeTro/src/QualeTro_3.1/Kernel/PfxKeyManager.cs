@@ -93,6 +93,8 @@ namespace EltaRio
 
         public override bool SetCertificate(Certificate cert)
         {
+            if (!LoginF(SelectedSlot, SlotName, "Занесення сертифіката", ""))
+                return false;
             SetCertificateDirect(cert);
             SaveContainer();
             return true;
