@@ -533,7 +533,7 @@ namespace EltaRio
             }
         }
 
-        public Boolean focusOnTaggedControl(StackPanel root, String tag)
+        public Boolean focusOnTaggedControl(Grid root, String tag)
         {
             if (String.IsNullOrEmpty(tag))
                 return false;
@@ -543,7 +543,7 @@ namespace EltaRio
 
             foreach (TextBox ctrl in VisualHelper.FindVisualChildren<TextBox>(root))
             {
-                if (!String.IsNullOrEmpty((String)ctrl.Tag))
+                if (tag == (String)ctrl.Tag)
                 {
                     new MessagePage{ErrorText = {Text = errorMessageByTag(tag)}}.ShowDialog();
                     ctrl.Focus();
@@ -553,7 +553,7 @@ namespace EltaRio
 
             foreach (ComboBox ctrl in VisualHelper.FindVisualChildren<ComboBox>(root))
             {
-                if (!String.IsNullOrEmpty((String)ctrl.Tag))
+                if (tag == (String)ctrl.Tag)
                 {
                     new MessagePage{ErrorText = {Text = errorMessageByTag(tag)}}.ShowDialog();
                     ctrl.Focus();

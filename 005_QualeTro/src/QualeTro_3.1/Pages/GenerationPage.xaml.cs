@@ -83,7 +83,7 @@ namespace EltaRio
             string wrongTag = userData.CheckUserDataValidity(data, userType);
             if (wrongTag != null)
             {
-                userData.focusOnTaggedControl(spForms, wrongTag);
+                userData.focusOnTaggedControl(Forms[index], wrongTag);
                 return;
             }
             if (cbTemplate.SelectedItem == null)
