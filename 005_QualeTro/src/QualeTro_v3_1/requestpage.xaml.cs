@@ -272,16 +272,18 @@ namespace EltaRio
 
                     try
                     {
-                        clCer.SetCertificateDirect(newCert);
-                        clCer.SaveContainer();
+                        if (!clCer.SetCertificate(newCert))
+                            return;
                     }
                     catch (CryptoModuleException ex)
                     {
                         Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new ThreadStart(() => new MessagePage { ErrorText = { Text = CryptoModuleException.DisplayErrorMessage(ex.Message) } }.ShowDialog()));
+                        return;
                     }
                     catch (Exception)
                     {
                         Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new ThreadStart(() => new MessagePage { ErrorText = { Text = "Помилка занесення сертифіката" } }.ShowDialog()));
+                        return;
                     }
                 }
                 else
@@ -289,15 +291,18 @@ namespace EltaRio
                     TokenKeyManager clCer = new TokenKeyManager(AvtorCertForRequest.Container);
                     try
                     {
-                        clCer.SetCertificate(newCert);
+                        if (!clCer.SetCertificate(newCert))
+                            return;
                     }
                     catch (CryptoModuleException ex)
                     {
                         Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new ThreadStart(() => new MessagePage { ErrorText = { Text = CryptoModuleException.DisplayErrorMessage(ex.Message) } }.ShowDialog()));
+                        return;
                     }
                     catch (Exception)
                     {
                         Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new ThreadStart(() => new MessagePage { ErrorText = { Text = "Помилка занесення сертифіката" } }.ShowDialog()));
+                        return;
                     }
                 }
             }
@@ -334,19 +339,21 @@ namespace EltaRio
                         try
                         {
                             newCert = new Certificate(tResCer.EncodedCertificate);
-                            cerContainer.SetCertificateDirect(new Certificate(tResCer.EncodedCertificate));
-                            cerContainer.SaveContainer();
+                            if (!cerContainer.SetCertificate(new Certificate(tResCer.EncodedCertificate)))
+                                return;
                         }
                         catch (CryptoModuleException ex)
                         {
                             if (ex.ErrorId != (int)KeyManager.ModuleError.CheckPrivateKeyLinkFail)
                             {
                                 Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new ThreadStart(() => new MessagePage { ErrorText = { Text = CryptoModuleException.DisplayErrorMessage(ex.Message) } }.ShowDialog()));
+                                return;
                             }
                         }
                         catch (Exception)
                         {
                             Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new ThreadStart(() => new MessagePage { ErrorText = { Text = "Помилка занесення сертифіката" } }.ShowDialog()));
+                            return;
                         }
                     }
                     else
@@ -374,18 +381,21 @@ namespace EltaRio
                     {
                         try
                         {
-                            cerContainer.SetCertificate(new Certificate(tResCer.EncodedCertificate));
+                            if (!cerContainer.SetCertificate(new Certificate(tResCer.EncodedCertificate)))
+                                return;
                         }
                         catch (CryptoModuleException ex)
                         {
                             if (ex.ErrorId != (int)KeyManager.ModuleError.CheckPrivateKeyLinkFail)
                             {
                                 Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new ThreadStart(() => new MessagePage { ErrorText = { Text = CryptoModuleException.DisplayErrorMessage(ex.Message) } }.ShowDialog()));
+                                return;
                             }
                         }
                         catch (Exception)
                         {
                             Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new ThreadStart(() => new MessagePage { ErrorText = { Text = "Помилка занесення сертифіката" } }.ShowDialog()));
+                            return;
                         }
                     }
                     else
@@ -447,7 +457,7 @@ namespace EltaRio
                         }
                         else
                         {
-                            TokenKeyManager clCert = new TokenKeyManager(AvtorCertForRequest.Container);
+                            TokenKeyManager clCert = new TokenKeyManager(OldCert.Container);
                             Certificate cert = OldCert.Cer;
                             clCert.DelCertificate(cert);
                         }
@@ -722,7 +732,7 @@ namespace EltaRio
                         Grid.SetRow(nCB, Grid.GetRow(grChildCb) + 2);
                         Grid.SetColumn(nCB, Grid.GetColumn(grChildCb));
                     }
-                    else
+                    else if (req != null)
                     {
                         parentGrid.Children.Add(req);
                         Grid.SetRow(req, row + 2);
