@@ -112,7 +112,7 @@ namespace EltaRio
                 return;
             }
             avlCerts.AddRange(PfxKeyManager.GetCertificateList(SettingPage.GetPfxDirPath(), 0, prefix));
-            List<DnCertificateContainer> tokenCerts;
+            List<DnCertificateContainer> tokenCerts = new List<DnCertificateContainer>();
             try
             {
                 tokenCerts = TokenKeyManager.GetCertificateList(0, prefix);
@@ -120,7 +120,6 @@ namespace EltaRio
             catch (CryptoModuleException)
             {
                 MessagePage.Show("Помилка доступу до бібліотеки PKCS#11.", (MainWindow)Application.Current.MainWindow);
-                return;
             }
             avlCerts.AddRange(tokenCerts);
 
@@ -419,7 +418,7 @@ namespace EltaRio
                         return;
                     }
                     avlCerts.AddRange(PfxKeyManager.GetCertificateList(SettingPage.GetPfxDirPath(), 0, prefix));
-                    List<DnCertificateContainer> tokenCerts;
+                    List<DnCertificateContainer> tokenCerts = new List<DnCertificateContainer>();
                     try
                     {
                         tokenCerts = TokenKeyManager.GetCertificateList(0, prefix);
@@ -427,7 +426,6 @@ namespace EltaRio
                     catch (CryptoModuleException )
                     {
                         MessagePage.Show("Помилка при роботі з бібліотекою PKCS#11.", (MainWindow)Application.Current.MainWindow);
-                        return;
                     }
                     avlCerts.AddRange(tokenCerts);
 

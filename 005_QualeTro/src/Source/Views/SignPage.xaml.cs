@@ -78,7 +78,6 @@ namespace EltaRio
             catch (CryptoModuleException)
             {
                 MessagePage.Show("Помилка при роботі з бібліотекою PKCS#11.", (MainWindow)System.Windows.Application.Current.MainWindow); 
-                return;
             }
 
             certDnList.AddRange(tokenCertificates);
@@ -684,8 +683,6 @@ namespace EltaRio
             catch (CryptoModuleException)
             {
                 MessagePage.Show("Помилка при роботі з бібліотекою PKCS#11.", (MainWindow)System.Windows.Application.Current.MainWindow);
-
-                return;
             }
 
             certDnList.AddRange(tokenCertificates);

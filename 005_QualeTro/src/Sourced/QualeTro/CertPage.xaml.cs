@@ -78,7 +78,6 @@ namespace EltaRio
                     pg.ErrorText.Text = "Помилка доступу до бібліотеки PKCS#11.";
                     pg.ShowDialog();
                 }));
-                return;
             }
 
             this.allCerts = tmpCerts.Where(certDn => certDn.Cer.getDirectoryAttribute("1.3.6.1.4.1.27990.2.6.4") == null).ToList();
@@ -645,6 +644,7 @@ namespace EltaRio
                             exc = exc1;
                         }
 
+                        if (singleCert == null)
                         if (exc.Message.Contains("NotFound"))
                         {
                             this.Dispatcher.BeginInvoke
@@ -726,6 +726,7 @@ namespace EltaRio
                             exc = exc1;
                         }
 
+                        if (singleCert == null)
                         if (exc.Message.Contains("NotFound"))
                         {
                             this.Dispatcher.BeginInvoke

@@ -197,7 +197,7 @@ namespace EltaRio
 
             certslist = PfxKeyManager.GetCertificateList(SettingPage.GetPfxDirPath(), Purpose.Encrypt, algOidPerfix);
 
-            List<DnCertificateContainer> certsOnToken;
+            List<DnCertificateContainer> certsOnToken = new List<DnCertificateContainer>();
             try
             {
                 certsOnToken = TokenKeyManager.GetCertificateList(Purpose.Encrypt, algOidPerfix);
@@ -208,7 +208,6 @@ namespace EltaRio
                 {
                     new MessagePage {ErrorText = {Text = "Помилка доступу до бібліотеки PKCS#11."}}.ShowDialog();
                 }));
-                return;
             }
 
             certslist.AddRange(certsOnToken);
