@@ -315,7 +315,7 @@ namespace EltaRio
             }
             catch (CryptoModuleException ex)
             {
-                if (ex.ErrorId == 7)
+                if (ex.ErrorId == (int)ErrorCodes.ERR_CANCELED_BY_USER)
                 {
                     return;
                 }
@@ -596,7 +596,7 @@ namespace EltaRio
                 }
                 catch (CryptoModuleException ex)
                 {
-                    if (ex.ErrorId != 7) {
+                    if (ex.ErrorId != (int)ErrorCodes.ERR_CANCELED_BY_USER) {
                         this.Dispatcher.BeginInvoke
                         (System.Windows.Threading.DispatcherPriority.Normal, new System.Threading.ThreadStart(delegate
                         {
@@ -808,7 +808,7 @@ namespace EltaRio
                     }
                     catch (CryptoModuleException ex)
                     {
-                        if (ex.ErrorId == 7)
+                        if (ex.ErrorId == (int)ErrorCodes.ERR_CANCELED_BY_USER)
                         {
                             return;
                         }
@@ -898,7 +898,7 @@ namespace EltaRio
                 }
                 catch (CryptoModuleException ex)
                 {
-                    if (ex.ErrorId != 7) {
+                    if (ex.ErrorId != (int)ErrorCodes.ERR_CANCELED_BY_USER) {
                         this.Dispatcher.BeginInvoke
                         (System.Windows.Threading.DispatcherPriority.Normal, new System.Threading.ThreadStart(delegate
                         {

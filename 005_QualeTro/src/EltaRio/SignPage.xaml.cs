@@ -66,14 +66,14 @@ namespace EltaRio
                 return;
             }
 
-            certDnList.AddRange(PfxKeyManager.GetCertificateList(SettingPage.GetPfxDirPath(), 1, algOidPrefix));
+            certDnList.AddRange(PfxKeyManager.GetCertificateList(SettingPage.GetPfxDirPath(), KeyStore.USAGE_SIGN, algOidPrefix));
 
             // завантаження сертифікатів із токена
             List<DnCertificateContainer> tokenCertificates = new List<DnCertificateContainer>();
 
             try
             {
-                tokenCertificates = TokenKeyManager.GetCertificateList(1, algOidPrefix);
+                tokenCertificates = TokenKeyManager.GetCertificateList(KeyStore.USAGE_SIGN, algOidPrefix);
             }
             catch (CryptoModuleException)
             {
@@ -455,7 +455,7 @@ namespace EltaRio
                             }
                             catch (CryptoModuleException ex)
                             {
-                                if (ex.ErrorId != 7)
+                                if (ex.ErrorId != (int)ErrorCodes.ERR_CANCELED_BY_USER)
                                 {
                                     Dispatcher.BeginInvoke(DispatcherPriority.Normal, (ThreadStart)delegate ()
                                     {
@@ -672,13 +672,13 @@ namespace EltaRio
                 return;
             }
 
-            certDnList.AddRange(PfxKeyManager.GetCertificateList(SettingPage.GetPfxDirPath(), 1, algOidPrefix));
+            certDnList.AddRange(PfxKeyManager.GetCertificateList(SettingPage.GetPfxDirPath(), KeyStore.USAGE_SIGN, algOidPrefix));
 
             // завантаження сертифікатів із токена
             List<DnCertificateContainer> tokenCertificates = new List<DnCertificateContainer>();
             try
             {
-                tokenCertificates = TokenKeyManager.GetCertificateList(1, algOidPrefix);
+                tokenCertificates = TokenKeyManager.GetCertificateList(KeyStore.USAGE_SIGN, algOidPrefix);
             }
             catch (CryptoModuleException)
             {

@@ -299,7 +299,7 @@ namespace EltaRio
                             }
                             catch (CryptoModuleException ex)
                             {
-                                if (ex.ErrorId == 7) return;
+                                if (ex.ErrorId == (int)ErrorCodes.ERR_CANCELED_BY_USER) return;
                                 Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new ThreadStart(() =>
                                 {
                                     new MessagePage
@@ -407,7 +407,7 @@ namespace EltaRio
                         }
                         catch (CryptoModuleException ex)
                         {
-                            if (ex.ErrorId == 7) return;
+                            if (ex.ErrorId == (int)ErrorCodes.ERR_CANCELED_BY_USER) return;
                             Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new ThreadStart(() =>
                             {
                                 new MessagePage
