@@ -1,5 +1,5 @@
 // Stand-in for the DSTU hardware token: its vendor mechanisms, computed by BouncyCastle in the formats that
-// PrivateKeyDstu (001_BridaVia DsClientLib.cs) expects of the real device:
+// PrivateKeyDstu (001_BridaVia PrivateKeyDstu.cs) expects of the real device:
 //  points (CKA_EC_POINT, derive public data): OCTET STRING of the compressed point, little-endian;
 //  signatures: r then s, each little-endian over the byte length of the order n;
 //  derive with CKD_NULL: the x coordinate of the shared point, big-endian;
