@@ -644,8 +644,7 @@ namespace EltaRio
                             exc = exc1;
                         }
 
-                        if (singleCert == null)
-                        if (exc.Message.Contains("NotFound"))
+                        if (singleCert == null && exc.Message.Contains("NotFound"))
                         {
                             this.Dispatcher.BeginInvoke
                             (System.Windows.Threading.DispatcherPriority.Normal, new System.Threading.ThreadStart(delegate
@@ -659,7 +658,7 @@ namespace EltaRio
                             ((PfxKeyManager)keyMngr).SaveContainer();
                             nonAutomaticReissue = true;
                         }
-                        else
+                        else if (singleCert == null)
                         {
                             this.Dispatcher.BeginInvoke
                             (System.Windows.Threading.DispatcherPriority.Normal, new System.Threading.ThreadStart(delegate
@@ -726,8 +725,7 @@ namespace EltaRio
                             exc = exc1;
                         }
 
-                        if (singleCert == null)
-                        if (exc.Message.Contains("NotFound"))
+                        if (singleCert == null && exc.Message.Contains("NotFound"))
                         {
                             this.Dispatcher.BeginInvoke
                             (System.Windows.Threading.DispatcherPriority.Normal, new System.Threading.ThreadStart(delegate
@@ -740,7 +738,7 @@ namespace EltaRio
                             ((TokenKeyManager)keyMngr).SetCertificate(new Certificate(notCompleteReq.getEncodedAsCert()));
                             nonAutomaticReissue = true;
                         }
-                        else
+                        else if (singleCert == null)
                         {
                             this.Dispatcher.BeginInvoke
                             (System.Windows.Threading.DispatcherPriority.Normal, new System.Threading.ThreadStart(delegate
