@@ -57,8 +57,8 @@ namespace EltaRio
                     {
                         continue;
                     }
-                    lstRecepients.Items.Add(cert.getSubjectName("CN"));
                     allCerts.Add(new DnCertificateContainer(cert.getSubjectName("CN"), cert, "", false) { });
+                    lstRecepients.Items.Add(allCerts[allCerts.Count - 1]);
                 }
                 catch (Exception ex)
                 {
@@ -78,8 +78,8 @@ namespace EltaRio
                     {
                         continue;
                     }
-                    lstRecepients.Items.Add(cert.getSubjectName("CN"));
                     allCerts.Add(new DnCertificateContainer(cert.getSubjectName("CN"), cert, "", false));
+                    lstRecepients.Items.Add(allCerts[allCerts.Count - 1]);
                 }
                 catch (Exception ex)
                 {
@@ -513,7 +513,7 @@ namespace EltaRio
             }
             if (lstRecepients.SelectedItems.Count == 1)
             {
-                if (new ConfirmPage() { IQuestion = { Text = "Ви впевнені, що хочете видалити сертифікат абонента" }, IMessage = { Text = lstRecepients.SelectedItems[0].ToString() + "?" } }.ShowDialog() == false)
+                if (new ConfirmPage() { IQuestion = { Text = "Ви впевнені, що хочете видалити сертифікат абонента" }, IMessage = { Text = ((DnCertificateContainer)lstRecepients.SelectedItems[0]).Dn + "?" } }.ShowDialog() == false)
                 {
                     return;
                 }
@@ -530,7 +530,7 @@ namespace EltaRio
             for (int i = lstRecepients.SelectedItems.Count - 1; i >= 0; i--)
             {
                 object currentCert = lstRecepients.SelectedItems[i];
-                int certInCollIndex = allCerts.FindIndex(x => x.Dn == currentCert.ToString());
+                int certInCollIndex = allCerts.IndexOf((DnCertificateContainer)currentCert);
                 string recipPath = ((MainWindow)Application.Current.MainWindow).stGlobal.Config.RecipDirPath;
                 if (!Directory.Exists(recipPath))
                 {
@@ -635,7 +635,7 @@ namespace EltaRio
                         }
                         File.Copy(fname, ((MainWindow)Application.Current.MainWindow).stGlobal.Config.RecipDirPath + "\\" + Path.GetFileName(fname));
                         allCerts.Add(new DnCertificateContainer(loadingCert.getSubjectName("CN"), loadingCert, "", false) { });
-                        lstRecepients.Items.Add(fnameSave);
+                        lstRecepients.Items.Add(allCerts[allCerts.Count - 1]);
                     }
                     catch (Exception exStatic)
                     {
